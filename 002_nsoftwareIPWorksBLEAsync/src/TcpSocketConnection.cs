@@ -1,0 +1,1031 @@
+using System;
+
+namespace nsoftware.IPWorksBLE.Async {
+#pragma warning disable 1591
+
+/// <summary>
+///   Provides TCP services.
+/// </summary>
+internal sealed class TcpSocketConnection : SocketConnectionBase, ISocketChannel {
+/// <summary>
+/// These RFCOMM-level option numbers are sent to the socket as they are; the setters below map
+/// ReuseAddress, TimeToLive, ReceiveTimeout and SendTimeout onto them.
+/// </summary>
+private const System.Net.Sockets.SocketOptionLevel RfcommLevel = (System.Net.Sockets.SocketOptionLevel)3;
+private const System.Net.Sockets.SocketOptionName AuthenticateOption = unchecked((System.Net.Sockets.SocketOptionName)0x80000001);
+private const System.Net.Sockets.SocketOptionName MtuOption = unchecked((System.Net.Sockets.SocketOptionName)0x80000007);
+private const System.Net.Sockets.SocketOptionName MtuMaxOption = unchecked((System.Net.Sockets.SocketOptionName)0x80000008);
+private const System.Net.Sockets.SocketOptionName MtuMinOption = unchecked((System.Net.Sockets.SocketOptionName)0x8000000A);
+// public interiors
+public int writePollTimeout = 1000;
+/// <summary>
+/// Values of zero or below select the default wait in the blocking send loop.
+/// </summary>
+public int pendingSendCount = -1;
+// private instance variables
+private BluetoothAddress remoteAddress = null;
+private BluetoothAddress localAddress = null;
+private int protocol = 0;
+private bool reuseAddress = false;
+private bool acceptConnections = false;
+private int timeToLive = 0;
+private int receiveTimeout = 0;
+private int sendTimeout = 0;
+private string remoteServiceClassId;
+private string remoteHost = "";
+private int remotePort = 0;
+private bool useIPv6 = false;
+private int ipVersion = 0;
+private string localHost = "";
+private int localPort = 0;
+/// <summary>
+/// The defaults depend on the platform value from PlatformInfo.S(): below 6 both buffers use 65536
+/// bytes; otherwise receive uses 1 MiB and send uses 256 KiB.
+/// </summary>
+private int recvBufferSize = PlatformInfo.S() < 6 ? 65536 : 1024 * 1024;
+private int sendBufferSize = PlatformInfo.S() < 6 ? 65536 : 1024 * 256;
+private bool lingerEnabled = true;
+private int lingerTime = 0;
+private bool debug = false;
+private bool keepAlive = false;
+private int keepAliveTime = 0;
+private int keepAliveInterval = 0;
+private bool connectPending = false;
+// private delegates
+System.AsyncCallback receiveCallback = null;
+// private thread procs
+private System.Threading.WaitCallback pollWritableCallback;
+private System.Threading.WaitCallback connectCallback;
+
+internal TcpSocketConnection(ConnectionContext context, System.Net.Sockets.Socket socket, object state) : base(context, socket, state) {
+receiveCallback = new System.AsyncCallback(OnReceiveCompleted);
+pollWritableCallback = new System.Threading.WaitCallback(PollWritable);
+connectCallback = new System.Threading.WaitCallback(ConnectWorker);
+}
+public int GetProtocol() {
+return protocol;
+}
+public void SetProtocol(int value) {
+if(baf != null) {
+string message = "Cannot change the Protocol at this time. A connection is in progress.";
+throw new BleException(1402, message);
+}
+protocol = value;
+}
+
+public string GetRemoteServiceClassId() {
+return remoteServiceClassId;
+}
+public void SetRemoteServiceClassId(string value) {
+if(baf != null) {
+string message = "Cannot change the RemoteServiceClassId at this time. A connection is in progress.";
+throw new BleException(1401, message);
+}
+remoteServiceClassId = value;
+}
+public string GetRemoteHost() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(remoteAddress != null) return remoteAddress.ToString();
+return remoteHost;
+}
+finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetRemoteHost(string value) {
+string message; bool lockTaken = false; object lockObj = default(object);
+try { 
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if (baf != null) {
+message = "Cannot change the RemoteHost at this time. A connection is in progress.";
+throw new BleException(101, message);
+}
+if(value == null) value = "";
+remoteHost = value;
+try {
+remoteAddress = BluetoothAddress.Parse(remoteHost);
+}catch(System.Exception) {
+}
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public int GetRemotePort() {
+return remotePort;
+}
+public string GetLocalHost() {
+BluetoothAddress address; bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(baf != null) {
+try { address = BluetoothSocketHelper.GetSockName(baf); if(address != null) return address.ToString(); }catch{}
+}
+if(localAddress != null) return localAddress.ToString();
+return localHost;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetLocalHost(string value) {
+string message; bool lockTaken = false; object lockObj = default(object);
+try { 
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(baf != null) {
+message = "Cannot change the LocalHost at this time. A connection is in progress.";
+throw new BleException(1119, message);
+}
+if(value == null) value = "";
+localHost = value;
+try {
+localAddress = BluetoothAddress.Parse(localHost);
+}catch(System.Exception) {
+}
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public int GetLocalPort() {
+BluetoothAddress address; bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(baf != null) {
+try { address = BluetoothSocketHelper.GetSockName(baf); if(address != null) return (int)address.Port; }catch{}
+}
+return localPort;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public bool GetReuseAddress() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return reuseAddress;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetReuseAddress(bool value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+// Values are only pushed to a live socket when true; clearing a flag only changes the stored
+// value.
+if(value && baf != null) {
+try { baf.SetSocketOption(RfcommLevel, AuthenticateOption, value); }catch{}
+}
+reuseAddress = value;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public bool GetAcceptConnections() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return acceptConnections;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetAcceptConnections(bool value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(value && baf != null) {
+try { baf.SetSocketOption(RfcommLevel, System.Net.Sockets.SocketOptionName.AcceptConnection, value); }catch{}
+}
+acceptConnections = value;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public int GetTimeToLive() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(baf != null) return (int)baf.GetSocketOption(RfcommLevel, MtuOption);
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+return timeToLive;
+}
+public void SetTimeToLive(int value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(value > 0 && baf != null) {
+try { baf.SetSocketOption(RfcommLevel, MtuOption, value); }catch{}
+}
+timeToLive = value;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public int GetReceiveTimeout() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return receiveTimeout;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetReceiveTimeout(int value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(value > 0 && baf != null) {
+try { baf.SetSocketOption(RfcommLevel, MtuMaxOption, value); }catch{}
+}
+receiveTimeout = value;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public int GetSendTimeout() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return sendTimeout;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetSendTimeout(int value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(value > 0 && baf != null) {
+try { baf.SetSocketOption(RfcommLevel, MtuMinOption, value); }catch{}
+}
+sendTimeout = value;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetRemotePort(int value) {
+string message; bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if (baf == null) {
+remotePort = value;
+}else {
+message = "Cannot change the RemotePort at this time. A connection is in progress.";
+throw new BleException(100, message);
+}
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetLocalPort(int value) {
+string message; bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(baf != null) {
+message = "Cannot change the LocalPort at this time. A connection is in progress.";
+throw new BleException(106, message);
+}
+localPort = value;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetUseIPv6(bool value) {
+useIPv6 = value;
+ipVersion = value?1:0;
+}
+public bool IsIPv6() {
+return useIPv6;
+}
+/// <summary>
+/// 0 clears useIPv6; 1 and 2 both set it.
+/// </summary>
+public void SetIPVersion(int value) {
+if (!(value == 0 || value == 1 || value == 2)) throw new System.Exception("Invalid IPVersion value.");
+ipVersion = value;
+useIPv6 = (value==1 || value==2);
+}
+public int GetIPVersion() {
+return ipVersion;
+}
+public int GetRecvBufferLength() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return bak.Length;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+/// <summary>
+/// Reallocates both receive buffers, so the change is allowed only before connecting; data held in
+/// the old buffers is discarded.
+/// </summary>
+public void SetRecvBufferSize(int value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if (baf != null && baf.Connected) {
+throw new BleException(0, "Cannot change the RecvBufferSize at this time. A connection is in progress.");
+}
+if(baf != null) baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReceiveBuffer, value);
+recvBufferSize = value;
+bak = new byte[value];
+bbj = new byte[value];
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+/// <summary>
+/// Applied to a live socket only when the value is above 2048; smaller values are stored without
+/// reaching the socket.
+/// </summary>
+public void ApplyRecvBufferSize(int value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(baf != null && baf.Connected) {
+try {
+if(value > 2048) { baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReceiveBuffer, value); }
+}catch{}
+}
+recvBufferSize = value;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public int GetRecvBufferSize() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return recvBufferSize;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetSendBufferSize(int value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(baf != null && baf.Connected) {
+try {
+if(value > 2048) { baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.SendBuffer, value); }
+}catch{}
+}
+sendBufferSize = value;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public int GetSendBufferSize() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return sendBufferSize;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetOutOfBandInline(bool value) {
+string message; bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if (b()) {
+try {
+baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.OutOfBandInline, value?1:0);
+}catch(System.Exception ex) {
+message = "Could not set OutOfBand: " + ex.Message;
+throw new BleException(202, message);
+}
+}
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public bool GetOutOfBandInline() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if (b()) {
+return !(((int)baf.GetSocketOption(System.Net.Sockets.SocketOptionLevel.Tcp, System.Net.Sockets.SocketOptionName.OutOfBandInline))==0);
+}
+return false;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetLinger(bool enabled) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(baf != null && baf.Connected) {
+try {
+System.Net.Sockets.LingerOption option = null;
+if (enabled) {
+// Enabled linger with a time of 0 turns the socket option off, which gives the default graceful
+// close. Disabled linger sets a zero timeout, which resets the connection on close.
+if(lingerTime == 0) {
+option = new System.Net.Sockets.LingerOption(false, 0);
+}else {
+option = new System.Net.Sockets.LingerOption(true, lingerTime);
+}
+}else {
+option = new System.Net.Sockets.LingerOption(true, 0);
+}
+baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Linger, option);
+}catch{}
+}
+lingerEnabled = enabled;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public bool IsLingerEnabled() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return lingerEnabled;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetLingerTime(int value) {
+lingerTime = value;
+SetLinger(lingerEnabled);
+}
+public int GetLingerTime() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return lingerTime;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetKeepAlive(bool enabled) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if (baf != null && baf.Connected) {
+try {
+// Custom timings go through the IOControl structure of three uint values: on/off, time and
+// interval. An unset time defaults to 7200000 ms and an unset interval to 1000 ms.
+if(enabled && (keepAliveTime > 0 || keepAliveInterval > 0)) {
+byte[] values = new byte[12];
+BitConverter.GetBytes((uint)(enabled?1:0)).CopyTo(values, 0);
+BitConverter.GetBytes((uint)(keepAliveTime > 0 ? keepAliveTime : 7200 * 1000)).CopyTo(values, 4);
+BitConverter.GetBytes((uint)(keepAliveInterval > 0 ? keepAliveInterval : 1000)).CopyTo(values, 8);
+baf.IOControl(System.Net.Sockets.IOControlCode.KeepAliveValues, values, null);
+}else {
+baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.KeepAlive, enabled?1:0);
+}
+}catch{}
+}
+keepAlive = enabled;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public bool GetKeepAlive() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return keepAlive;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetKeepAliveTime(int value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+keepAliveTime = value;
+// A nonzero time or interval turns keep-alive on; otherwise the current setting is kept.
+SetKeepAlive((value > 0 || keepAliveInterval > 0) ? true : keepAlive);
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public int GetKeepAliveTime() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return keepAliveTime;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetKeepAliveInterval(int value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+keepAliveInterval = value;
+SetKeepAlive((keepAliveTime > 0 || value > 0) ? true : keepAlive);
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public int GetKeepAliveInterval() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return keepAliveInterval;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetDebug(bool value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(baf != null && baf.Connected) {
+try {
+baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Tcp, System.Net.Sockets.SocketOptionName.Debug, value);
+}catch{}
+}
+debug = value;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public bool GetDebug() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+return debug;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public void SetBlocking(bool value) {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(b()) baf.Blocking = value;
+bah = value;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public bool GetBlocking() {
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+if(baf != null) {
+return baf.Blocking;
+}
+return bah;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+public bool CanReceive() {
+return a();
+}
+/// <summary>
+/// Does nothing unless receiving is enabled (G). G is cleared while a receive is outstanding, so at
+/// most one BeginReceive is pending.
+/// </summary>
+public override void ContinueReceive() {
+if(!G) {
+return;
+}
+int length = M();
+if ((length > 0)) {
+G = false;
+byte[] buffer = bak;
+int offset = ban;
+// When the decoder bbi already holds output, that output is delivered directly without a socket
+// read; otherwise the read goes into the separate bbj buffer for decoding.
+if (bbi != null) {
+if (bbi.Cv()) {
+int decoded = bbi.s(buffer, offset, length);
+bae.p(1, buffer, offset, decoded);
+ban = this.ee(ban, decoded);
+G = true;
+vn();
+return;
+}
+buffer = bbj;
+offset = 0;
+length = bbj.Length;
+}
+try {
+baf.BeginReceive(buffer, offset, length, System.Net.Sockets.SocketFlags.None, receiveCallback, baf);
+}catch(System.Exception ex) {
+en(new BleException(ex));
+try {
+// After a failed BeginReceive, a connection that can still receive is only marked through bas;
+// otherwise it is torn down.
+if(bar && CanReceive()) {
+bas = true;
+}else {
+i(false, false);
+}
+}catch{
+}
+}
+}
+}
+// public methods
+public void SendUrgentData(byte[] data) {
+if (!(data == null || data.Length == 0) && b()) {
+try {
+baf.Send(data, 0, data.Length, System.Net.Sockets.SocketFlags.OutOfBand);
+}catch(System.Exception ex) {
+string message = "Error sending TCP urgent data: " + ex.Message;
+throw new BleException(0, message);
+}
+}
+}
+/// <summary>
+/// Sends until count reaches zero; in non-blocking mode it stops after the first successful Send.
+/// Bytes sent so far accumulate in bai, which is reset to zero on entry, so a caller can see
+/// partial progress when an exception is thrown.
+/// </summary>
+public override void SendData(byte[] buffer, int offset, int count, int mode, bool blocking) {
+object lockObj = default(object);
+bai = 0;
+try {
+bao = true;
+bap = ThreadGate.b();
+// The socket is captured once so that a reconnect during the loop is detected: any later mismatch
+// with baf means this send belongs to a closed connection and must fail with 1117.
+System.Net.Sockets.Socket socket = baf;
+while(count > 0) {
+int sent;
+byte[] sentData;
+bool statsLockTaken;
+BleException error;
+bool errorLockTaken;
+bool waitLockTaken;
+bool lockTaken = false;
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+// In blocking mode, waits for writability in slices of writePollTimeout microseconds, pumping
+// events between polls; the wait ends early if a connect error (baq) is recorded or the socket is
+// replaced.
+while(baq == null && blocking && (baf != null) && (socket == baf)) {
+if (baf.Poll(writePollTimeout, System.Net.Sockets.SelectMode.SelectWrite)) {
+break;
+}
+// A positive pendingSendCount passes that value to the event pump instead of the default wait; the
+// default -1 selects ya().
+if(pendingSendCount > 0) bae.eC(pendingSendCount);else bae.ya();
+}
+if (baq != null) {
+throw baq;
+}
+f();
+if ((socket != baf) || (baf == null)) {
+throw new BleException(1117, "Action impossible while not connected.");
+}
+}
+finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+try {
+sent = baf.Send(buffer, offset, count, System.Net.Sockets.SocketFlags.None);
+bae.h(sent);
+if(mode != 1) {
+// The comparison is against the whole buffer length, not count, so a send from a nonzero offset
+// that covers the rest of the buffer still copies the sent slice.
+if(sent < buffer.Length) {
+sentData = StringUtils.I(buffer, offset, sent);
+}else {
+sentData = buffer;
+}
+J(sent, sentData);
+}
+bai += sent;
+offset += sent;
+count -= sent;
+statsLockTaken = false;
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref statsLockTaken);
+bbc = TickSource.r();
+bba += sent;
+}finally {
+if (statsLockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+if(!blocking) {
+break;
+}
+}catch(System.Exception ex) {
+// Error 10035 means the send would block; only that case falls through to the writability wait
+// below. Every other error closes a connected socket, reports the error and rethrows it.
+if (!((ex is System.Net.Sockets.SocketException) && BleException.j(ex) == 10035)) {
+error = new BleException(ex);
+errorLockTaken = false;
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref errorLockTaken);
+bao = false;
+if(baf != null && baf.Connected) {
+Disconnect();
+Up(error);
+}
+}finally {
+if (errorLockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+throw error;
+}
+waitLockTaken = false;
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref waitLockTaken);
+// A worker polls for writability and sets bag. In non-blocking mode the caller gets error 135
+// immediately and the worker signals completion later; in blocking mode this thread pumps events
+// until bag is set.
+SendState state = new SendState(baf, blocking);
+System.Threading.ThreadPool.QueueUserWorkItem(pollWritableCallback, state);
+if(!blocking) {
+base.N();
+throw new BleException(135, "Operation would block.");
+}
+while(!bag) {
+try {
+bae.ya();
+}catch(System.Exception waitError) {
+// Marking the state asynchronous makes the poll worker fire its completion notification itself,
+// because no caller is waiting for it any more.
+state.Synchronous = false;
+throw waitError;
+}
+}
+bag = false;
+}finally {
+if (waitLockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+}
+// Set only after the loop finishes, so the next send does not wait for a writability signal.
+bag = true;
+}
+finally {
+// Cleared on every exit path; Disconnect waits on bao, and a stale value would stall it.
+bao = false;
+bap = null;
+}
+}
+/// <summary>
+/// Resets counters and state, then either adopts a socket that was handed in through h (an accepted
+/// connection) or creates a new one. An unconnected socket is bound and connected on a pool thread,
+/// so this method returns before the connection exists.
+/// </summary>
+protected override void Connect() {
+bae.yb = null;
+ban = bam = E = k = 0;
+// Fails when SetRemoteHost could not parse the host, because parse errors there are swallowed and
+// leave remoteAddress null.
+if(this.remoteAddress == null) {
+throw new BleException(102, "The RemoteHost address is invalid.");
+}
+if (this.localAddress == null) {
+this.localAddress = BluetoothAddress.Unspecified;
+}
+if (this.h != null) {
+baf = h;
+h = null;
+}else {
+baf = BluetoothSocketHelper.CreateSocket(protocol);
+}
+if (!baf.Connected) {
+System.Threading.ThreadPool.QueueUserWorkItem(connectCallback, baf);
+}else CompleteConnect(baf);
+}
+private void ConnectWorker(object state) {
+System.Exception error;
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+// A stale work item for a socket that has since been replaced or closed must not touch the current
+// one.
+if(state != baf) {
+return;
+}
+connectPending = true;
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+try { 
+if (!baf.Connected) {
+try {
+// A localPort of zero or below becomes uint.MaxValue through the -1 cast, which leaves the local
+// port unassigned.
+localAddress.Port = (uint)(localPort <= 0 ? -1 : localPort);
+BluetoothSocketHelper.Bind(baf, localAddress, GetProtocol());
+}catch(System.Exception bindError) {
+error = bindError; baq = new BleException(error, 5001, "Could not bind to LocalPort.");
+}
+}
+// Options are re-applied after bind because the setters only push them to the socket once baf
+// exists. Failures here are ignored so they cannot stop the connect.
+if(baq == null) {
+try {
+SetReuseAddress(reuseAddress);
+SetAcceptConnections(acceptConnections);
+SetReceiveTimeout(receiveTimeout);
+SetSendTimeout(sendTimeout);
+SetTimeToLive(timeToLive);
+}catch{}
+try {
+// A positive remotePort connects by channel and clears the service id. Otherwise it connects by
+// service class, and remoteServiceClassId must be a valid GUID string or the attempt fails with
+// 700.
+if (remotePort > 0) {
+remoteAddress.Port = (uint)remotePort;
+remoteAddress.ServiceId = System.Guid.Empty;
+}else {
+remoteAddress.Port = uint.MaxValue;
+remoteAddress.ServiceId = new System.Guid(remoteServiceClassId);
+}
+BluetoothSocketHelper.Connect(baf, remoteAddress);
+}catch(System.Exception connectError) {
+error = connectError; baq = new BleException(error, 700, "Connection failed: " + error.Message);
+}
+}
+// Always called, including after a bind or connect error, so the failure in baq is reported
+// through the connected-state path.
+CompleteConnect(baf);
+}
+catch {}
+}
+
+private void OnConnected() {
+}
+/// <summary>
+/// Shuts down receive first, then waits for a send in progress on another thread, and only then
+/// shuts down send and closes. It skips the wait when called from the sending thread itself, which
+/// would otherwise deadlock.
+/// </summary>
+protected override void Disconnect() {
+G = baj = false;
+if (baf != null) {
+System.Exception error;
+// A socket still in the middle of connecting has nothing to shut down and is only closed.
+if (!(connectPending && !baf.Connected)) {
+try {
+baf.Shutdown(System.Net.Sockets.SocketShutdown.Receive);
+}catch(System.Exception receiveError) {
+error = receiveError; en(new BleException(error));
+}
+while (bao && k != 0 && k != 2) {
+if (bap == ThreadGate.b()) break;
+bae.ya();
+}
+try {
+baf.Shutdown(System.Net.Sockets.SocketShutdown.Send);
+}catch(System.Exception sendError) {
+error = sendError; en(new BleException(error));
+}
+}
+try {
+baf.Close();
+}catch(System.Exception closeError) {
+error = closeError; en(new BleException(error));
+}
+baf = null;
+}
+ban = bam = E = k = 0;
+}
+
+private void OnReceiveCompleted(System.IAsyncResult result) {
+int received;
+bool lockTaken = false; object lockObj = default(object);
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+try {
+if(!StringUtils.bL(((IRuntimeConfig)bae).x())) {
+System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(((IRuntimeConfig)bae).x());
+}
+if(!StringUtils.bL(((IRuntimeConfig)bae).t())) {
+System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(((IRuntimeConfig)bae).t());
+}
+}catch{}
+// Completions from a socket that has since been replaced are dropped.
+if(result.AsyncState != baf) {
+return;
+}
+received = 0;
+try {
+received = baf.EndReceive(result);
+}catch(System.Exception ex) {
+// When UC() holds and no send is in progress, abort and reset codes are treated as a normal remote
+// close: received stays 0 and no error is recorded.
+if(UC()) {
+if((ex is System.Net.Sockets.SocketException)) {
+switch (BleException.j(ex)) {
+case 995:
+case 10052:
+case 10053:
+case 10054:
+if(bao) {
+break;
+}
+ex = null;
+break;
+}
+}
+}
+if(ex != null) {
+baq = new BleException(ex);
+}
+}
+L(received);
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+
+/// <summary>
+/// Runs on the thread pool. It polls for up to 1000 microseconds per pass and releases the lock for
+/// about 10 ms between passes so a sender or Disconnect can proceed. It stops without signalling if
+/// the socket is replaced or closed.
+/// </summary>
+private void PollWritable(object state) {
+object lockObj = default(object);
+SendState sendState = (SendState) state;
+object socket = sendState.Socket;
+bool lockTaken = false;
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+while(!bag) {
+if(!(baf != null && socket == baf)) {
+return;
+}
+try {
+bag = baf.Poll(1000, System.Net.Sockets.SelectMode.SelectWrite);
+ThreadGate.E(ye, 10);
+if (!sendState.Synchronous) {
+bae.eC(1);
+}
+}catch (System.Exception) {
+}
+}
+if(socket != baf) {
+return;
+}
+bag = true;
+if(!sendState.Synchronous) {
+vv();
+}
+ThreadGate.j(ye);
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}
+
+/// <summary>
+/// Sets k to 1 and enables sending and receiving before running c(). Error 303 with a configured
+/// file path that does not exist ends the attempt through S(ex); any other error from c() is
+/// rethrown and then swallowed by the outer catch.
+/// </summary>
+private void CompleteConnect(object state) {
+bool lockTaken; object lockObj = default(object);
+try {
+lockTaken = false;
+try {
+System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+connectPending = false;
+if(baf != null && baf.Connected) {
+OnConnected();
+k = 1; bag = G = true;
+try {
+c();
+}catch(BleException ex) {
+if(ex.I() == 303 && ((IRuntimeConfig)bae).w().Length > 0 && !System.IO.File.Exists(((IRuntimeConfig)bae).w())) {
+try {
+base.t();
+}catch{}
+S(ex);
+return;
+}else throw ex;
+}
+if(state != baf) {
+return;
+}
+vn();
+}else {
+base.t();
+S(baq);
+baq = null;
+}
+ThreadGate.j(ye);
+}finally {
+if (lockTaken) System.Threading.Monitor.Exit(lockObj);
+}
+}catch{}
+}
+
+private sealed class SendState {
+public object Socket = null;
+public bool Synchronous = false;
+public SendState(object socket, bool synchronous) {
+Socket = socket; Synchronous = synchronous;
+}
+}
+}
+#pragma warning restore 1591
+}

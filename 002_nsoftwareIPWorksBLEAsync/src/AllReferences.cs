@@ -140,7 +140,7 @@ internal sealed class TextBuffer
 		return this;
 	}
 }
-internal sealed class StreamBuffer : dn
+internal sealed class StreamBuffer : FileStreamBase
 {
 	public long GetLength()
 	{
@@ -158,7 +158,7 @@ internal sealed class StreamBuffer : dn
 		this.E.SetLength(0L);
 	}
 }
-internal sealed class ByteArrayStream : dn
+internal sealed class ByteArrayStream : FileStreamBase
 {
 	internal ByteArrayStream(byte[] data) : base(new MemoryStream(data))
 	{
@@ -167,9 +167,9 @@ internal sealed class ByteArrayStream : dn
 	{
 	}
 }
-internal sealed class FileBackedStream : dn
+internal sealed class FileBackedStream : FileStreamBase
 {
-	internal FileBackedStream(Wp file) : this(file.u())
+	internal FileBackedStream(FileOpener file) : this(file.u())
 	{
 	}
 	internal FileBackedStream(string path)
@@ -178,7 +178,7 @@ internal sealed class FileBackedStream : dn
 		{
 			// FileShare.ReadWrite lets the file open even while another process still holds it
 			// open for writing.
-			this.E = Wp.I(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+			this.E = FileOpener.I(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 		}
 		catch (IOException)
 		{

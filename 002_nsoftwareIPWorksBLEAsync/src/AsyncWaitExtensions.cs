@@ -43,10 +43,9 @@ namespace nsoftware.IPWorksBLE.Async
 		/// <returns>Return type of the task</returns>
 		public static R WaitForResultWithTimeout<R>(this Task<R> task, int timeout, CancellationTokenSource cts, Action doEvents)
 		{
-			// The returned task is not awaited, so the wait below ends only when the watched task
-			// completes or is cancelled through cts.
-			WatchTimeout(task, timeout, cts);
-			return task.WaitForResult(doEvents);
+			// The wait is on the watching task, so it ends with the watched task's result or with
+			// the timeout's BleException 201.
+			return WatchTimeout(task, timeout, cts).WaitForResult(doEvents);
 		}
 
 		/// <summary>

@@ -8,6 +8,35 @@ namespace Configuracion
 	[Serializable]
 	public class Instruction
 	{
+		/// <summary>
+		/// Opcodes by encoding: 0xX0 with the top bit set take an address MSB and the system flag in
+		/// their low nibble (3 bytes; the local forms never set the system flag, so it tells them
+		/// apart from the global ones); 0x20-0x27 take a bit operand (4 bytes); 0-3, 16-19 take a
+		/// 16-bit constant or jump target (3 bytes); TASK is 5 bytes, CALLS 2, the rest 1.
+		/// </summary>
+		public enum Opcodes : byte
+		{
+			LDL = 0, LDH = 1, LDLF = 2, LDLS = 3,
+			END = 4, ADD = 5, SUB = 6, MUL = 7, DIV = 8, MOD = 9, AND = 10, OR = 11, XOR = 12, COM = 13, NOT = 14, FLIP = 15,
+			JMP = 16, JMPCN = 17, CALL_USER = 18, ALLOC = 19,
+			LDBIT = 0x20, STBIT = 0x21, LDBITI = 0x22, STBITI = 0x23,
+			LDBIT_LOCAL = 0x24, STBIT_LOCAL = 0x25, LDBITI_LOCAL = 0x26, STBITI_LOCAL = 0x27,
+			EQ = 48, NE = 49, LT = 50, GT = 51, LE = 52, GE = 53, LOGICAL_AND = 54, LOGICAL_OR = 55,
+			CP = 56, POP = 57, RETURNF = 58, TASK_END = 59, TASK_MARK = 60, TASK_YIELD = 61,
+			CALLS = 82, TASK = 84,
+			LD = 0x80, ST = 0x90, LDI = 0xA0, STI = 0xB0, ST_IFNDEF = 0xC0,
+			LD_LOCAL = 0xD0, ST_LOCAL = 0xE0, LDI_LOCAL = 0xF0, STI_LOCAL = 0xD8, ST_IFNDEF_LOCAL = 0xE8
+		}
+
+		/// <summary>The built-in functions, numbered in the order UpdateFunctions lists them.</summary>
+		public enum FUNCIONES : uint
+		{
+			DELAY, DELAY_LOOP, SLEEP, RESET, SET_GREEN_LED, SET_RED_LED, SET_OUTPUT, GET_OUTPUT, GET_INPUT, SET_POWER,
+			LOG, REPORT, SET_TIMEOUT, CHECK_TIMEOUT, SEND_SMS, FLOW, FILTER, WAIT, SCALE, PID, ALARM, INTERVAL,
+			POW, LOG_E, LOG_10, COS, ACOS, SIN, ASIN, TAN, ATAN, SQRT, ABS, SUNRISE, SUNSET,
+			LOG_ON_CHANGE, REPORT_ON_CHANGE, DEBUG
+		}
+
 		public byte byte0;
 		public byte byte1;
 		public byte byte2;
@@ -455,6 +484,7 @@ namespace Configuracion
 		public enum Tipo : byte
 		{
 			INT,
+			SHORT = INT,
 			UINT,
 			FLOAT,
 			HEX,

@@ -26,7 +26,7 @@ namespace Configuracion
 		public valvarioCListener listener;
 		public ScintillaNET_FindReplaceDialog.FindReplace scintillaFindReplace;
 
-		private int _task_count;
+		public int _task_count;
 		public int _assembly_length;
 		public bool _compile_updating_ui = true;
 		private int last_caret_pos;

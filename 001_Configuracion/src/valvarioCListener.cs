@@ -1325,6 +1325,7 @@ namespace Configuracion
             // The finished program, named and calendar tables, slaves and queries are handed to
             // the shared configuration. This happens even when errors were reported above.
             FormMain.dlgScript._assembly_length = _assembly_length;
+            FormMain.dlgScript._task_count = _task_count;
 
             FormMain.configuration.script.asm = _instructionsGlobal;
             FormMain.configuration.script.named = named;
@@ -1608,9 +1609,6 @@ namespace Configuracion
             }
 
             List<Instruction> qList = new List<Instruction>();
-
-            // We don't need varType left from before. We need varType of the new variable
-            _varType = 0x00;
 
             string varName = "";
             string valueName = "";
@@ -5009,6 +5007,11 @@ namespace Configuracion
             // Release the local-variable slots so they don't shadow globals
             _localVariables.Clear();
             _in_func_dec = false;
+        }
+
+        public override void EnterFUNC_PARAM_DECL([NotNull] valvarioCParser.FUNC_PARAM_DECLContext context)
+        {
+            _varType = 0x00;
         }
 
         public override void ExitFUNC_PARAM_DECL([NotNull] valvarioCParser.FUNC_PARAM_DECLContext context)

@@ -58,14 +58,199 @@ public class ScriptFixture
 
 public class CompilerTests
 {
-	[Fact]
-	public void Smoke()
+	readonly ScriptFixture app = new ScriptFixture();
+
+	/// <summary>Compiles a script that must have no error and returns its listing in one string, an instruction a line.</summary>
+	string CompileOk(string code)
 	{
-		ScriptFixture app = new ScriptFixture();
-		bool ok = app.Compile("int a;\nfloat b = 1.5;\na = 3 + 4 * 2;\n");
-		Console.WriteLine(string.Join("\n", app.Rows()));
-		Console.WriteLine(string.Join("\n", app.Listing()));
-		Assert.True(ok);
-		app.Form.Close();
+		Assert.True(app.Compile(code), string.Join("\n", app.Rows()));
+		return string.Join("\n", app.Listing());
+	}
+
+	static void Contains(string listing, params string[] sequence)
+	{
+		Assert.Contains(string.Join("\n", sequence), listing);
+	}
+
+	[Fact]
+	public void DeclarationsAllocateVariablesConstantsAndAliases()
+	{
+		string listing = CompileOk(
+			"const MAX = 3;\nconst NEG = -2;\nconst HEX = 0x10;\nconst PI = 3.5;\n" +
+			"int a, b;\nstatic uint s = 7;\ntelemetry float t = 1.5;\nattribute long at;\nshared ulong sh;\n" +
+			"static telemetry int st = MAX;\ncalendar ulong cal = 0;\nfloat f = PI;\n" +
+			"int arr[MAX];\nint m[2][MAX];\nint n[MAX][2];\nint k[2][2];\nfloat farr[2] = {1.0, 2.5};\nint iarr[3] = {1, -2, 3};\n" +
+			"alias al as a;\nalias ae as arr[1];\nalias am as m[1][2];\nalias ab as a.3;\nalias abc as b.MAX;\nalias aeb as arr[2].4;\n");
+		Dictionary<string, Variable> vars = app.Script.general_variables.ToDictionary(v => v.name);
+		Assert.Equal(new[] { 0, 1, 2, 3, 5, 7, 9, 10, 12, 14, 17, 23, 29, 33, 37 },
+			new[] { "a", "b", "s", "t", "at", "sh", "st", "cal", "f", "arr", "m", "n", "k", "farr", "iarr" }.Select(name => vars[name].address));
+		Assert.Equal(new byte[] { 0x90, 0x41, 0x22, 0x33, 0x81, 0x3C, 0x40 }, new[] { "s", "t", "at", "sh", "st", "cal", "f" }.Select(name => vars[name].var_type));
+		Assert.Equal(new[] { 2, 3 }, new[] { (int)vars["m"].rows, (int)vars["m"].columns });
+		Assert.Equal(new[] { 0, 15, 22, 0, 1, 16 }, new[] { "al", "ae", "am", "ab", "abc", "aeb" }.Select(name => vars[name].address));
+		Assert.Equal(new[] { -1, -1, -1, 3, 3, 4 }, new[] { "al", "ae", "am", "ab", "abc", "aeb" }.Select(name => vars[name].bit));
+		Assert.Equal(new[] { "MAX:3", "NEG:4294967294", "HEX:16", "PI:1080033280" },
+			app.Script.constants.Where(c => c.name.Length <= 3 && c.name != "LED_ON").Select(c => c.name + ":" + c.value));
+		Assert.Equal(new[] { "s", "t", "at", "sh", "st" }, FormMain.configuration.script.named.Select(v => v.name));
+		Assert.Equal("cal", FormMain.configuration.script.calendar.Single().name);
+		Contains(listing, "LDL 7", "ST_IFNDEF s(2)", "LDLF 0", "LDH 16320", "ST_IFNDEF t(3)");
+		Contains(listing, "LDL 3", "ST_IFNDEF st(9)", "LDL 0", "ST_IFNDEF cal(10)", "LDLF 0", "LDH 16480", "ST_IFNDEF f(12)");
+		Contains(listing, "LDL 1", "ST_IFNDEF iarr(37)", "LDLS 65534", "LDH 65535", "ST_IFNDEF iarr(38)", "LDL 3", "ST_IFNDEF iarr(39)", "END");
+	}
+
+	[Fact]
+	public void SlavesAndQueriesBecomeTheirRecords()
+	{
+		CompileOk(
+			"slave(modbus_tcp_lan, \"192.168.1.10\", 502, 1, 10, big_endian);\nint q1 = query(holding_registers, 100, r);\nuint q2[4] = query(coils, 200, w);\n" +
+			"slave(ble, \"00-11-22-33-44-55\", 30);\nfloat temp = query(efento, temperature);\n" +
+			"slave(sdi12_ext1, \"a\", 60);\nfloat sd = query(sdi12, 2);\n" +
+			"slave(modbus_rs485_ext2, 7, 5, little_endian);\nuint in1 = query(input_registers, 9);\n");
+		List<Slave> slaves = FormMain.configuration.script.slaves;
+		Assert.Equal(new byte[] { 1, 1, 10, 1, 192, 168, 1, 10, 0, 0 }, new[] { slaves[0].iface, slaves[0].slave_id, slaves[0].period, slaves[0].encoding }.Concat(slaves[0].ip));
+		Assert.Equal(502, slaves[0].port);
+		Assert.Equal(new byte[] { 5, 30, 0x00, 0x11, 0x22, 0x33, 0x44, 0x55 }, new[] { slaves[1].iface, slaves[1].period }.Concat(slaves[1].ip));
+		Assert.Equal(new byte[] { 6, (byte)'a', 60 }, new[] { slaves[2].iface, slaves[2].slave_id, slaves[2].period });
+		Assert.Equal(new byte[] { 4, 7, 5, 0 }, new[] { slaves[3].iface, slaves[3].slave_id, slaves[3].period, slaves[3].encoding });
+		Assert.Equal(new[] { "0/3/100/1/4/0", "0/0/200/4/24/1", "1/4/1/2/68/5", "2/0/2/2/68/7", "3/2/9/1/20/9" },
+			FormMain.configuration.script.queries.Select(q => q.slave_index + "/" + q.block + "/" + q.offset + "/" + q.length + "/" + q.var_type + "/" + q.address));
+	}
+
+	[Fact]
+	public void AssignmentsAndIncrementsCompileToTheirStores()
+	{
+		string listing = CompileOk(
+			"int a; int arr[3]; int m[2][3];\n" +
+			"a = 1;\na -= 2;\na.2 = 1;\narr[1] = 5;\narr[a] += 1;\nm[1][2] = 4;\nm[a][1] *= 2;\narr[0].1 = 1;\nm[1][1].2 = 0;\n" +
+			"a++;\n--a;\narr[1]++;\n--arr[2];\nm[0][1]++;\n++m[1][0];\n");
+		Contains(listing, "LDL 1", "ST a(0)", "LDL 2", "LD a(0)", "SUB", "ST a(0)", "LDL 1", "STBIT a(0).2", "LDL 5", "LDL 1", "STI arr(1)",
+			"LD a(0)", "LDL 3", "MOD", "CP", "LDI arr(1)", "LDL 1", "ADD", "FLIP", "STI arr(1)",
+			"LDL 4", "LDL 2", "LDL 1", "LDL 3", "MUL", "ADD", "STI m(4)",
+			"LDL 1", "LD a(0)", "LDL 2", "MOD", "LDL 3", "MUL", "ADD", "CP", "LDI m(4)", "LDL 2", "MUL", "FLIP", "STI m(4)",
+			"LDL 1", "LDL 0", "STBITI arr(1).1", "LDL 0", "LDL 1", "LDL 1", "LDL 3", "MUL", "ADD", "STBITI m(4).2",
+			"LD a(0)", "LDL 1", "ADD", "ST a(0)", "LD a(0)", "LDL 1", "SUB", "ST a(0)",
+			"LDL 1", "CP", "LDI arr(1)", "LDL 1", "ADD", "FLIP", "STI arr(1)");
+		Contains(listing, "LDL 1", "LDL 0", "LDL 3", "MUL", "ADD", "CP", "LDI m(4)", "LDL 1", "ADD", "FLIP", "STI m(4)", "LDL 0", "LDL 3", "MOD", "LDL 1", "LDL 2", "MOD");
+	}
+
+	[Fact]
+	public void ExpressionsFollowPrecedenceAndAssociativity()
+	{
+		string listing = CompileOk("int a; int b; int arr[2]; int m[2][2];\n" +
+			"a = 10 - 4 + 3 * 8 / 2 % 5;\nb = a || b && a | b ^ a & b == 1 != 2 < 3 > 4 <= 5 >= 6;\n" +
+			"b = !a + ~b - (-a) + -5;\nb = arr[a] + m[1][0] + a.1 + arr[0].1 + m[1][1].2 + b++;\n");
+		Contains(listing, "LDL 10", "LDL 4", "SUB", "LDL 3", "LDL 8", "MUL", "LDL 2", "DIV", "LDL 5", "MOD", "ADD", "ST a(0)");
+		Contains(listing, "LD a(0)", "LD b(1)", "LD a(0)", "LD b(1)", "LD a(0)", "LD b(1)", "LDL 1", "EQ", "LDL 2", "LDL 3", "LT", "LDL 4", "GT",
+			"LDL 5", "LE", "LDL 6", "GE", "NE", "AND", "XOR", "OR", "LOGICAL_AND", "LOGICAL_OR", "ST b(1)");
+		Contains(listing, "LD a(0)", "NOT", "LD b(1)", "COM", "ADD", "LDL 0", "LD a(0)", "SUB", "SUB", "LDLS 65531", "LDH 65535", "ADD", "ST b(1)");
+		Contains(listing, "LD b(1)", "CP", "LDL 1", "ADD", "ST b(1)", "LD a(0)", "LDL 2", "MOD", "LDI arr(2)", "LDL 0", "LDL 1", "LDL 2", "MUL", "ADD", "LDI m(4)", "ADD",
+			"LDBIT a(0).1", "ADD", "LDL 0", "LDBITI arr(2).1", "ADD", "LDL 1", "LDL 1", "LDL 2", "MUL", "ADD", "LDBITI m(4).2", "ADD", "ADD", "ST b(1)");
+	}
+
+	[Fact]
+	public void ControlFlowJumpsLandOnTheirTargets()
+	{
+		// LD/ST take 3 bytes and compare 1, so every offset below can be counted from the listing.
+		string listing = CompileOk("int a; int b;\n" +
+			"if (a > 1) b = 2;\nif (a > 1) { b = 2; } else { b = 3; }\nwhile (a < 10) a++;\nfor (b = 0; b < 3; b++) a = b;\n");
+		Contains(listing, "LD a(0)", "LDL 1", "GT", "JMPCN 16", "LDL 2", "ST b(1)",
+			"LD a(0)", "LDL 1", "GT", "JMPCN 35", "LDL 2", "ST b(1)", "JMP 41", "LDL 3", "ST b(1)",
+			"LD a(0)", "LDL 10", "LT", "JMPCN 64", "LD a(0)", "LDL 1", "ADD", "ST a(0)", "JMP 41",
+			"LDL 0", "ST b(1)", "LD b(1)", "LDL 3", "LT", "JMPCN 99", "LD b(1)", "ST a(0)", "LD b(1)", "LDL 1", "ADD", "ST b(1)", "JMP 70", "END");
+	}
+
+	[Fact]
+	public void TasksFunctionsAndBuiltInCallsCompile()
+	{
+		string listing = CompileOk("telemetry int t; attribute float at; int a; float fl;\n" +
+			"function add(int x, int y) { int z; z = x + y; return z; }\nfunction tick() { delay(5); return; }\n" +
+			"a = add(1, 2);\ntick();\nset_output(1, a);\nlog(t);\nreport(t, at);\nfl = flow(a.1, 1.5, 20);\n" +
+			"task { delay(10); wait(a > 1, 100); }\n");
+		Contains(listing, "JMP [func_end add] 26", "ALLOC 4 [add]", "ST_LOCAL x(1)", "ST_LOCAL y(2)", "LD_LOCAL x(1)", "LD_LOCAL y(2)", "ADD", "ST_LOCAL z(3)", "LD_LOCAL z(3)", "RETURNF [add]",
+			"JMP [func_end tick] 41", "ALLOC 1 [tick]", "TASK_MARK", "LDL 5", "CALLS delay", "TASK_YIELD", "POP", "RETURNF [tick]",
+			"LDL 2", "LDL 1", "CALL add(3)", "ST a(3)", "CALL tick(29)", "LD a(3)", "LDL 1", "CALLS set_output", "POP",
+			"LDL &t", "LDL 1", "CALLS log", "POP", "LDL &at", "LDL &t", "LDL 2", "CALLS report", "POP",
+			"LDL 20", "LDLF 0", "LDH 16320", "LDBIT a(3).1", "LDL 0", "CALLS flow", "ST fl(4)",
+			"TASK 0 [end=135] [pool=4]", "TASK_MARK", "LDL 10", "CALLS delay", "TASK_YIELD", "POP", "TASK_MARK", "LDL 100", "LD a(3)", "LDL 1", "GT", "CALLS wait", "TASK_YIELD", "TASK 0 END", "END");
+		Instruction task = FormMain.configuration.script.asm.Single(i => i.byte0 == (byte)Instruction.Opcodes.TASK);
+		Assert.Equal(new byte[] { 0, 0, 135, 4 }, new[] { task.byte1, task.byte2, task.byte3, task.byte4 });
+		Assert.Equal(0, app.Script._task_count - 1);
+	}
+
+	[Fact]
+	public void SyntaxAndSemanticErrorsGiveTheirRowsAndLines()
+	{
+		Assert.False(app.Compile("int a;\na = 1;\na = = 2;\n"));
+		Assert.Single(app.Rows());
+		Assert.EndsWith("|3", app.Rows()[0]);
+		Assert.False(app.Compile("int a;\n\nb = 1;\nslave(can_bus, 1, 2);\nint q = query(coils, 1, x);\na = a[1];\n" +
+			"a = reset(1);\nfloat f[2] = {1, 2};\nconst C = 1;\nC = 2;\n"));
+		Assert.Equal(new[] {
+			"The variable b does not exist.|3", "Wrong slave interface.|4", "Wrong query definition.|5", "The array index is bigger than 0.|6",
+			"Wrong call of the function reset.|7", "Type mismatch.|8", "Can't modify the constant C.|10" }, app.Rows());
+	}
+
+	[Fact]
+	public void ConfigurationJsonCarriesTheListing()
+	{
+		CompileOk("telemetry int t; calendar ulong c = 0; int arr[2];\nslave(modbus_tcp_lan, \"10.0.0.2\", 502, 1, 10, big_endian);\nint q = query(holding_registers, 4, r);\n" +
+			"function f(int x) { return x; }\nt = f(3);\narr[1].2 = t;\ntask { delay(1); }\n");
+		ScriptConfig config = FormMain.configuration.script;
+		config.CreateJsonData();
+		Newtonsoft.Json.Linq.JObject json = Newtonsoft.Json.Linq.JObject.FromObject(config);
+		string[] listing = File.ReadAllLines(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Valvario", "asm.txt"));
+		List<byte> bytes = new List<byte>();
+		int address = 0;
+		foreach (string line in listing.TakeWhile(l => !l.StartsWith("Instruction count")))
+		{
+			Assert.Equal(address, int.Parse(line.Substring(0, 6)));
+			byte[] instruction = line.Substring(6, 15).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(hex => Convert.ToByte(hex, 16)).ToArray();
+			Assert.Equal(Instruction.GetInstructionLength(instruction[0]), instruction.Length);
+			bytes.AddRange(instruction);
+			address += instruction.Length;
+		}
+		Assert.Equal("Instruction count = " + address, listing[config.asm.Count]);
+		Assert.Equal(bytes, Convert.FromBase64String((string)json["asm"]));
+		Assert.Equal(listing.SkipWhile(l => !l.StartsWith("Slaves")).Skip(1).First().Trim(), (string)json["slaves"][0]);
+		Assert.Equal(listing.SkipWhile(l => !l.StartsWith("Queries")).Skip(1).First().Trim(), (string)json["queries"][0]);
+		Assert.Equal(listing.SkipWhile(l => !l.StartsWith("Named")).Skip(1).First().Trim(), (string)json["named"][0]);
+		Assert.Equal(listing.SkipWhile(l => !l.StartsWith("Calendar")).Skip(1).First().Trim(), (string)json["calendar"][0]);
+		Assert.Equal(new byte[] { 1, 1, 10, 1, 10, 0, 0, 2, 0, 0, 0xF6, 0x01 }, Convert.FromBase64String((string)json["slaves"][0]));
+		Assert.Equal(app.Editor.Text, FormMain.DecompressString(Convert.FromBase64String((string)json["code"])));
+	}
+
+	[Fact]
+	public void EachEncoderGroupGivesThePromisedLengthAndNoTwoOpcodesEncodeAlike()
+	{
+		string[] byteGroup = { "LD", "ST", "LDI", "STI", "ST_IFNDEF" };
+		HashSet<int> encodings = new HashSet<int>();
+		foreach (Instruction.Opcodes opcode in Enum.GetValues(typeof(Instruction.Opcodes)))
+		{
+			string name = opcode.ToString();
+			bool local = name.EndsWith("_LOCAL");
+			int expected;
+			IEnumerable<int> forms = new[] { (int)opcode };
+			if (byteGroup.Contains(name.Replace("_LOCAL", "")))
+			{
+				expected = 3;
+				// A global variable may set the system flag and any address MSB; a local only the MSB.
+				forms = Enumerable.Range(0, local ? 8 : 16).Select(low => (int)opcode | low);
+				Instruction built = new Instruction((byte)opcode, "");
+				built.InstructionByte(0x7FF, !local, 0x40, "");
+				Assert.Equal((int)opcode | (local ? 0x07 : 0x0F), built.byte0);
+			}
+			else if (name.Contains("BIT")) expected = 4;
+			else if (new[] { "LDL", "LDH", "LDLF", "LDLS", "JMP", "JMPCN", "CALL_USER", "ALLOC" }.Contains(name)) expected = 3;
+			else if (name == "TASK") expected = 5;
+			else if (name == "CALLS") expected = 2;
+			else expected = 1;
+			foreach (int form in forms)
+			{
+				Assert.Equal(expected, Instruction.GetInstructionLength((byte)form));
+				Assert.True(encodings.Add(form), name + " encodes like another opcode");
+			}
+		}
+		app.Compile("");
+		Assert.Equal(37u, (uint)Instruction.FUNCIONES.DEBUG);
+		Assert.Equal((uint)Instruction.FUNCIONES.WAIT, app.Script.functions.Single(f => f.name == "wait").function_index);
 	}
 }

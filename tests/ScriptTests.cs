@@ -254,3 +254,103 @@ public class CompilerTests
 		Assert.Equal((uint)Instruction.FUNCIONES.WAIT, app.Script.functions.Single(f => f.name == "wait").function_index);
 	}
 }
+
+public class ProgramTests
+{
+	static void Invoke(object target, string method, params object[] arguments)
+	{
+		target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, arguments.Select(a => a.GetType()).ToArray(), null).Invoke(target, arguments);
+	}
+
+	static void DoubleClickRow(ScriptFixture app, string text)
+	{
+		int row = app.Grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[0].Value == text).Index;
+		Invoke(app.Grid, "OnCellDoubleClick", new DataGridViewCellEventArgs(0, row));
+	}
+
+	[Fact]
+	public void StartOpensOnlineWithTheDeviceScriptLoaded()
+	{
+		ScriptFixture app = new ScriptFixture("int a;\na = 2;\n");
+		Assert.Equal("int a;\na = 2;\n", app.Editor.Text);
+		Assert.True(app.Get<Button>("button_compile_and_apply").Enabled);
+		Assert.Equal(new[] { "Compiled successfully.|", "See the variables map|" }, app.Rows());
+		Assert.Equal("Stopped", app.Get<Label>("label_state").Text);
+		app.Form.Close();
+	}
+
+	[Fact]
+	public void CompileShowsTheBarsAndApplyThenUpdateRoundTripsThroughTheDevice()
+	{
+		ScriptFixture app = new ScriptFixture();
+		app.Editor.Text = "int big[100];\nint m[10][10];\ntelemetry int a;\na = 2;\n";
+		app.Get<Button>("button_compile").PerformClick();
+		Assert.Equal(new[] { "Compiled successfully.|", "See the variables map|" }, app.Rows());
+		Assert.Equal(new[] { 0, 10, 0 }, new[] { "progress_asm", "progress_variables", "progress_code" }.Select(bar => app.Get<ColorProgressBar.ColorProgressBar>(bar).Value));
+		Assert.Equal("10%", app.Get<ColorProgressBar.ColorProgressBar>("progress_variables").Text);
+		app.Get<Button>("button_compile_and_apply").PerformClick();
+		app.Form.ProcessScriptRequests();
+		ScriptConfig sent = Newtonsoft.Json.JsonConvert.DeserializeObject<ScriptConfig>(app.Device.ScriptJson);
+		sent.RecoverJsonData();
+		Assert.Equal("int big[100];\nint m[10][10];\ntelemetry int a;\na = 2;\n", sent.code);
+		Assert.Contains("\"asm\":\"" + Convert.ToBase64String(new byte[] { 0, 0, 2, 0x90, 200, 1, 4 }) + "\"", app.Device.ScriptJson);
+		app.Editor.Text = "int other;";
+		app.Get<Button>("button_update").PerformClick();
+		app.Form.ProcessScriptRequests();
+		Assert.Equal("int big[100];\nint m[10][10];\ntelemetry int a;\na = 2;\n", app.Editor.Text);
+		app.Form.Close();
+	}
+
+	[Fact]
+	public void ToggleShowsRunningAndStopped()
+	{
+		ScriptFixture app = new ScriptFixture();
+		Button toggle = app.Get<Button>("button_toggle_execution");
+		toggle.PerformClick();
+		app.Form.ProcessScriptRequests();
+		Assert.True(app.Device.Running);
+		Assert.Equal(new[] { "Running", "Stop" }, new[] { app.Get<Label>("label_state").Text, toggle.Text });
+		toggle.PerformClick();
+		app.Form.ProcessScriptRequests();
+		Assert.False(app.Device.Running);
+		Assert.Equal(new[] { "Stopped", "Run" }, new[] { app.Get<Label>("label_state").Text, toggle.Text });
+		app.Form.Close();
+	}
+
+	[Fact]
+	public void ATooLongScriptIsRefused()
+	{
+		ScriptFixture app = new ScriptFixture();
+		Random random = new Random(1);
+		// Random text hardly compresses; the same length of one repeated letter does.
+		app.Editor.Text = string.Concat(Enumerable.Range(0, 150).Select(line => "// " + new string(Enumerable.Range(0, 70).Select(i => (char)random.Next(33, 126)).ToArray()) + "\n"));
+		Assert.False(app.Script.UIToConfig_Script(false));
+		app.Editor.Text = string.Concat(Enumerable.Range(0, 150).Select(line => "// " + new string('x', 70) + "\n"));
+		Assert.True(app.Script.UIToConfig_Script(false));
+		app.Form.Close();
+	}
+
+	[Fact]
+	public void RowsOpenTheVariablesMapOrSelectTheirLine()
+	{
+		ScriptFixture app = new ScriptFixture();
+		Assert.True(app.Compile("int a;\nfloat b[2];\n"));
+		DoubleClickRow(app, "See the variables map");
+		Assert.True(app.Script.dlgVariablesMap.Visible);
+		DataGridView map = (DataGridView)app.Script.dlgVariablesMap.Controls["grid"];
+		Assert.Equal(new[] { "a int 0 1", "b float[2] 1 2" }, map.Rows.Cast<DataGridViewRow>().Select(r => string.Join(" ", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))));
+		app.Script.dlgVariablesMap.Hide();
+		Assert.False(app.Compile("int a;\na = 1;\nb = 2;\n"));
+		DoubleClickRow(app, "The variable b does not exist.");
+		Assert.Equal("b = 2;", app.Editor.SelectedText.TrimEnd());
+		app.Form.Close();
+	}
+
+	[Fact]
+	public void TheMaximizeButtonClosesTheHostWindow()
+	{
+		ScriptFixture app = new ScriptFixture();
+		app.Get<Button>("button_maximize").PerformClick();
+		Assert.True(app.Form.IsDisposed);
+	}
+}

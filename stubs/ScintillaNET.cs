@@ -94,6 +94,7 @@ namespace ScintillaNET
 		private readonly Dictionary<string, string> properties = new Dictionary<string, string>();
 		private readonly Dictionary<int, Bitmap> images = new Dictionary<int, Bitmap>();
 		private int autoCWordStart;
+		private string autoCEntries;
 		private Point dwellPoint;
 
 		public readonly SettingCollection<Style> Styles = new SettingCollection<Style>();
@@ -313,6 +314,7 @@ namespace ScintillaNET
 		public void AutoCShow(int lenEntered, string list)
 		{
 			autoCWordStart = CurrentPosition - lenEntered;
+			autoCEntries = list;
 			string typed = GetTextRange(autoCWordStart, lenEntered);
 			autoCList.Items.Clear();
 			foreach (string entry in list.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
@@ -380,7 +382,9 @@ namespace ScintillaNET
 				text = check.Text;
 			}
 			SelectedText = text;
-			autoCList.Visible = false;
+			// The list stays open while the word goes on, narrowed to what has been typed.
+			if (autoCList.Visible && IsWordChar(e.KeyChar)) AutoCShow(CurrentPosition - autoCWordStart, autoCEntries);
+			else autoCList.Visible = false;
 			if (CharAdded != null) CharAdded(this, new CharAddedEventArgs(e.KeyChar == '\r' ? '\n' : e.KeyChar));
 			RaiseUpdateUI();
 		}

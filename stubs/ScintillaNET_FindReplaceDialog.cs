@@ -44,7 +44,7 @@ namespace ScintillaNET_FindReplaceDialog
 			findButton.Click += (sender, e) => FindNext();
 			replaceButton.Click += (sender, e) => Replace();
 			replaceAllButton.Click += (sender, e) => ReplaceAll();
-			findText.TextChanged += (sender, e) => { if (incremental) Find(scintilla.SelectionStart, true); };
+			findText.TextChanged += (sender, e) => { if (incremental && !Find(scintilla.SelectionStart, true)) Find(0, true); };
 			Controls.AddRange(new Control[] { new Label { Text = "Find what:", Location = new Point(10, 13), AutoSize = true }, findText, replaceLabel, replaceText, matchCase, findButton, replaceButton, replaceAllButton });
 		}
 

@@ -56,9 +56,14 @@ public class ScriptFixture
 	}
 }
 
-public class CompilerTests
+public class CompilerTests : IDisposable
 {
 	readonly ScriptFixture app = new ScriptFixture();
+
+	public void Dispose()
+	{
+		app.Form.Dispose();
+	}
 
 	/// <summary>Compiles a script that must have no error and returns its listing in one string, an instruction a line.</summary>
 	string CompileOk(string code)
@@ -352,5 +357,134 @@ public class ProgramTests
 		ScriptFixture app = new ScriptFixture();
 		app.Get<Button>("button_maximize").PerformClick();
 		Assert.True(app.Form.IsDisposed);
+	}
+}
+
+/// <summary>Editing help, through keys typed into the Script control's editor.</summary>
+public class EditorTests
+{
+	readonly ScriptFixture app = new ScriptFixture();
+
+	void Type(string text)
+	{
+		foreach (char c in text)
+			typeof(Control).GetMethod("OnKeyPress", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Editor, new object[] { new KeyPressEventArgs(c) });
+	}
+
+	void Press(Keys keys)
+	{
+		app.Editor.GetType().GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Editor, new object[] { new KeyEventArgs(keys) });
+	}
+
+	void Start(string text)
+	{
+		app.Editor.Text = text;
+		app.Editor.GotoPosition(text.Length);
+	}
+
+	ListBox Completion { get { return app.Editor.Controls.OfType<ListBox>().Single(); } }
+	Label CallTip { get { return app.Editor.Controls.OfType<Label>().Single(); } }
+
+	[Fact]
+	public void TypingALetterOpensTheCompletionListWithTheCompiledVariables()
+	{
+		app.Compile("int speed;\nint spare;\n");
+		Start("int speed;\nint spare;\n");
+		Type("s");
+		Assert.True(Completion.Visible);
+		Assert.Contains("speed", Completion.Items.Cast<string>());
+		Assert.Contains("sqrt", Completion.Items.Cast<string>());
+		Type("p");
+		Assert.Equal(new[] { "spare", "speed" }, Completion.Items.Cast<string>());
+		Press(Keys.Down);
+		Press(Keys.Enter);
+		Assert.Equal("int speed;\nint spare;\nspeed", app.Editor.Text);
+		Assert.False(Completion.Visible);
+		app.Form.Close();
+	}
+
+	[Fact]
+	public void CallTipsShowOnParenthesisCommaAndMouseRest()
+	{
+		app.Compile("int a;\n");
+		Start("int a;\n");
+		Type("delay(");
+		Assert.True(CallTip.Visible);
+		Assert.Equal("delay(ulong time [ms])", CallTip.Text);
+		Type("1)");
+		Assert.False(CallTip.Visible);
+		Type(";\nset_output(1,");
+		Assert.Equal("set_output(uint output, uint value)", CallTip.Text);
+		CallTip.Visible = false;
+		System.Drawing.Point over = app.Editor.GetPositionFromCharIndex(app.Editor.Text.IndexOf("delay") + 2);
+		typeof(Control).GetMethod("OnMouseMove", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Editor, new object[] { new MouseEventArgs(MouseButtons.None, 0, over.X + 1, over.Y + 2, 0) });
+		for (DateTime end = DateTime.Now.AddSeconds(3); !CallTip.Visible && DateTime.Now < end; ) Application.DoEvents();
+		Assert.Equal("delay(ulong time [ms])", CallTip.Text);
+		app.Form.Close();
+	}
+
+	[Fact]
+	public void EnterKeepsAndOpensIndentationAndALoneBraceCloses()
+	{
+		Start("task {");
+		Type("\r");
+		Assert.Equal("task {\n\t", app.Editor.Text);
+		Type("a++;\r");
+		Assert.Equal("task {\n\ta++;\n\t", app.Editor.Text);
+		Type("}");
+		Assert.Equal("task {\n\ta++;\n}", app.Editor.Text);
+		app.Form.Close();
+	}
+
+	[Fact]
+	public void BracesAndTheSelectedWordAreHighlighted()
+	{
+		Start("ab = f(ab);");
+		app.Editor.GotoPosition(7);
+		Assert.Equal(new[] { 6, 9 }, new[] { app.Editor.BraceLightStart, app.Editor.BraceLightEnd });
+		Start("ab = (ab;");
+		app.Editor.GotoPosition(6);
+		Assert.Equal(new[] { 5, -1 }, new[] { app.Editor.BraceLightStart, app.Editor.BraceLightEnd });
+		app.Editor.SelectionStart = 0;
+		app.Editor.SelectionEnd = 2;
+		Assert.Equal(new[] { 0, 6 }, app.Editor.Indicators[8].Ranges.Select(range => range.Key));
+		app.Form.Close();
+	}
+
+	[Fact]
+	public void FindReplaceIncrementalSearchAndGoToLine()
+	{
+		Start("a = 1;\nb = 2;\na = 3;\n");
+		app.Editor.GotoPosition(0);
+		Press(Keys.Control | Keys.F);
+		Form find = app.Script.scintillaFindReplace.Window;
+		Assert.True(find.Visible);
+		find.Controls["findText"].Text = "A =";
+		Press(Keys.F3);
+		Press(Keys.F3);
+		Assert.Equal(new[] { 14, 17 }, new[] { app.Editor.SelectionStart, app.Editor.SelectionEnd });
+		Press(Keys.Shift | Keys.F3);
+		Assert.Equal(0, app.Editor.SelectionStart);
+		Press(Keys.Control | Keys.H);
+		find.Controls["replaceText"].Text = "c =";
+		find.Controls.OfType<Button>().Single(b => b.Text == "Replace all").PerformClick();
+		Assert.Equal("c = 1;\nb = 2;\nc = 3;\n", app.Editor.Text);
+		Press(Keys.Control | Keys.I);
+		find.Controls["findText"].Text = "b";
+		Assert.Equal(new[] { 7, 8 }, new[] { app.Editor.SelectionStart, app.Editor.SelectionEnd });
+		Timer answer = new Timer { Interval = 50 };
+		answer.Tick += (sender, e) =>
+		{
+			Form goTo = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "GoTo");
+			if (goTo == null) return;
+			answer.Stop();
+			((NumericUpDown)goTo.Controls["line"]).Value = 3;
+			goTo.AcceptButton.PerformClick();
+		};
+		answer.Start();
+		Press(Keys.Control | Keys.G);
+		Assert.Equal(14, app.Editor.CurrentPosition);
+		find.Hide();
+		app.Form.Close();
 	}
 }

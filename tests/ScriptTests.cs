@@ -416,6 +416,9 @@ public class EditorTests
 		Type(";\nset_output(1,");
 		Assert.Equal("set_output(uint output, uint value)", CallTip.Text);
 		CallTip.Visible = false;
+		// Away from the display's pointer, whose own moves would restart the rest.
+		app.Form.Location = new System.Drawing.Point(3000, 3000);
+		Application.DoEvents();
 		System.Drawing.Point over = app.Editor.GetPositionFromCharIndex(app.Editor.Text.IndexOf("delay") + 2);
 		typeof(Control).GetMethod("OnMouseMove", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Editor, new object[] { new MouseEventArgs(MouseButtons.None, 0, over.X + 1, over.Y + 2, 0) });
 		for (DateTime end = DateTime.Now.AddSeconds(3); !CallTip.Visible && DateTime.Now < end; ) Application.DoEvents();

@@ -4,8 +4,8 @@ namespace Configuracion
 {
 	public class ControllerDevice
 	{
-		/// <summary>The script configuration JSON last sent, or null before any.</summary>
-		public string ScriptJson { get; private set; }
+		/// <summary>The script configuration JSON last sent; before any, an empty configuration.</summary>
+		public string ScriptJson { get; private set; } = "{}";
 		public bool Running { get; private set; }
 
 		public void WriteScript(string json) { ScriptJson = json; }

@@ -51,12 +51,9 @@ namespace Configuracion
 			if (dlgScript.update_script)
 			{
 				dlgScript.update_script = false;
-				if (device.ScriptJson != null)
-				{
-					configuration.script = JsonConvert.DeserializeObject<ScriptConfig>(device.ScriptJson);
-					configuration.script.RecoverJsonData();
-					dlgScript.ConfigToUI_Script(false);
-				}
+				configuration.script = JsonConvert.DeserializeObject<ScriptConfig>(device.ScriptJson);
+				configuration.script.RecoverJsonData();
+				dlgScript.ConfigToUI_Script(false);
 			}
 			if (dlgScript.apply_script)
 			{

@@ -87,7 +87,7 @@ namespace ScintillaNET
 	public class Scintilla : TextBox
 	{
 		private const int SCI_SETLINEINDENTATION = 2126, SCI_GETLINEINDENTATION = 2127;
-		private readonly Label callTip = new Label { AutoSize = true, BorderStyle = BorderStyle.FixedSingle, BackColor = SystemColors.Info, Visible = false };
+		private readonly Label callTip = new Label { BorderStyle = BorderStyle.FixedSingle, BackColor = SystemColors.Info, Visible = false };
 		private readonly ListBox autoCList = new ListBox { Visible = false, Width = 180, Height = 120 };
 		private readonly Timer dwellTimer = new Timer();
 		private readonly Dictionary<int, string> keywords = new Dictionary<int, string>();
@@ -134,8 +134,6 @@ namespace ScintillaNET
 			Font = new Font(FontFamily.GenericMonospace, 10);
 			TabWidth = 4;
 			Lines = new LineCollection(this);
-			Controls.Add(callTip);
-			Controls.Add(autoCList);
 			autoCList.DoubleClick += (sender, e) => AutoCComplete();
 			dwellTimer.Interval = 1000;
 			dwellTimer.Tick += DwellTimer_Tick;
@@ -303,6 +301,7 @@ namespace ScintillaNET
 		public void CallTipShow(int position, string definition)
 		{
 			callTip.Text = definition;
+			callTip.Size = TextRenderer.MeasureText(definition, callTip.Font) + new Size(8, 6);
 			callTip.Location = CaretPoint(position, true);
 			callTip.Visible = true;
 			callTip.BringToFront();
@@ -343,7 +342,14 @@ namespace ScintillaNET
 		private Point CaretPoint(int position, bool below)
 		{
 			Point point = position < TextLength ? GetPositionFromCharIndex(position) : GetPositionFromCharIndex(Math.Max(0, TextLength - 1));
-			return below ? new Point(point.X, point.Y + Font.Height + 2) : point;
+			return new Point(Left + point.X, Top + point.Y + (below ? Font.Height + 2 : 0));
+		}
+
+		/// <summary>The call tip and the list float over the editor, as children of its parent.</summary>
+		protected override void OnParentChanged(EventArgs e)
+		{
+			base.OnParentChanged(e);
+			if (Parent != null) Parent.Controls.AddRange(new Control[] { callTip, autoCList });
 		}
 
 		// ---- Typing ----

@@ -382,24 +382,25 @@ public class EditorTests
 		app.Editor.GotoPosition(text.Length);
 	}
 
-	ListBox Completion { get { return app.Editor.Controls.OfType<ListBox>().Single(); } }
-	Label CallTip { get { return app.Editor.Controls.OfType<Label>().Single(); } }
+	ListBox Completion { get { return app.Script.Controls.OfType<ListBox>().Single(); } }
+	Label CallTip { get { return app.Script.Controls.OfType<Label>().Single(label => label.BorderStyle == BorderStyle.FixedSingle); } }
 
 	[Fact]
 	public void TypingALetterOpensTheCompletionListWithTheCompiledVariables()
 	{
-		app.Compile("int speed;\nint spare;\n");
-		Start("int speed;\nint spare;\n");
-		Type("s");
+		app.Compile("int volume;\nint valve;\n");
+		Start("int volume;\nint valve;\n");
+		Type("v");
 		Assert.True(Completion.Visible);
-		Assert.Contains("speed", Completion.Items.Cast<string>());
-		Assert.Contains("sqrt", Completion.Items.Cast<string>());
-		Type("p");
-		Assert.Equal(new[] { "spare", "speed" }, Completion.Items.Cast<string>());
-		Press(Keys.Down);
+		Assert.Equal(new[] { "valve", "volume" }, Completion.Items.Cast<string>());
+		Type("o");
+		Assert.Equal(new[] { "volume" }, Completion.Items.Cast<string>());
 		Press(Keys.Enter);
-		Assert.Equal("int speed;\nint spare;\nspeed", app.Editor.Text);
+		Assert.Equal("int volume;\nint valve;\nvolume", app.Editor.Text);
 		Assert.False(Completion.Visible);
+		Start("a = ");
+		Type("s");
+		Assert.Contains("sqrt", Completion.Items.Cast<string>());
 		app.Form.Close();
 	}
 

@@ -85,12 +85,12 @@ public class CompilerTests : IDisposable
 			"int a, b;\nstatic uint s = 7;\ntelemetry float t = 1.5;\nattribute long at;\nshared ulong sh;\n" +
 			"static telemetry int st = MAX;\ncalendar ulong cal = 0;\nfloat f = PI;\n" +
 			"int arr[MAX];\nint m[2][MAX];\nint n[MAX][2];\nint k[2][2];\nfloat farr[2] = {1.0, 2.5};\nint iarr[3] = {1, -2, 3};\n" +
-			"alias al as a;\nalias ae as arr[1];\nalias am as m[1][2];\nalias ab as a.3;\nalias abc as b.MAX;\nalias aeb as arr[2].4;\n");
+			"alias al as a;\nalias ae as arr[1];\nalias am as m[1][2];\nalias ab as a.3;\nalias abc as b.MAX;\nalias aeb as arr[2].4;\nint cc[MAX][MAX];\n");
 		Dictionary<string, Variable> vars = app.Script.general_variables.ToDictionary(v => v.name);
 		Assert.Equal(new[] { 0, 1, 2, 3, 5, 7, 9, 10, 12, 14, 17, 23, 29, 33, 37 },
 			new[] { "a", "b", "s", "t", "at", "sh", "st", "cal", "f", "arr", "m", "n", "k", "farr", "iarr" }.Select(name => vars[name].address));
 		Assert.Equal(new byte[] { 0x90, 0x41, 0x22, 0x33, 0x81, 0x3C, 0x40 }, new[] { "s", "t", "at", "sh", "st", "cal", "f" }.Select(name => vars[name].var_type));
-		Assert.Equal(new[] { 2, 3 }, new[] { (int)vars["m"].rows, (int)vars["m"].columns });
+		Assert.Equal(new[] { 2, 3, 3, 2, 3, 3, 40 }, new[] { vars["m"].rows, vars["m"].columns, vars["n"].rows, vars["n"].columns, vars["cc"].rows, vars["cc"].columns, vars["cc"].address });
 		Assert.Equal(new[] { 0, 15, 22, 0, 1, 16 }, new[] { "al", "ae", "am", "ab", "abc", "aeb" }.Select(name => vars[name].address));
 		Assert.Equal(new[] { -1, -1, -1, 3, 3, 4 }, new[] { "al", "ae", "am", "ab", "abc", "aeb" }.Select(name => vars[name].bit));
 		Assert.Equal(new[] { "MAX:3", "NEG:4294967294", "HEX:16", "PI:1080033280" },

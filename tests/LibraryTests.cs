@@ -36,6 +36,8 @@ public class AddressAndSocketHelperTests {
 	[Fact]
 	public void SocketHelperChecksProtocolsAndPorts() {
 		Assert.Equal(1400, Assert.Throws<BleException>(() => BluetoothSocketHelper.CreateSocket(1)).I());
+		// Protocol 0 passes the check; this runtime then refuses the Bluetooth address family itself.
+		Assert.Throws<SocketException>(() => BluetoothSocketHelper.CreateSocket(0));
 		BluetoothSocketHelper.ValidatePort(0, 30, "LocalPort");
 		BluetoothSocketHelper.ValidatePort(1, 31, "LocalPort");
 		BluetoothSocketHelper.ValidatePort(3, -1, "LocalPort");

@@ -75,7 +75,7 @@ namespace ScintillaNET
 	}
 
 	public class CharAddedEventArgs : EventArgs { public CharAddedEventArgs(int ch) { Char = ch; } public int Char { get; private set; } }
-	public class DwellEventArgs : EventArgs { public DwellEventArgs(int position, int x, int y) { Position = position; X = x; Y = y; } public int Position { get; private set; } public int X { get; private set; } public int Y { get; private set; } }
+	public class DwellEventArgs : EventArgs { public DwellEventArgs(int position) { Position = position; } public int Position { get; private set; } }
 	public class UpdateUIEventArgs : EventArgs { }
 	public class InsertCheckEventArgs : EventArgs
 	{
@@ -140,7 +140,7 @@ namespace ScintillaNET
 		}
 
 		// ---- Text, positions and lines ----
-		public int CurrentPosition { get { return SelectionStart + SelectionLength; } set { GotoPosition(value); } }
+		public int CurrentPosition { get { return SelectionStart + SelectionLength; } }
 		public new int SelectionStart
 		{
 			get { return base.SelectionStart; }
@@ -189,8 +189,8 @@ namespace ScintillaNET
 
 		public int GetColumn(int position)
 		{
-			int column = 0;
-			foreach (char c in GetTextRange(LineStart(LineFromPosition(position)), position - LineStart(LineFromPosition(position))))
+			int column = 0, start = LineStart(LineFromPosition(position));
+			foreach (char c in GetTextRange(start, position - start))
 				column = c == '\t' ? (column / TabWidth + 1) * TabWidth : column + 1;
 			return column;
 		}
@@ -410,7 +410,7 @@ namespace ScintillaNET
 		private void DwellTimer_Tick(object sender, EventArgs e)
 		{
 			dwellTimer.Stop();
-			if (DwellStart != null) DwellStart(this, new DwellEventArgs(GetCharIndexFromPosition(dwellPoint), dwellPoint.X, dwellPoint.Y));
+			if (DwellStart != null) DwellStart(this, new DwellEventArgs(GetCharIndexFromPosition(dwellPoint)));
 		}
 
 		private void RaiseUpdateUI()

@@ -31,7 +31,6 @@ namespace Configuracion
 		public FormMain(ControllerDevice device)
 		{
 			this.device = device;
-			configuration = new DeviceConfiguration();
 			Text = "Configuración";
 			ClientSize = new System.Drawing.Size(800, 560);
 			dlgScript = new Script { Dock = DockStyle.Fill };

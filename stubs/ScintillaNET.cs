@@ -130,6 +130,7 @@ namespace ScintillaNET
 			AcceptsTab = true;
 			AcceptsReturn = true;
 			WordWrap = false;
+			HideSelection = false;
 			ScrollBars = ScrollBars.Both;
 			Font = new Font(FontFamily.GenericMonospace, 10);
 			TabWidth = 4;

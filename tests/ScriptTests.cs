@@ -189,11 +189,13 @@ public class CompilerTests : IDisposable
 		Assert.EndsWith("|3", app.Rows()[0]);
 		Assert.False(app.Compile("int a;\n\nb = 1;\nslave(can_bus, 1, 2);\nint q = query(coils, 1, x);\na = a[1];\n" +
 			"a = reset(1);\nfloat f[2] = {1, 2};\nconst C = 1;\nC = 2;\n" +
-			"slave(modbus_tcp_lan, \"300.1.1.1\", 502, 1, 10, big_endian);\nslave(ble, \"00:11:22:33:44:55\", 30);\n"));
+			"slave(modbus_tcp_lan, \"300.1.1.1\", 502, 1, 10, big_endian);\nslave(ble, \"00:11:22:33:44:55\", 30);\n" +
+			"function scale(int v) { return v; }\n"));
 		Assert.Equal(new[] {
 			"The variable b does not exist.|3", "Wrong slave interface.|4", "Wrong query definition.|5", "The array index is bigger than 0.|6",
 			"Wrong call of the function reset.|7", "Type mismatch.|8", "Can't modify the constant C.|10",
-			"A Modbus TCP slave needs an IP address.|11", "A BLE slave needs a MAC address.|12" }, app.Rows());
+			"A Modbus TCP slave needs an IP address.|11", "A BLE slave needs a MAC address.|12", "Wrong function scale.|13",
+			"The variable v does not exist.|13" }, app.Rows());
 	}
 
 	[Fact]

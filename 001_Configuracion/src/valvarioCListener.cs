@@ -1834,7 +1834,7 @@ namespace Configuracion
 
             if (var == null)
             {
-                AddErrorToGrid(Properties.Resources.Script_variable_not_exist, context.Start.Line);
+                AddErrorToGrid(string.Format(Properties.Resources.Script_variable_not_exist, variableName), context.Start.Line);
                 return;
             }
 
@@ -5016,6 +5016,7 @@ namespace Configuracion
 
         public override void ExitFUNC_PARAM_DECL([NotNull] valvarioCParser.FUNC_PARAM_DECLContext context)
         {
+            if (!_in_func_dec) return;   // rejected declaration: no function to add to
 
             string pname = context.children[1].GetText();
 

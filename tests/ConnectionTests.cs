@@ -56,6 +56,8 @@ public class ConnectionTests {
 		connection.SendData(data, 9, 12, 0, false);
 		Assert.Equal("non-blocking", FarReceive(12));
 		Assert.False(connection.GetBlocking());
+		connection.SetOutOfBandInline(true);
+		Assert.True(connection.GetOutOfBandInline());
 		Assert.Equal(21, context.BytesSent);
 		far.Send(Encoding.ASCII.GetBytes("from the device"));
 		PumpUntil(() => received.ToString() == "from the device");
@@ -70,8 +72,10 @@ public class ConnectionTests {
 		TcpSocketConnection unlinked = context.CreateConnection(null, null);
 		Assert.Equal(102, Assert.Throws<BleException>(() => unlinked.Open()).I());
 		unlinked.SetRemotePort(3);
+		unlinked.SetRemoteHost("00:11:22:33:44:55");
 		unlinked.SetRemoteHost("not an address");
 		Assert.Equal("not an address", unlinked.GetRemoteHost());
+		Assert.Equal(102, Assert.Throws<BleException>(() => unlinked.Open()).I());
 		TcpSocketConnection connection = Connect();
 		Assert.Equal("00:11:22:33:44:55", connection.GetRemoteHost());
 		Assert.Equal(1402, Assert.Throws<BleException>(() => connection.SetProtocol(1)).I());

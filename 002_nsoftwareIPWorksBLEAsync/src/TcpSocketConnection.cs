@@ -107,6 +107,7 @@ remoteHost = value;
 try {
 remoteAddress = BluetoothAddress.Parse(remoteHost);
 }catch(System.Exception) {
+remoteAddress = null;
 }
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -410,7 +411,7 @@ bool lockTaken = false; object lockObj = default(object);
 try {
 System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
 if (b()) {
-return !(((int)baf.GetSocketOption(System.Net.Sockets.SocketOptionLevel.Tcp, System.Net.Sockets.SocketOptionName.OutOfBandInline))==0);
+return !(((int)baf.GetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.OutOfBandInline))==0);
 }
 return false;
 }finally {
@@ -543,7 +544,7 @@ try {
 System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
 if(baf != null && baf.Connected) {
 try {
-baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Tcp, System.Net.Sockets.SocketOptionName.Debug, value);
+baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Debug, value);
 }catch{}
 }
 debug = value;
@@ -978,9 +979,9 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 
 /// <summary>
-/// Sets k to 1 and enables sending and receiving before running c(). Error 303 with a configured
-/// file path that does not exist ends the attempt through S(ex); any other error from c() is
-/// rethrown and then swallowed by the outer catch.
+/// Sets k to 1 and enables sending and receiving before running c(). An error from c() closes the
+/// socket and ends the attempt through S(ex); with 303 and a configured file path that does not
+/// exist, a failure to close is ignored.
 /// </summary>
 private void CompleteConnect(object state) {
 bool lockTaken; object lockObj = default(object);
@@ -1001,7 +1002,11 @@ base.t();
 }catch{}
 S(ex);
 return;
-}else throw ex;
+}else {
+base.t();
+S(ex);
+return;
+}
 }
 if(state != baf) {
 return;

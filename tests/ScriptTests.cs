@@ -80,12 +80,15 @@ public class CompilerTests : IDisposable
 	[Fact]
 	public void DeclarationsAllocateVariablesConstantsAndAliases()
 	{
+		System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+		System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
 		string listing = CompileOk(
 			"const MAX = 3;\nconst NEG = -2;\nconst HEX = 0x10;\nconst PI = 3.5;\n" +
 			"int a, b;\nstatic uint s = 7;\ntelemetry float t = 1.5;\nattribute long at;\nshared ulong sh;\n" +
 			"static telemetry int st = MAX;\ncalendar ulong cal = 0;\nfloat f = PI;\n" +
 			"int arr[MAX];\nint m[2][MAX];\nint n[MAX][2];\nint k[2][2];\nfloat farr[2] = {1.0, 2.5};\nint iarr[3] = {1, -2, 3};\n" +
 			"alias al as a;\nalias ae as arr[1];\nalias am as m[1][2];\nalias ab as a.3;\nalias abc as b.MAX;\nalias aeb as arr[2].4;\nint cc[MAX][MAX];\n");
+		System.Threading.Thread.CurrentThread.CurrentCulture = culture;
 		Dictionary<string, Variable> vars = app.Script.general_variables.ToDictionary(v => v.name);
 		Assert.Equal(new[] { 0, 1, 2, 3, 5, 7, 9, 10, 12, 14, 17, 23, 29, 33, 37 },
 			new[] { "a", "b", "s", "t", "at", "sh", "st", "cal", "f", "arr", "m", "n", "k", "farr", "iarr" }.Select(name => vars[name].address));
@@ -124,10 +127,11 @@ public class CompilerTests : IDisposable
 	public void AssignmentsAndIncrementsCompileToTheirStores()
 	{
 		string listing = CompileOk(
-			"int a; int arr[3]; int m[2][3];\n" +
+			"int a; int arr[3]; int m[2][3]; alias ab as a.3;\n" +
 			"a = 1;\na -= 2;\na.2 = 1;\narr[1] = 5;\narr[a] += 1;\nm[1][2] = 4;\nm[a][1] *= 2;\narr[0].1 = 1;\nm[1][1].2 = 0;\n" +
-			"a++;\n--a;\narr[1]++;\n--arr[2];\nm[0][1]++;\n++m[1][0];\n");
-		Contains(listing, "LDL 1", "ST a(0)", "LDL 2", "LD a(0)", "SUB", "ST a(0)", "LDL 1", "STBIT a(0).2", "LDL 5", "LDL 1", "STI arr(1)",
+			"a++;\n--a;\narr[1]++;\n--arr[2];\nm[0][1]++;\n++m[1][0];\nab = 1;\n");
+		Contains(listing, "LDL 1", "STBIT ab(0).3", "END");
+		Contains(listing, "LDL 1", "ST a(0)", "LD a(0)", "LDL 2", "SUB", "ST a(0)", "LDL 1", "STBIT a(0).2", "LDL 5", "LDL 1", "STI arr(1)",
 			"LD a(0)", "LDL 3", "MOD", "CP", "LDI arr(1)", "LDL 1", "ADD", "FLIP", "STI arr(1)",
 			"LDL 4", "LDL 2", "LDL 1", "LDL 3", "MUL", "ADD", "STI m(4)",
 			"LDL 1", "LD a(0)", "LDL 2", "MOD", "LDL 3", "MUL", "ADD", "CP", "LDI m(4)", "LDL 2", "MUL", "FLIP", "STI m(4)",
@@ -161,6 +165,8 @@ public class CompilerTests : IDisposable
 			"LD a(0)", "LDL 1", "GT", "JMPCN 35", "LDL 2", "ST b(1)", "JMP 41", "LDL 3", "ST b(1)",
 			"LD a(0)", "LDL 10", "LT", "JMPCN 64", "LD a(0)", "LDL 1", "ADD", "ST a(0)", "JMP 41",
 			"LDL 0", "ST b(1)", "LD b(1)", "LDL 3", "LT", "JMPCN 99", "LD b(1)", "ST a(0)", "LD b(1)", "LDL 1", "ADD", "ST b(1)", "JMP 70", "END");
+		// A false condition lands past the last return, on the closing one.
+		Contains(CompileOk("function g(int v) { if (v > 1) { return v; } }\n"), "JMPCN 23", "LD_LOCAL v(1)", "RETURNF [g]", "RETURNF [g]", "END");
 	}
 
 	[Fact]
@@ -187,15 +193,15 @@ public class CompilerTests : IDisposable
 		Assert.False(app.Compile("int a;\na = 1;\na = = 2;\n"));
 		Assert.Single(app.Rows());
 		Assert.EndsWith("|3", app.Rows()[0]);
-		Assert.False(app.Compile("int a;\n\nb = 1;\nslave(can_bus, 1, 2);\nint q = query(coils, 1, x);\na = a[1];\n" +
+		Assert.False(app.Compile("int a;\nnothing();\nb = 1;\nslave(can_bus, 1, 2);\nint q = query(coils, 1, x);\na = a[1];\n" +
 			"a = reset(1);\nfloat f[2] = {1, 2};\nconst C = 1;\nC = 2;\n" +
 			"slave(modbus_tcp_lan, \"300.1.1.1\", 502, 1, 10, big_endian);\nslave(ble, \"00:11:22:33:44:55\", 30);\n" +
-			"function scale(int v) { return v; }\n"));
+			"function scale(int v) { return v; }\nconst C = 4;\n"));
 		Assert.Equal(new[] {
-			"The variable b does not exist.|3", "Wrong slave interface.|4", "Wrong query definition.|5", "The array index is bigger than 0.|6",
+			"Wrong function nothing.|2", "The variable b does not exist.|3", "Wrong slave interface.|4", "Wrong query definition.|5", "The array index is bigger than 0.|6",
 			"Wrong call of the function reset.|7", "Type mismatch.|8", "Can't modify the constant C.|10",
 			"A Modbus TCP slave needs an IP address.|11", "A BLE slave needs a MAC address.|12", "Wrong function scale.|13",
-			"The variable v does not exist.|13" }, app.Rows());
+			"The variable v does not exist.|13", "There is already a constant named C.|14" }, app.Rows());
 	}
 
 	[Fact]
@@ -405,6 +411,11 @@ public class EditorTests
 		Start("a = ");
 		Type("s");
 		Assert.Contains("sqrt", Completion.Items.Cast<string>());
+		// A letter that completes a valid script compiles it again, past the rows left in the grid.
+		Start("int volume;\nint vent;\nvolume = ;\n");
+		app.Editor.GotoPosition(31);
+		Type("v");
+		Assert.Equal(new[] { "vent", "volume" }, Completion.Items.Cast<string>());
 		app.Form.Close();
 	}
 

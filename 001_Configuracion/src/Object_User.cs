@@ -516,9 +516,8 @@ namespace Configuracion
 				else if (this.text.Contains("."))
 				{
 					this.type = Constant.Tipo.FLOAT;
-					// Convert.ToSingle uses the current culture, so the decimal separator the
-					// parse expects depends on the machine locale.
-					var aux = BitConverter.GetBytes(Convert.ToSingle(this.text));
+					// The script's decimal separator is always the point, whatever the machine locale.
+					var aux = BitConverter.GetBytes(Convert.ToSingle(this.text, System.Globalization.CultureInfo.InvariantCulture));
 					this.value = BitConverter.ToUInt32(aux, 0);
 				}
 				else if (this.text.StartsWith("-"))

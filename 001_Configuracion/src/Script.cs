@@ -273,8 +273,9 @@ namespace Configuracion
 				progress_variables.Text = "";
 				progress_code.Value = 0;
 				progress_code.Text = "";
-				grid_result.Rows.Clear();
 			}
+			// Rows left from an earlier compile would read as errors of this one.
+			grid_result.Rows.Clear();
 			// The task count restarts at zero on every compile, so the 16-task check below
 			// reflects only this run.
 			_task_count = 0;

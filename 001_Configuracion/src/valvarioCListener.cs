@@ -1914,7 +1914,7 @@ namespace Configuracion
                             AddErrorToGrid(string.Format(Properties.Resources.Script_const_not_declared, constantName), context.Start.Line);
                             return;
                         }
-                        bit_number = int.Parse(bit.text);
+                        bit_number = (int)bit.value;
                     }
                     else if (token.Symbol.Type == valvarioCParser.NUMBER)
                     {
@@ -1952,7 +1952,7 @@ namespace Configuracion
                             AddErrorToGrid(string.Format(Properties.Resources.Script_const_not_declared, constantName), context.Start.Line);
                             return;
                         }
-                        bit_number = int.Parse(bit.text);
+                        bit_number = (int)bit.value;
                     }
                     else if (token.Symbol.Type == valvarioCParser.NUMBER)
                     {
@@ -2274,7 +2274,10 @@ namespace Configuracion
 
             qList.AddRange(_instructionsExp1[_expression1NestingLevel]);
             RemoveLastExpression1();
-            EmitST(qList, var, var.name);
+            if (var.bit != -1)
+                EmitSTBIT(qList, var, var.address, var.bit, var.name);
+            else
+                EmitST(qList, var, var.name);
 
             AddAssignmentInstructionsRange(qList);
         }
@@ -2317,10 +2320,10 @@ namespace Configuracion
                 return;
             }
 
+            EmitLD(qList, var, varName);
             qList.AddRange(_instructionsExp1[_expression1NestingLevel]);
             RemoveLastExpression1();
 
-            EmitLD(qList, var, varName);
             if (comp_operator == "+") qList.Add(new Instruction((byte)Instruction.Opcodes.ADD, "ADD"));
             else if (comp_operator == "-") qList.Add(new Instruction((byte)Instruction.Opcodes.SUB, "SUB"));
             else if (comp_operator == "*") qList.Add(new Instruction((byte)Instruction.Opcodes.MUL, "MUL"));
@@ -4457,7 +4460,9 @@ namespace Configuracion
 
             if (_constantDeclaration)  // Solo en declaracion de constantes
             {
-                AddConstant(_constantName, name);
+                string errorCheck = AddConstant(_constantName, name);
+                if (errorCheck != null)
+                    AddErrorToGrid(errorCheck, context.Start.Line);
                 _constantDeclaration = false;
             }
             else
@@ -4475,7 +4480,9 @@ namespace Configuracion
 
             if (_constantDeclaration)  // Solo en declaracion de constantes
             {
-                AddConstant(_constantName, name);
+                string errorCheck = AddConstant(_constantName, name);
+                if (errorCheck != null)
+                    AddErrorToGrid(errorCheck, context.Start.Line);
                 _constantDeclaration = false;
             }
             else
@@ -4559,10 +4566,9 @@ namespace Configuracion
 
             // Verify function existence
             Function function = GetFunctionFromName(functionName);
+            _lastFunction = function;
             if (function == null)
                 return;
-
-            _lastFunction = function;
 
             int paramCount = _numberCompiledParameters[_functionNestingLevel];
 
@@ -4615,6 +4621,8 @@ namespace Configuracion
 
             if (!ValidateFunctionParameterCount(functionName, paramCount))
             {
+                _functionNestingLevel--;
+                _compilingLogReport = false;
                 AddErrorToGrid(string.Format(Properties.Resources.Script_invalid_function, functionName), context.Start.Line);
                 return;
             }
@@ -4878,7 +4886,8 @@ namespace Configuracion
             // Every built-in call leaves a result, which is discarded when the call stands alone
             // as a statement. DELAY and DELAY_LOOP already popped theirs in ExitFUNCTION, and WAIT
             // is consumed by its jump or its yield.
-            if (_lastFunction.function_index != (ushort)Instruction.FUNCIONES.DELAY &&
+            if (_lastFunction != null &&
+                _lastFunction.function_index != (ushort)Instruction.FUNCIONES.DELAY &&
                 _lastFunction.function_index != (ushort)Instruction.FUNCIONES.DELAY_LOOP &&
                 _lastFunction.function_index != (ushort)Instruction.FUNCIONES.WAIT)
             {
@@ -4991,9 +5000,11 @@ namespace Configuracion
 
             string funcName = context.children[1].GetText();
 
-            // Fallthrough terminator: ensures the body always ends in a RETURNF
+            // Fallthrough terminator: ensures the body always ends in a RETURNF, also when a jump
+            // (an if without else, or an else) lands past a last return
             if (_instructionsGlobal.Count == 0 ||
-                _instructionsGlobal[_instructionsGlobal.Count - 1].byte0 != (byte)Instruction.Opcodes.RETURNF)
+                _instructionsGlobal[_instructionsGlobal.Count - 1].byte0 != (byte)Instruction.Opcodes.RETURNF ||
+                _instructionsGlobal.Skip(_funcDec_jmp_index + 1).Any(i => (i.byte0 == (byte)Instruction.Opcodes.JMP || i.byte0 == (byte)Instruction.Opcodes.JMPCN) && ((i.byte1 << 8) | i.byte2) == _assembly_length))
             {
                 AddInstruction(new Instruction((byte)Instruction.Opcodes.RETURNF, "RETURNF [" + funcName + "]"));
             }

@@ -33,7 +33,7 @@ public class ConnectionTests {
 	}
 
 	void PumpUntil(Func<bool> done) {
-		for (int tries = 0; !done() && tries < 500; tries++) context.eC(10);
+		for (int tries = 0; !done() && tries < 500; tries++) context.DoEvents(10);
 		Assert.True(done());
 	}
 
@@ -70,21 +70,21 @@ public class ConnectionTests {
 	[Fact]
 	public void SettingsRefuseChangesWhileConnected() {
 		TcpSocketConnection unlinked = context.CreateConnection(null, null);
-		Assert.Equal(102, Assert.Throws<BleException>(() => unlinked.Open()).I());
+		Assert.Equal(102, Assert.Throws<BleException>(() => unlinked.Open()).GetCode());
 		unlinked.SetRemotePort(3);
 		unlinked.SetRemoteHost("00:11:22:33:44:55");
 		unlinked.SetRemoteHost("not an address");
 		Assert.Equal("not an address", unlinked.GetRemoteHost());
-		Assert.Equal(102, Assert.Throws<BleException>(() => unlinked.Open()).I());
+		Assert.Equal(102, Assert.Throws<BleException>(() => unlinked.Open()).GetCode());
 		TcpSocketConnection connection = Connect();
 		Assert.Equal("00:11:22:33:44:55", connection.GetRemoteHost());
-		Assert.Equal(1402, Assert.Throws<BleException>(() => connection.SetProtocol(1)).I());
-		Assert.Equal(1401, Assert.Throws<BleException>(() => connection.SetRemoteServiceClassId("x")).I());
-		Assert.Equal(101, Assert.Throws<BleException>(() => connection.SetRemoteHost("")).I());
-		Assert.Equal(1119, Assert.Throws<BleException>(() => connection.SetLocalHost("")).I());
-		Assert.Equal(100, Assert.Throws<BleException>(() => connection.SetRemotePort(1)).I());
-		Assert.Equal(106, Assert.Throws<BleException>(() => connection.SetLocalPort(1)).I());
-		Assert.Equal(0, Assert.Throws<BleException>(() => connection.SetRecvBufferSize(1024)).I());
+		Assert.Equal(1402, Assert.Throws<BleException>(() => connection.SetProtocol(1)).GetCode());
+		Assert.Equal(1401, Assert.Throws<BleException>(() => connection.SetRemoteServiceClassId("x")).GetCode());
+		Assert.Equal(101, Assert.Throws<BleException>(() => connection.SetRemoteHost("")).GetCode());
+		Assert.Equal(1119, Assert.Throws<BleException>(() => connection.SetLocalHost("")).GetCode());
+		Assert.Equal(100, Assert.Throws<BleException>(() => connection.SetRemotePort(1)).GetCode());
+		Assert.Equal(106, Assert.Throws<BleException>(() => connection.SetLocalPort(1)).GetCode());
+		Assert.Equal(0, Assert.Throws<BleException>(() => connection.SetRecvBufferSize(1024)).GetCode());
 		connection.Close();
 	}
 
@@ -95,6 +95,6 @@ public class ConnectionTests {
 		PumpUntil(() => events.Contains("disconnected 0"));
 		Assert.False(connection.CanReceive());
 		byte[] data = Encoding.ASCII.GetBytes("late");
-		Assert.Equal(1117, Assert.Throws<BleException>(() => connection.SendData(data, 0, 4, 0, true)).I());
+		Assert.Equal(1117, Assert.Throws<BleException>(() => connection.SendData(data, 0, 4, 0, true)).GetCode());
 	}
 }

@@ -30,34 +30,34 @@ public class AddressAndSocketHelperTests {
 		Assert.Equal(7u, back.Port);
 		Assert.Null(BluetoothAddress.FromBytes(new byte[29]));
 		Assert.Null(BluetoothAddress.Parse(""));
-		Assert.Equal(504, Assert.Throws<BleException>(() => BluetoothAddress.Parse("00-11-22-33-44-55")).I());
+		Assert.Equal(504, Assert.Throws<BleException>(() => BluetoothAddress.Parse("00-11-22-33-44-55")).GetCode());
 	}
 
 	[Fact]
 	public void SocketHelperChecksProtocolsAndPorts() {
-		Assert.Equal(1400, Assert.Throws<BleException>(() => BluetoothSocketHelper.CreateSocket(1)).I());
+		Assert.Equal(1400, Assert.Throws<BleException>(() => BluetoothSocketHelper.CreateSocket(1)).GetCode());
 		// Protocol 0 passes the check; this runtime then refuses the Bluetooth address family itself.
 		Assert.Throws<SocketException>(() => BluetoothSocketHelper.CreateSocket(0));
 		BluetoothSocketHelper.ValidatePort(0, 30, "LocalPort");
 		BluetoothSocketHelper.ValidatePort(1, 31, "LocalPort");
 		BluetoothSocketHelper.ValidatePort(3, -1, "LocalPort");
-		Assert.Equal(1403, Assert.Throws<BleException>(() => BluetoothSocketHelper.ValidatePort(0, 31, "LocalPort")).I());
+		Assert.Equal(1403, Assert.Throws<BleException>(() => BluetoothSocketHelper.ValidatePort(0, 31, "LocalPort")).GetCode());
 		Assert.Equal("RemotePort must be an odd number within the range 1-32765.",
 			Assert.Throws<BleException>(() => BluetoothSocketHelper.ValidatePort(256, 30, "RemotePort")).Message);
-		Assert.Equal(1400, Assert.Throws<BleException>(() => BluetoothSocketHelper.ValidatePort(2, 1, "LocalPort")).I());
+		Assert.Equal(1400, Assert.Throws<BleException>(() => BluetoothSocketHelper.ValidatePort(2, 1, "LocalPort")).GetCode());
 	}
 
 	[Fact]
 	public void SocketPathsEndInTheirOwnErrorsOnThisRuntime() {
-		Assert.Equal(508, Assert.Throws<BleException>(() => BluetoothSocketHelper.Bind(null, new BluetoothAddress(), 0)).I());
-		Assert.Equal(508, Assert.Throws<BleException>(() => BluetoothSocketHelper.Accept(null)).I());
+		Assert.Equal(508, Assert.Throws<BleException>(() => BluetoothSocketHelper.Bind(null, new BluetoothAddress(), 0)).GetCode());
+		Assert.Equal(508, Assert.Throws<BleException>(() => BluetoothSocketHelper.Accept(null)).GetCode());
 		using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
 			BluetoothAddress address = BluetoothAddress.Parse("00:11:22:33:44:55");
 			address.Port = 31;
-			Assert.Equal(1403, Assert.Throws<BleException>(() => BluetoothSocketHelper.Bind(socket, address, 0)).I());
+			Assert.Equal(1403, Assert.Throws<BleException>(() => BluetoothSocketHelper.Bind(socket, address, 0)).GetCode());
 			address.Port = 3;
-			Assert.Equal(508, Assert.Throws<BleException>(() => BluetoothSocketHelper.Bind(socket, address, 0)).I());
-			Assert.Equal(508, Assert.Throws<BleException>(() => BluetoothSocketHelper.Connect(socket, address)).I());
+			Assert.Equal(508, Assert.Throws<BleException>(() => BluetoothSocketHelper.Bind(socket, address, 0)).GetCode());
+			Assert.Equal(508, Assert.Throws<BleException>(() => BluetoothSocketHelper.Connect(socket, address)).GetCode());
 		}
 	}
 }
@@ -68,14 +68,14 @@ public class StreamAndTextTests {
 		string path = Path.GetTempFileName();
 		byte[] first = Encoding.ASCII.GetBytes("first "), second = Encoding.ASCII.GetBytes("second");
 		FileWriteStream writer = new FileWriteStream(path);
-		writer.E.Write(first, 0, first.Length);
-		writer.E.Close();
+		writer.baseStream.Write(first, 0, first.Length);
+		writer.baseStream.Close();
 		writer = new FileWriteStream(path, true);
-		writer.E.Write(second, 0, second.Length);
-		writer.E.Close();
+		writer.baseStream.Write(second, 0, second.Length);
+		writer.baseStream.Close();
 		FileBackedStream reader = new FileBackedStream(new FileOpener(path));
-		Assert.Equal("first second", Encoding.ASCII.GetString(reader.q()));
-		reader.E.Close();
+		Assert.Equal("first second", Encoding.ASCII.GetString(reader.ReadAll()));
+		reader.baseStream.Close();
 		File.Delete(path);
 		Assert.Throws<FileNotFoundException>(() => new FileBackedStream(path));
 		Assert.Throws<IOException>(() => new FileWriteStream(Path.Combine(path, "missing", "file")));
@@ -84,13 +84,13 @@ public class StreamAndTextTests {
 	[Fact]
 	public void MemoryStreamsHoldTheirBytes() {
 		ByteArrayStream slice = new ByteArrayStream(new byte[] { 1, 2, 3, 4 }, 1, 2);
-		Assert.Equal(new byte[] { 2, 3 }, slice.q());
+		Assert.Equal(new byte[] { 2, 3 }, slice.ReadAll());
 		StreamBuffer buffer = new StreamBuffer();
-		buffer.E.Write(new byte[] { 9, 8, 7 }, 0, 3);
+		buffer.baseStream.Write(new byte[] { 9, 8, 7 }, 0, 3);
 		Assert.Equal(3, buffer.GetLength());
 		Assert.Equal(new byte[] { 9, 8, 7 }, buffer.ToArray());
 		buffer.Reset();
-		buffer.E.WriteByte(5);
+		buffer.baseStream.WriteByte(5);
 		Assert.Equal(new byte[] { 5 }, buffer.ToArray());
 	}
 
@@ -105,7 +105,7 @@ public class StreamAndTextTests {
 		text.Truncate(3);
 		Assert.Equal("Nub", text.GetText());
 		Assert.Equal(new byte[] { 78, 117, 98 }, text.ToBytes());
-		Assert.Equal(2, text.IndexOf2("b"));
+		Assert.Equal(2, text.IndexOf("b"));
 		Assert.Throws<NullReferenceException>(() => text.Append((object)null));
 	}
 
@@ -158,7 +158,7 @@ public class WaitQosAndErrorTests {
 		Assert.Equal(7, Task.Delay(50).ContinueWith(_ => 7).WaitForResultWithTimeout(5, new CancellationTokenSource(), () => Thread.Sleep(1)));
 		CancellationTokenSource cts = new CancellationTokenSource();
 		AggregateException timeout = Assert.Throws<AggregateException>(() => new TaskCompletionSource<int>().Task.WaitForResultWithTimeout(1, cts, () => Thread.Sleep(1)));
-		Assert.Equal(201, ((BleException)timeout.InnerException).I());
+		Assert.Equal(201, ((BleException)timeout.InnerException).GetCode());
 		Assert.True(cts.IsCancellationRequested);
 		Assert.Equal(42, new DelayedOperation(50).WaitForAsyncOperation(5, new CancellationTokenSource(), () => Thread.Sleep(1)));
 		DelayedOperation slow = new DelayedOperation(60000);
@@ -184,7 +184,7 @@ public class WaitQosAndErrorTests {
 	[Fact]
 	public void CountedNameEntryPassesCodeAndMessage() {
 		BleException error = new CountedNameEntry(1117, "Action impossible while not connected.");
-		Assert.Equal(1117, error.I());
+		Assert.Equal(1117, error.GetCode());
 		Assert.Equal("Action impossible while not connected.", error.Message);
 	}
 }

@@ -40,7 +40,7 @@ static class Program {
 		byte[] buffer = new byte[64];
 		Console.WriteLine("Far end got: " + Encoding.ASCII.GetString(buffer, 0, far.Receive(buffer)));
 		far.Send(Encoding.ASCII.GetBytes("hello owner"));
-		for (int tries = 0; received == null && tries < 200; tries++) context.eC(10);
+		for (int tries = 0; received == null && tries < 200; tries++) context.DoEvents(10);
 		Console.WriteLine("Owner got: " + received);
 		connection.Close();
 		far.Close();
@@ -49,7 +49,7 @@ static class Program {
 			new TaskCompletionSource<int>().Task.WaitForResultWithTimeout(1, new CancellationTokenSource(), () => Thread.Sleep(10));
 		} catch (AggregateException e) {
 			BleException timeout = (BleException)e.InnerException;
-			Console.WriteLine("Wait: " + timeout.I() + " " + timeout.Message);
+			Console.WriteLine("Wait: " + timeout.GetCode() + " " + timeout.Message);
 		}
 	}
 }

@@ -117,7 +117,7 @@ internal sealed class TextBuffer
 	{
 		return this.builder.ToString(start, length);
 	}
-	public int IndexOf2(string value)
+	public int IndexOf(string value)
 	{
 		return this.builder.ToString().IndexOf(value);
 	}
@@ -144,18 +144,18 @@ internal sealed class StreamBuffer : FileStreamBase
 {
 	public long GetLength()
 	{
-		return this.E.Length;
+		return this.baseStream.Length;
 	}
 	public byte[] ToArray()
 	{
-		return this.q();
+		return this.ReadAll();
 	}
 	public void Reset()
 	{
 		// The position is moved back before the stream is emptied, so the next write starts at
 		// offset 0.
-		this.E.Position = 0L;
-		this.E.SetLength(0L);
+		this.baseStream.Position = 0L;
+		this.baseStream.SetLength(0L);
 	}
 }
 internal sealed class ByteArrayStream : FileStreamBase
@@ -178,7 +178,7 @@ internal sealed class FileBackedStream : FileStreamBase
 		{
 			// FileShare.ReadWrite lets the file open even while another process still holds it
 			// open for writing.
-			this.E = FileOpener.I(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+			this.baseStream = FileOpener.I(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 		}
 		catch (IOException)
 		{
@@ -194,9 +194,9 @@ internal sealed class FileBackedStream : FileStreamBase
 }
 internal sealed class TransformingEnumerator : IEnumerator
 {
-	private Wq converter;
+	private ItemConverter converter;
 	private IEnumerator inner = null;
-	internal TransformingEnumerator(IEnumerator inner, Wq converter)
+	internal TransformingEnumerator(IEnumerator inner, ItemConverter converter)
 	{
 		this.inner = inner;
 		this.converter = converter;
@@ -223,7 +223,7 @@ internal sealed class TransformingEnumerator : IEnumerator
 		this.inner.Reset();
 	}
 }
-internal sealed class BluetoothSocketHelper : KW
+internal sealed class BluetoothSocketHelper : BluetoothBase
 {
 	internal static int[] protocolCodes;
 	/// <summary>
@@ -437,7 +437,7 @@ internal sealed class BluetoothSocketHelper : KW
 		}
 	}
 }
-internal sealed class BluetoothAddress : KW
+internal sealed class BluetoothAddress : BluetoothBase
 {
 	public ulong Address = 0uL;
 	public Guid ServiceId = Guid.Empty;
@@ -468,8 +468,8 @@ internal sealed class BluetoothAddress : KW
 		byte[] buffer = new byte[30];
 		buffer[0] = 32;
 		buffer[1] = 0;
-		byte[] addressBytes = StringUtils.PC((long)((ulong)this.Address), 8);
-		// PC returns the address most significant byte first, so indexes 7..2 are reversed into
+		byte[] addressBytes = StringUtils.ToBigEndian((long)((ulong)this.Address), 8);
+		// ToBigEndian returns the address most significant byte first, so indexes 7..2 are reversed into
 		// little-endian order. For 0x001122334455, buffer[2] is 0x55 and buffer[7] is 0x00.
 		buffer[2] = addressBytes[7];
 		buffer[3] = addressBytes[6];
@@ -482,7 +482,7 @@ internal sealed class BluetoothAddress : KW
 		buffer[8] = 0;
 		buffer[9] = 0;
 		ThreadGate.q(this.ServiceId.ToByteArray(), 0, buffer, 10, 16);
-		byte[] portBytes = StringUtils.bH((int)this.Port);
+		byte[] portBytes = StringUtils.ToBigEndian((int)this.Port);
 		buffer[26] = portBytes[3];
 		buffer[27] = portBytes[2];
 		buffer[28] = portBytes[1];
@@ -493,7 +493,7 @@ internal sealed class BluetoothAddress : KW
 	{
 		// Only the low 48 bits are printed, most significant first. For example, 0x001122334455
 		// becomes "00:11:22:33:44:55".
-		byte[] addressBytes = StringUtils.PC((long)((ulong)this.Address), 8);
+		byte[] addressBytes = StringUtils.ToBigEndian((long)((ulong)this.Address), 8);
 		return string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", new object[]
 		{
 			addressBytes[2],
@@ -554,7 +554,7 @@ internal sealed class BluetoothAddress : KW
 		address.Address |= (ulong)data[4] << 16;
 		address.Address |= (ulong)data[3] << 8;
 		address.Address |= (ulong)data[2];
-		address.ServiceId = new Guid(StringUtils.I(data, 10, 16));
+		address.ServiceId = new Guid(StringUtils.CopyRange(data, 10, 16));
 		// The port is rebuilt little-endian, so bytes FF FF FF FF give the unset value 4294967295.
 		address.Port = 0u;
 		address.Port |= (uint)((uint)data[29] << 24);

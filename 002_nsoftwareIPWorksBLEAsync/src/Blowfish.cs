@@ -4,10 +4,10 @@ using System.Security.Cryptography;
 
 namespace nsoftware.IPWorksBLE.Async {
 	/// <summary>
-	/// The Blowfish cipher on arrays that its callers own: r runs the key schedule, d encrypts and q
+	/// The Blowfish cipher on arrays that its callers own: ExpandKey runs the key schedule, EncryptBlock encrypts and DecryptBlock
 	/// decrypts one 8-byte block in place (big-endian halves).
 	/// </summary>
-	internal static class ml {
+	internal static class BlowfishCipher {
 		/// <summary>
 		/// Blowfish starts from the hexadecimal digits of pi's fraction: 18 subkeys, then four S-boxes
 		/// of 256 words. They are computed once, by Machin's formula in fixed point.
@@ -38,7 +38,7 @@ namespace nsoftware.IPWorksBLE.Async {
 			return sum;
 		}
 
-		public static void r(byte[] key, uint[] p, uint[] s0, uint[] s1, uint[] s2, uint[] s3) {
+		public static void ExpandKey(byte[] key, uint[] p, uint[] s0, uint[] s1, uint[] s2, uint[] s3) {
 			Array.Copy(piWords, 0, p, 0, 18);
 			Array.Copy(piWords, 18, s0, 0, 256);
 			Array.Copy(piWords, 18 + 256, s1, 0, 256);
@@ -53,7 +53,7 @@ namespace nsoftware.IPWorksBLE.Async {
 			uint[][] tables = { p, s0, s1, s2, s3 };
 			foreach (uint[] table in tables) {
 				for (int index = 0; index < table.Length; index += 2) {
-					d(block, p, s0, s1, s2, s3);
+					EncryptBlock(block, p, s0, s1, s2, s3);
 					table[index] = ReadWord(block, 0);
 					table[index + 1] = ReadWord(block, 4);
 				}
@@ -61,7 +61,7 @@ namespace nsoftware.IPWorksBLE.Async {
 		}
 
 		/// <summary>Encrypts the first 8 bytes of block.</summary>
-		public static void d(byte[] block, uint[] p, uint[] s0, uint[] s1, uint[] s2, uint[] s3) {
+		public static void EncryptBlock(byte[] block, uint[] p, uint[] s0, uint[] s1, uint[] s2, uint[] s3) {
 			uint left = ReadWord(block, 0), right = ReadWord(block, 4);
 			for (int round = 0; round < 16; round += 2) {
 				left ^= p[round];
@@ -74,7 +74,7 @@ namespace nsoftware.IPWorksBLE.Async {
 		}
 
 		/// <summary>Decrypts the first 8 bytes of block.</summary>
-		public static void q(byte[] block, uint[] p, uint[] s0, uint[] s1, uint[] s2, uint[] s3) {
+		public static void DecryptBlock(byte[] block, uint[] p, uint[] s0, uint[] s1, uint[] s2, uint[] s3) {
 			uint left = ReadWord(block, 0), right = ReadWord(block, 4);
 			for (int round = 17; round > 1; round -= 2) {
 				left ^= p[round];
@@ -103,15 +103,15 @@ namespace nsoftware.IPWorksBLE.Async {
 	}
 
 	/// <summary>
-	/// The encrypting block-cipher transform: the subclass runs the block buffer cf through the
+	/// The encrypting block-cipher transform: the subclass runs the block buffer through the
 	/// cipher in DecryptBlock, and this class carries out the mode (ECB, CBC, CFB, OFB) and the
 	/// padding. CFB and OFB work on units of the feedback size.
 	/// </summary>
-	internal abstract class l : ICryptoTransform {
-		protected byte[] cf;
-		protected CipherMode ch;
+	internal abstract class BlockCipherTransform : ICryptoTransform {
+		protected byte[] block;
+		protected CipherMode mode;
 		/// <summary>CanReuseTransform and CanTransformMultipleBlocks.</summary>
-		protected bool bu, bx;
+		protected bool canReuseTransform, canTransformMultipleBlocks;
 		/// <summary>Set by the decrypting subclass b.</summary>
 		protected bool decrypting;
 		private readonly PaddingMode padding;
@@ -120,7 +120,7 @@ namespace nsoftware.IPWorksBLE.Async {
 		/// <summary>The last decrypted unit, held back until the final block shows whether it is padding.</summary>
 		private byte[] held;
 
-		internal l(byte[] iv, int inputBlockSize, int outputBlockSize, CipherMode cipherMode, PaddingMode paddingMode, int feedbackSize) {
+		internal BlockCipherTransform(byte[] iv, int inputBlockSize, int outputBlockSize, CipherMode cipherMode, PaddingMode paddingMode, int feedbackSize) {
 			if (cipherMode != CipherMode.ECB && cipherMode != CipherMode.CBC && cipherMode != CipherMode.CFB && cipherMode != CipherMode.OFB)
 				throw new CryptographicException("The cipher mode is not supported.");
 			blockSize = inputBlockSize;
@@ -130,20 +130,20 @@ namespace nsoftware.IPWorksBLE.Async {
 					throw new CryptographicException("The feedback size is not valid.");
 				if (feedbackSize > 0) unit = feedbackSize / 8;
 			}
-			ch = cipherMode;
+			mode = cipherMode;
 			padding = paddingMode;
-			cf = new byte[blockSize];
+			block = new byte[blockSize];
 			this.iv = new byte[blockSize];
 			if (iv != null) Array.Copy(iv, this.iv, Math.Min(iv.Length, blockSize));
 			register = (byte[])this.iv.Clone();
 		}
 
-		protected abstract void DecryptBlock();
+		protected abstract void ProcessBlock();
 
 		public int InputBlockSize { get { return unit; } }
 		public int OutputBlockSize { get { return unit; } }
-		public bool CanTransformMultipleBlocks { get { return bx; } }
-		public bool CanReuseTransform { get { return bu; } }
+		public bool CanTransformMultipleBlocks { get { return canTransformMultipleBlocks; } }
+		public bool CanReuseTransform { get { return canReuseTransform; } }
 
 		public int TransformBlock(byte[] inputBuffer, int inputOffset, int inputCount, byte[] outputBuffer, int outputOffset) {
 			if (inputCount % unit != 0) throw new CryptographicException("The input data is not a complete block.");
@@ -189,7 +189,7 @@ namespace nsoftware.IPWorksBLE.Async {
 		}
 
 		public void Dispose() {
-			Array.Clear(cf, 0, cf.Length);
+			Array.Clear(block, 0, block.Length);
 			Array.Clear(register, 0, register.Length);
 		}
 
@@ -214,23 +214,23 @@ namespace nsoftware.IPWorksBLE.Async {
 		private byte[] Run(byte[] input, int offset, int count) {
 			byte[] output = new byte[count];
 			for (int start = 0; start < count; start += unit) {
-				if (ch == CipherMode.ECB || ch == CipherMode.CBC) {
+				if (mode == CipherMode.ECB || mode == CipherMode.CBC) {
 					byte[] cipherText = new byte[blockSize];
-					Array.Copy(input, offset + start, cf, 0, blockSize);
-					Array.Copy(cf, cipherText, blockSize);
-					if (ch == CipherMode.CBC && !decrypting) Xor(cf, register, blockSize);
-					DecryptBlock();
-					if (ch == CipherMode.CBC && decrypting) Xor(cf, register, blockSize);
-					Array.Copy(cf, 0, output, start, blockSize);
-					if (ch == CipherMode.CBC) Array.Copy(decrypting ? cipherText : cf, register, blockSize);
+					Array.Copy(input, offset + start, block, 0, blockSize);
+					Array.Copy(block, cipherText, blockSize);
+					if (mode == CipherMode.CBC && !decrypting) Xor(block, register, blockSize);
+					ProcessBlock();
+					if (mode == CipherMode.CBC && decrypting) Xor(block, register, blockSize);
+					Array.Copy(block, 0, output, start, blockSize);
+					if (mode == CipherMode.CBC) Array.Copy(decrypting ? cipherText : block, register, blockSize);
 				} else {
 					// The feedback register runs through the cipher; its first unit bytes are the key stream.
-					Array.Copy(register, cf, blockSize);
-					DecryptBlock();
+					Array.Copy(register, block, blockSize);
+					ProcessBlock();
 					for (int index = 0; index < unit; index++)
-						output[start + index] = (byte)(input[offset + start + index] ^ cf[index]);
+						output[start + index] = (byte)(input[offset + start + index] ^ block[index]);
 					Array.Copy(register, unit, register, 0, blockSize - unit);
-					byte[] feedback = ch == CipherMode.OFB ? cf : decrypting ? StringUtils.I(input, offset + start, unit) : StringUtils.I(output, start, unit);
+					byte[] feedback = mode == CipherMode.OFB ? block : decrypting ? StringUtils.CopyRange(input, offset + start, unit) : StringUtils.CopyRange(output, start, unit);
 					Array.Copy(feedback, 0, register, blockSize - unit, unit);
 				}
 			}
@@ -243,19 +243,19 @@ namespace nsoftware.IPWorksBLE.Async {
 	}
 
 	/// <summary>
-	/// The decrypting block-cipher transform: the subclass runs cf through the cipher in
+	/// The decrypting block-cipher transform: the subclass runs the block buffer through the cipher in
 	/// TransformBlock, in the decrypt direction for ECB and CBC and the encrypt direction for the
 	/// feedback modes.
 	/// </summary>
-	internal abstract class b : l {
-		internal b(byte[] iv, int inputBlockSize, int outputBlockSize, CipherMode cipherMode, PaddingMode paddingMode, int feedbackSize)
+	internal abstract class DecryptingBlockCipherTransform : BlockCipherTransform {
+		internal DecryptingBlockCipherTransform(byte[] iv, int inputBlockSize, int outputBlockSize, CipherMode cipherMode, PaddingMode paddingMode, int feedbackSize)
 			: base(iv, inputBlockSize, outputBlockSize, cipherMode, paddingMode, feedbackSize) {
 			decrypting = true;
 		}
 
 		protected abstract void TransformBlock();
 
-		protected sealed override void DecryptBlock() {
+		protected sealed override void ProcessBlock() {
 			TransformBlock();
 		}
 	}

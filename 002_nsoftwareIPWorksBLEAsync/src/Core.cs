@@ -22,21 +22,21 @@ namespace nsoftware.IPWorksBLE {
 			return I().GetBytes(value);
 		}
 		/// <summary>The low <paramref name="length"/> bytes of a value, most significant first.</summary>
-		public static byte[] PC(long value, int length) {
+		public static byte[] ToBigEndian(long value, int length) {
 			byte[] result = new byte[length];
 			for (int index = length - 1; index >= 0; index--, value >>= 8) result[index] = (byte)value;
 			return result;
 		}
 		/// <summary>The four bytes of an integer, most significant first.</summary>
-		public static byte[] bH(int value) {
-			return PC(value, 4);
+		public static byte[] ToBigEndian(int value) {
+			return ToBigEndian(value, 4);
 		}
 		/// <summary>Parses text as an integer in the given radix.</summary>
 		public static int PD(string text, int radix) {
 			return Convert.ToInt32(text, radix);
 		}
 		/// <summary>A copy of count bytes from offset.</summary>
-		public static byte[] I(byte[] data, int offset, int count) {
+		public static byte[] CopyRange(byte[] data, int offset, int count) {
 			byte[] result = new byte[count];
 			Array.Copy(data, offset, result, 0, count);
 			return result;
@@ -67,7 +67,7 @@ namespace nsoftware.IPWorksBLE {
 
 	/// <summary>A millisecond clock.</summary>
 	internal static class TickSource {
-		public static long r() {
+		public static long Milliseconds() {
 			return DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
 		}
 	}
@@ -80,9 +80,9 @@ namespace nsoftware.IPWorksBLE {
 	}
 
 	/// <summary>Base of the Bluetooth helper types.</summary>
-	internal class KW {
+	internal class BluetoothBase {
 	}
 
 	/// <summary>Converts one item; TransformingEnumerator applies it to each item it reads.</summary>
-	internal delegate object Wq(object item);
+	internal delegate object ItemConverter(object item);
 }

@@ -3,27 +3,27 @@ using System.IO;
 
 namespace nsoftware.IPWorksBLE.Async {
 	/// <summary>
-	/// Base of the library's streams: the stream they work on is E. Without one handed in, E is an
+	/// Base of the library's streams: the stream they work on is baseStream. Without one handed in, it is an
 	/// empty memory stream.
 	/// </summary>
 	internal class FileStreamBase {
-		internal Stream E;
+		internal Stream baseStream;
 
 		internal FileStreamBase() : this(new MemoryStream()) {
 		}
 		internal FileStreamBase(Stream stream) {
-			E = stream;
+			baseStream = stream;
 		}
-		/// <summary>All the bytes of E, from its start.</summary>
-		internal byte[] q() {
-			MemoryStream memory = E as MemoryStream;
+		/// <summary>All the bytes of baseStream, from its start.</summary>
+		internal byte[] ReadAll() {
+			MemoryStream memory = baseStream as MemoryStream;
 			if (memory != null) return memory.ToArray();
-			long position = E.Position;
-			E.Position = 0;
-			byte[] data = new byte[E.Length];
+			long position = baseStream.Position;
+			baseStream.Position = 0;
+			byte[] data = new byte[baseStream.Length];
 			int read = 0;
-			while (read < data.Length) read += E.Read(data, read, data.Length - read);
-			E.Position = position;
+			while (read < data.Length) read += baseStream.Read(data, read, data.Length - read);
+			baseStream.Position = position;
 			return data;
 		}
 	}

@@ -7,11 +7,11 @@ namespace nsoftware.IPWorksBLE.Async {
 	/// <summary>The settings a connection reads from its owner's runtime.</summary>
 	internal interface IRuntimeConfig {
 		/// <summary>The UI culture name; empty keeps the thread's own.</summary>
-		string x();
+		string GetUICulture();
 		/// <summary>The culture name; empty keeps the thread's own.</summary>
-		string t();
+		string GetCulture();
 		/// <summary>The configured file path; empty when none.</summary>
-		string w();
+		string GetFilePath();
 	}
 
 	/// <summary>What a connection offers its owner.</summary>
@@ -24,14 +24,14 @@ namespace nsoftware.IPWorksBLE.Async {
 
 	/// <summary>
 	/// The owner of connections: it creates them, receives their events and runs them on its own
-	/// thread when it pumps (ya, eC). Its Sync object is the connections' lock, so a thread that
+	/// thread when it pumps (DoEvents). Its Sync object is the connections' lock, so a thread that
 	/// pumps while holding that lock lets the connection's workers in.
 	/// </summary>
 	internal class ConnectionContext : IRuntimeConfig {
 		internal readonly object Sync = new object();
 		private readonly Queue<Action> pending = new Queue<Action>();
 		/// <summary>The last error a connection reported; cleared when a connection starts.</summary>
-		internal BleException yb;
+		internal BleException LastError;
 		public string UICulture = "", Culture = "", FilePath = "";
 		public long BytesSent;
 
@@ -42,9 +42,9 @@ namespace nsoftware.IPWorksBLE.Async {
 		public event Action<int, string> Error;
 		public event Action ReadyToSend;
 
-		string IRuntimeConfig.x() { return UICulture; }
-		string IRuntimeConfig.t() { return Culture; }
-		string IRuntimeConfig.w() { return FilePath; }
+		string IRuntimeConfig.GetUICulture() { return UICulture; }
+		string IRuntimeConfig.GetCulture() { return Culture; }
+		string IRuntimeConfig.GetFilePath() { return FilePath; }
 
 		/// <summary>A connection over a socket; one that is already connected is adopted by Open.</summary>
 		public TcpSocketConnection CreateConnection(Socket socket, object state) {
@@ -52,12 +52,12 @@ namespace nsoftware.IPWorksBLE.Async {
 		}
 
 		/// <summary>Pumps waiting events, waiting a short while for one.</summary>
-		public void ya() {
-			eC(10);
+		public void DoEvents() {
+			DoEvents(10);
 		}
 
 		/// <summary>Waits up to milliseconds for an event, then runs every waiting one.</summary>
-		public void eC(int milliseconds) {
+		public void DoEvents(int milliseconds) {
 			Action[] events;
 			lock (Sync) {
 				if (pending.Count == 0) Monitor.Wait(Sync, milliseconds);
@@ -68,13 +68,13 @@ namespace nsoftware.IPWorksBLE.Async {
 		}
 
 		/// <summary>Counts bytes sent.</summary>
-		internal void h(int count) {
+		internal void CountBytesSent(int count) {
 			Interlocked.Add(ref BytesSent, count);
 		}
 
 		/// <summary>Data in: a copy of count bytes from offset. Kind 1 is data from the socket.</summary>
-		internal void p(int kind, byte[] buffer, int offset, int count) {
-			byte[] data = StringUtils.I(buffer, offset, count);
+		internal void PostDataIn(int kind, byte[] buffer, int offset, int count) {
+			byte[] data = StringUtils.CopyRange(buffer, offset, count);
 			Post(() => { if (DataIn != null) DataIn(data); });
 		}
 
@@ -93,45 +93,45 @@ namespace nsoftware.IPWorksBLE.Async {
 	}
 
 	/// <summary>
-	/// The state and helpers that a socket connection shares: the live socket baf, a socket handed
-	/// in h, the lock ye, the receive buffers, the flags and the counters.
+	/// The state and helpers that a socket connection shares: the live socket activeSocket, a socket handed
+	/// in adoptedSocket, the lock syncRoot, the receive buffers, the flags and the counters.
 	/// </summary>
 	internal abstract class SocketConnectionBase {
 		/// <summary>A decoder layered over the link; its output is delivered without a socket read.</summary>
 		internal interface IReceiveDecoder {
-			bool Cv();
-			int s(byte[] buffer, int offset, int count);
+			bool HasOutput();
+			int ReadOutput(byte[] buffer, int offset, int count);
 		}
 
-		protected readonly ConnectionContext bae;
-		protected readonly object ye;
+		protected readonly ConnectionContext context;
+		protected readonly object syncRoot;
 		/// <summary>The owner's state for this connection.</summary>
-		internal readonly object bad;
-		protected Socket baf;
-		protected Socket h;
+		internal readonly object ownerState;
+		protected Socket activeSocket;
+		protected Socket adoptedSocket;
 		/// <summary>Receive buffer, its second buffer for a decoder, the write offset and bytes received.</summary>
-		protected byte[] bak = new byte[65536], bbj = new byte[65536];
-		protected int ban, bam;
+		protected byte[] receiveBuffer = new byte[65536], decoderBuffer = new byte[65536];
+		protected int receiveOffset, bytesReceived;
 		/// <summary>Sends that would block.</summary>
-		protected int E;
+		protected int wouldBlockCount;
 		/// <summary>State: 0 idle, 1 connected, 2 closing without waiting for a send.</summary>
-		protected int k;
+		protected int linkState;
 		/// <summary>Receiving enabled, connection up, blocking setting, keep going after a failed receive, that failure.</summary>
-		protected bool G, baj, bah = true, bar, bas;
-		protected IReceiveDecoder bbi;
+		protected bool receiveEnabled, linkUp, blockingMode = true, keepReceivingOnError, receiveFailed;
+		protected IReceiveDecoder decoder;
 		/// <summary>Bytes sent by the current send, sending now, the sending thread, the pending error, writable.</summary>
-		protected int bai;
-		protected bool bao, bag;
-		protected Thread bap;
-		protected BleException baq;
+		protected int currentSendCount;
+		protected bool sending, writable;
+		protected Thread sendingThread;
+		protected BleException pendingError;
 		/// <summary>Time of the last send and bytes sent since connecting.</summary>
-		protected long bbc, bba;
+		protected long lastSendTime, bytesSentSinceConnect;
 
 		protected SocketConnectionBase(ConnectionContext context, Socket socket, object state) {
-			bae = context;
-			ye = context.Sync;
-			h = socket;
-			bad = state;
+			this.context = context;
+			syncRoot = context.Sync;
+			adoptedSocket = socket;
+			ownerState = state;
 		}
 
 		protected abstract void Connect();
@@ -141,102 +141,102 @@ namespace nsoftware.IPWorksBLE.Async {
 
 		/// <summary>Starts the connection, as the owner does.</summary>
 		public void Open() {
-			lock (ye) Connect();
+			lock (syncRoot) Connect();
 		}
 
 		/// <summary>Closes the connection and reports the disconnect.</summary>
 		public void Close() {
-			lock (ye) {
-				if (baf == null) return;
+			lock (syncRoot) {
+				if (activeSocket == null) return;
 				Disconnect();
-				Up(null);
+				ReportDisconnected(null);
 			}
 		}
 
 		/// <summary>A socket that is there and connected.</summary>
-		protected bool b() {
-			return baf != null && baf.Connected;
+		protected bool IsSocketConnected() {
+			return activeSocket != null && activeSocket.Connected;
 		}
 
 		/// <summary>The connection is up and can receive.</summary>
-		protected bool a() {
-			return baj && baf != null;
+		protected bool IsLinkUp() {
+			return linkUp && activeSocket != null;
 		}
 
 		/// <summary>Free space in the receive buffer from the write offset.</summary>
-		protected int M() {
-			return bak.Length - ban;
+		protected int FreeReceiveSpace() {
+			return receiveBuffer.Length - receiveOffset;
 		}
 
 		/// <summary>An offset advanced by count, back to 0 at the buffer's end.</summary>
-		protected int ee(int offset, int count) {
-			return offset + count >= bak.Length ? 0 : offset + count;
+		protected int AdvanceOffset(int offset, int count) {
+			return offset + count >= receiveBuffer.Length ? 0 : offset + count;
 		}
 
 		/// <summary>The link is up: marks it connected and reports the connection and that it can send.</summary>
-		protected void c() {
-			baj = true;
-			bam = 0;
-			bba = 0;
-			S(null);
-			vv();
+		protected void OnLinkUp() {
+			linkUp = true;
+			bytesReceived = 0;
+			bytesSentSinceConnect = 0;
+			ReportConnected(null);
+			ReportReadyToSend();
 		}
 
 		/// <summary>Goes on receiving.</summary>
-		protected void vn() {
+		protected void ReceiveMore() {
 			ContinueReceive();
 		}
 
 		/// <summary>Reports that the connection can send again.</summary>
-		protected void vv() {
-			bae.PostReadyToSend();
+		protected void ReportReadyToSend() {
+			context.PostReadyToSend();
 		}
 
 		/// <summary>Reports an error.</summary>
-		protected void en(BleException error) {
-			bae.yb = error;
-			bae.PostError(error.I(), error.Message);
+		protected void ReportError(BleException error) {
+			context.LastError = error;
+			context.PostError(error.GetCode(), error.Message);
 		}
 
 		/// <summary>Reports the connect result: code 0, or the error that ended the attempt.</summary>
-		protected void S(BleException error) {
-			if (error == null) bae.PostConnected(0, "OK");
-			else bae.PostConnected(error.I(), error.Message);
+		protected void ReportConnected(BleException error) {
+			if (error == null) context.PostConnected(0, "OK");
+			else context.PostConnected(error.GetCode(), error.Message);
 		}
 
 		/// <summary>Reports a disconnect, with the error that caused it when there is one.</summary>
-		protected void Up(BleException error) {
-			if (error == null) bae.PostDisconnected(0, "OK");
-			else bae.PostDisconnected(error.I(), error.Message);
+		protected void ReportDisconnected(BleException error) {
+			if (error == null) context.PostDisconnected(0, "OK");
+			else context.PostDisconnected(error.GetCode(), error.Message);
 		}
 
 		/// <summary>Reports the bytes that a send took.</summary>
-		protected void J(int count, byte[] data) {
-			bae.PostDataOut(count == data.Length ? data : StringUtils.I(data, 0, count));
+		protected void ReportDataOut(int count, byte[] data) {
+			context.PostDataOut(count == data.Length ? data : StringUtils.CopyRange(data, 0, count));
 		}
 
 		/// <summary>Applies the stored blocking setting to the socket before a send.</summary>
-		protected void f() {
-			if (baf != null && baf.Blocking != bah) baf.Blocking = bah;
+		protected void ApplyBlocking() {
+			if (activeSocket != null && activeSocket.Blocking != blockingMode) activeSocket.Blocking = blockingMode;
 		}
 
 		/// <summary>Counts a send that would block.</summary>
-		protected void N() {
-			E++;
+		protected void CountWouldBlock() {
+			wouldBlockCount++;
 		}
 
 		/// <summary>An abort or reset is the other end closing the link once it was up.</summary>
-		protected bool UC() {
-			return baj;
+		protected bool ResetMeansRemoteClose() {
+			return linkUp;
 		}
 
 		/// <summary>Closes a socket whose connect failed, without reporting.</summary>
-		protected void t() {
-			G = baj = false;
-			k = 0;
-			if (baf != null) {
-				try { baf.Close(); } catch { }
-				baf = null;
+		protected void CloseFailedSocket() {
+			receiveEnabled = linkUp = false;
+			linkState = 0;
+			if (activeSocket != null) {
+				try { activeSocket.Close(); } catch { }
+				activeSocket = null;
 			}
 		}
 
@@ -245,30 +245,30 @@ namespace nsoftware.IPWorksBLE.Async {
 		/// error. Unless graceful, it does not wait for a send in progress. remote says the other end
 		/// closed it.
 		/// </summary>
-		protected void i(bool remote, bool graceful) {
-			BleException error = baq;
-			baq = null;
-			if (!graceful) k = 2;
+		protected void TearDown(bool remote, bool graceful) {
+			BleException error = pendingError;
+			pendingError = null;
+			if (!graceful) linkState = 2;
 			Disconnect();
-			if (error == null && remote) bae.PostDisconnected(0, "Remote end closed the connection.");
-			else Up(error);
+			if (error == null && remote) context.PostDisconnected(0, "Remote end closed the connection.");
+			else ReportDisconnected(error);
 		}
 
 		/// <summary>
-		/// Delivers bytes received into bak at ban and goes on receiving. Zero bytes means the link
-		/// closed, or failed when baq holds an error.
+		/// Delivers bytes received into receiveBuffer at receiveOffset and goes on receiving. Zero bytes means the link
+		/// closed, or failed when pendingError holds an error.
 		/// </summary>
-		protected void L(int received) {
-			if (baf == null) return;
+		protected void OnReceived(int received) {
+			if (activeSocket == null) return;
 			if (received > 0) {
-				bam += received;
-				bae.p(1, bak, ban, received);
-				ban = ee(ban, received);
-				G = true;
+				bytesReceived += received;
+				context.PostDataIn(1, receiveBuffer, receiveOffset, received);
+				receiveOffset = AdvanceOffset(receiveOffset, received);
+				receiveEnabled = true;
 				ContinueReceive();
 				return;
 			}
-			i(baq == null, baq == null);
+			TearDown(pendingError == null, pendingError == null);
 		}
 	}
 }

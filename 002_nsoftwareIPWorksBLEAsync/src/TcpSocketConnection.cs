@@ -66,7 +66,7 @@ public int GetProtocol() {
 return protocol;
 }
 public void SetProtocol(int value) {
-if(baf != null) {
+if(activeSocket != null) {
 string message = "Cannot change the Protocol at this time. A connection is in progress.";
 throw new BleException(1402, message);
 }
@@ -77,7 +77,7 @@ public string GetRemoteServiceClassId() {
 return remoteServiceClassId;
 }
 public void SetRemoteServiceClassId(string value) {
-if(baf != null) {
+if(activeSocket != null) {
 string message = "Cannot change the RemoteServiceClassId at this time. A connection is in progress.";
 throw new BleException(1401, message);
 }
@@ -86,7 +86,7 @@ remoteServiceClassId = value;
 public string GetRemoteHost() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 if(remoteAddress != null) return remoteAddress.ToString();
 return remoteHost;
 }
@@ -97,8 +97,8 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetRemoteHost(string value) {
 string message; bool lockTaken = false; object lockObj = default(object);
 try { 
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if (baf != null) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if (activeSocket != null) {
 message = "Cannot change the RemoteHost at this time. A connection is in progress.";
 throw new BleException(101, message);
 }
@@ -119,9 +119,9 @@ return remotePort;
 public string GetLocalHost() {
 BluetoothAddress address; bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(baf != null) {
-try { address = BluetoothSocketHelper.GetSockName(baf); if(address != null) return address.ToString(); }catch{}
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(activeSocket != null) {
+try { address = BluetoothSocketHelper.GetSockName(activeSocket); if(address != null) return address.ToString(); }catch{}
 }
 if(localAddress != null) return localAddress.ToString();
 return localHost;
@@ -132,8 +132,8 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetLocalHost(string value) {
 string message; bool lockTaken = false; object lockObj = default(object);
 try { 
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(baf != null) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(activeSocket != null) {
 message = "Cannot change the LocalHost at this time. A connection is in progress.";
 throw new BleException(1119, message);
 }
@@ -150,9 +150,9 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public int GetLocalPort() {
 BluetoothAddress address; bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(baf != null) {
-try { address = BluetoothSocketHelper.GetSockName(baf); if(address != null) return (int)address.Port; }catch{}
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(activeSocket != null) {
+try { address = BluetoothSocketHelper.GetSockName(activeSocket); if(address != null) return (int)address.Port; }catch{}
 }
 return localPort;
 }finally {
@@ -162,7 +162,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public bool GetReuseAddress() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return reuseAddress;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -171,11 +171,11 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetReuseAddress(bool value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 // Values are only pushed to a live socket when true; clearing a flag only changes the stored
 // value.
-if(value && baf != null) {
-try { baf.SetSocketOption(RfcommLevel, AuthenticateOption, value); }catch{}
+if(value && activeSocket != null) {
+try { activeSocket.SetSocketOption(RfcommLevel, AuthenticateOption, value); }catch{}
 }
 reuseAddress = value;
 }finally {
@@ -185,7 +185,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public bool GetAcceptConnections() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return acceptConnections;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -194,9 +194,9 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetAcceptConnections(bool value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(value && baf != null) {
-try { baf.SetSocketOption(RfcommLevel, System.Net.Sockets.SocketOptionName.AcceptConnection, value); }catch{}
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(value && activeSocket != null) {
+try { activeSocket.SetSocketOption(RfcommLevel, System.Net.Sockets.SocketOptionName.AcceptConnection, value); }catch{}
 }
 acceptConnections = value;
 }finally {
@@ -206,8 +206,8 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public int GetTimeToLive() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(baf != null) return (int)baf.GetSocketOption(RfcommLevel, MtuOption);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(activeSocket != null) return (int)activeSocket.GetSocketOption(RfcommLevel, MtuOption);
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
@@ -216,9 +216,9 @@ return timeToLive;
 public void SetTimeToLive(int value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(value > 0 && baf != null) {
-try { baf.SetSocketOption(RfcommLevel, MtuOption, value); }catch{}
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(value > 0 && activeSocket != null) {
+try { activeSocket.SetSocketOption(RfcommLevel, MtuOption, value); }catch{}
 }
 timeToLive = value;
 }finally {
@@ -228,7 +228,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public int GetReceiveTimeout() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return receiveTimeout;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -237,9 +237,9 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetReceiveTimeout(int value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(value > 0 && baf != null) {
-try { baf.SetSocketOption(RfcommLevel, MtuMaxOption, value); }catch{}
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(value > 0 && activeSocket != null) {
+try { activeSocket.SetSocketOption(RfcommLevel, MtuMaxOption, value); }catch{}
 }
 receiveTimeout = value;
 }finally {
@@ -249,7 +249,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public int GetSendTimeout() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return sendTimeout;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -258,9 +258,9 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetSendTimeout(int value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(value > 0 && baf != null) {
-try { baf.SetSocketOption(RfcommLevel, MtuMinOption, value); }catch{}
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(value > 0 && activeSocket != null) {
+try { activeSocket.SetSocketOption(RfcommLevel, MtuMinOption, value); }catch{}
 }
 sendTimeout = value;
 }finally {
@@ -270,8 +270,8 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetRemotePort(int value) {
 string message; bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if (baf == null) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if (activeSocket == null) {
 remotePort = value;
 }else {
 message = "Cannot change the RemotePort at this time. A connection is in progress.";
@@ -284,8 +284,8 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetLocalPort(int value) {
 string message; bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(baf != null) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(activeSocket != null) {
 message = "Cannot change the LocalPort at this time. A connection is in progress.";
 throw new BleException(106, message);
 }
@@ -315,8 +315,8 @@ return ipVersion;
 public int GetRecvBufferLength() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-return bak.Length;
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+return receiveBuffer.Length;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
@@ -328,14 +328,14 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetRecvBufferSize(int value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if (baf != null && baf.Connected) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if (activeSocket != null && activeSocket.Connected) {
 throw new BleException(0, "Cannot change the RecvBufferSize at this time. A connection is in progress.");
 }
-if(baf != null) baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReceiveBuffer, value);
+if(activeSocket != null) activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReceiveBuffer, value);
 recvBufferSize = value;
-bak = new byte[value];
-bbj = new byte[value];
+receiveBuffer = new byte[value];
+decoderBuffer = new byte[value];
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
@@ -347,10 +347,10 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void ApplyRecvBufferSize(int value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(baf != null && baf.Connected) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(activeSocket != null && activeSocket.Connected) {
 try {
-if(value > 2048) { baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReceiveBuffer, value); }
+if(value > 2048) { activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReceiveBuffer, value); }
 }catch{}
 }
 recvBufferSize = value;
@@ -361,7 +361,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public int GetRecvBufferSize() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return recvBufferSize;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -370,10 +370,10 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetSendBufferSize(int value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(baf != null && baf.Connected) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(activeSocket != null && activeSocket.Connected) {
 try {
-if(value > 2048) { baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.SendBuffer, value); }
+if(value > 2048) { activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.SendBuffer, value); }
 }catch{}
 }
 sendBufferSize = value;
@@ -384,7 +384,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public int GetSendBufferSize() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return sendBufferSize;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -393,10 +393,10 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetOutOfBandInline(bool value) {
 string message; bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if (b()) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if (IsSocketConnected()) {
 try {
-baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.OutOfBandInline, value?1:0);
+activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.OutOfBandInline, value?1:0);
 }catch(System.Exception ex) {
 message = "Could not set OutOfBand: " + ex.Message;
 throw new BleException(202, message);
@@ -409,9 +409,9 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public bool GetOutOfBandInline() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if (b()) {
-return !(((int)baf.GetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.OutOfBandInline))==0);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if (IsSocketConnected()) {
+return !(((int)activeSocket.GetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.OutOfBandInline))==0);
 }
 return false;
 }finally {
@@ -421,8 +421,8 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetLinger(bool enabled) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(baf != null && baf.Connected) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(activeSocket != null && activeSocket.Connected) {
 try {
 System.Net.Sockets.LingerOption option = null;
 if (enabled) {
@@ -436,7 +436,7 @@ option = new System.Net.Sockets.LingerOption(true, lingerTime);
 }else {
 option = new System.Net.Sockets.LingerOption(true, 0);
 }
-baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Linger, option);
+activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Linger, option);
 }catch{}
 }
 lingerEnabled = enabled;
@@ -447,7 +447,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public bool IsLingerEnabled() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return lingerEnabled;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -460,7 +460,7 @@ SetLinger(lingerEnabled);
 public int GetLingerTime() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return lingerTime;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -469,8 +469,8 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetKeepAlive(bool enabled) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if (baf != null && baf.Connected) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if (activeSocket != null && activeSocket.Connected) {
 try {
 // Custom timings go through the IOControl structure of three uint values: on/off, time and
 // interval. An unset time defaults to 7200000 ms and an unset interval to 1000 ms.
@@ -479,9 +479,9 @@ byte[] values = new byte[12];
 BitConverter.GetBytes((uint)(enabled?1:0)).CopyTo(values, 0);
 BitConverter.GetBytes((uint)(keepAliveTime > 0 ? keepAliveTime : 7200 * 1000)).CopyTo(values, 4);
 BitConverter.GetBytes((uint)(keepAliveInterval > 0 ? keepAliveInterval : 1000)).CopyTo(values, 8);
-baf.IOControl(System.Net.Sockets.IOControlCode.KeepAliveValues, values, null);
+activeSocket.IOControl(System.Net.Sockets.IOControlCode.KeepAliveValues, values, null);
 }else {
-baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.KeepAlive, enabled?1:0);
+activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.KeepAlive, enabled?1:0);
 }
 }catch{}
 }
@@ -493,7 +493,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public bool GetKeepAlive() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return keepAlive;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -502,7 +502,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetKeepAliveTime(int value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 keepAliveTime = value;
 // A nonzero time or interval turns keep-alive on; otherwise the current setting is kept.
 SetKeepAlive((value > 0 || keepAliveInterval > 0) ? true : keepAlive);
@@ -513,7 +513,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public int GetKeepAliveTime() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return keepAliveTime;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -522,7 +522,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetKeepAliveInterval(int value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 keepAliveInterval = value;
 SetKeepAlive((keepAliveTime > 0 || value > 0) ? true : keepAlive);
 }finally {
@@ -532,7 +532,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public int GetKeepAliveInterval() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return keepAliveInterval;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -541,10 +541,10 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetDebug(bool value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(baf != null && baf.Connected) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(activeSocket != null && activeSocket.Connected) {
 try {
-baf.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Debug, value);
+activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Debug, value);
 }catch{}
 }
 debug = value;
@@ -555,7 +555,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public bool GetDebug() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 return debug;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -564,9 +564,9 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public void SetBlocking(bool value) {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(b()) baf.Blocking = value;
-bah = value;
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(IsSocketConnected()) activeSocket.Blocking = value;
+blockingMode = value;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
@@ -574,57 +574,57 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 public bool GetBlocking() {
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-if(baf != null) {
-return baf.Blocking;
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+if(activeSocket != null) {
+return activeSocket.Blocking;
 }
-return bah;
+return blockingMode;
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public bool CanReceive() {
-return a();
+return IsLinkUp();
 }
 /// <summary>
-/// Does nothing unless receiving is enabled (G). G is cleared while a receive is outstanding, so at
+/// Does nothing unless receiving is enabled (receiveEnabled). It is cleared while a receive is outstanding, so at
 /// most one BeginReceive is pending.
 /// </summary>
 public override void ContinueReceive() {
-if(!G) {
+if(!receiveEnabled) {
 return;
 }
-int length = M();
+int length = FreeReceiveSpace();
 if ((length > 0)) {
-G = false;
-byte[] buffer = bak;
-int offset = ban;
-// When the decoder bbi already holds output, that output is delivered directly without a socket
-// read; otherwise the read goes into the separate bbj buffer for decoding.
-if (bbi != null) {
-if (bbi.Cv()) {
-int decoded = bbi.s(buffer, offset, length);
-bae.p(1, buffer, offset, decoded);
-ban = this.ee(ban, decoded);
-G = true;
-vn();
+receiveEnabled = false;
+byte[] buffer = receiveBuffer;
+int offset = receiveOffset;
+// When the decoder already holds output, that output is delivered directly without a socket
+// read; otherwise the read goes into the separate decoderBuffer for decoding.
+if (decoder != null) {
+if (decoder.HasOutput()) {
+int decoded = decoder.ReadOutput(buffer, offset, length);
+context.PostDataIn(1, buffer, offset, decoded);
+receiveOffset = this.AdvanceOffset(receiveOffset, decoded);
+receiveEnabled = true;
+ReceiveMore();
 return;
 }
-buffer = bbj;
+buffer = decoderBuffer;
 offset = 0;
-length = bbj.Length;
+length = decoderBuffer.Length;
 }
 try {
-baf.BeginReceive(buffer, offset, length, System.Net.Sockets.SocketFlags.None, receiveCallback, baf);
+activeSocket.BeginReceive(buffer, offset, length, System.Net.Sockets.SocketFlags.None, receiveCallback, activeSocket);
 }catch(System.Exception ex) {
-en(new BleException(ex));
+ReportError(new BleException(ex));
 try {
-// After a failed BeginReceive, a connection that can still receive is only marked through bas;
+// After a failed BeginReceive, a connection that can still receive is only marked through receiveFailed;
 // otherwise it is torn down.
-if(bar && CanReceive()) {
-bas = true;
+if(keepReceivingOnError && CanReceive()) {
+receiveFailed = true;
 }else {
-i(false, false);
+TearDown(false, false);
 }
 }catch{
 }
@@ -633,9 +633,9 @@ i(false, false);
 }
 // public methods
 public void SendUrgentData(byte[] data) {
-if (!(data == null || data.Length == 0) && b()) {
+if (!(data == null || data.Length == 0) && IsSocketConnected()) {
 try {
-baf.Send(data, 0, data.Length, System.Net.Sockets.SocketFlags.OutOfBand);
+activeSocket.Send(data, 0, data.Length, System.Net.Sockets.SocketFlags.OutOfBand);
 }catch(System.Exception ex) {
 string message = "Error sending TCP urgent data: " + ex.Message;
 throw new BleException(0, message);
@@ -644,18 +644,18 @@ throw new BleException(0, message);
 }
 /// <summary>
 /// Sends until count reaches zero; in non-blocking mode it stops after the first successful Send.
-/// Bytes sent so far accumulate in bai, which is reset to zero on entry, so a caller can see
+/// Bytes sent so far accumulate in currentSendCount, which is reset to zero on entry, so a caller can see
 /// partial progress when an exception is thrown.
 /// </summary>
 public override void SendData(byte[] buffer, int offset, int count, int mode, bool blocking) {
 object lockObj = default(object);
-bai = 0;
+currentSendCount = 0;
 try {
-bao = true;
-bap = ThreadGate.b();
+sending = true;
+sendingThread = ThreadGate.b();
 // The socket is captured once so that a reconnect during the loop is detected: any later mismatch
-// with baf means this send belongs to a closed connection and must fail with 1117.
-System.Net.Sockets.Socket socket = baf;
+// with activeSocket means this send belongs to a closed connection and must fail with 1117.
+System.Net.Sockets.Socket socket = activeSocket;
 while(count > 0) {
 int sent;
 byte[] sentData;
@@ -665,23 +665,23 @@ bool errorLockTaken;
 bool waitLockTaken;
 bool lockTaken = false;
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 // In blocking mode, waits for writability in slices of writePollTimeout microseconds, pumping
-// events between polls; the wait ends early if a connect error (baq) is recorded or the socket is
+// events between polls; the wait ends early if a connect error (pendingError) is recorded or the socket is
 // replaced.
-while(baq == null && blocking && (baf != null) && (socket == baf)) {
-if (baf.Poll(writePollTimeout, System.Net.Sockets.SelectMode.SelectWrite)) {
+while(pendingError == null && blocking && (activeSocket != null) && (socket == activeSocket)) {
+if (activeSocket.Poll(writePollTimeout, System.Net.Sockets.SelectMode.SelectWrite)) {
 break;
 }
 // A positive pendingSendCount passes that value to the event pump instead of the default wait; the
-// default -1 selects ya().
-if(pendingSendCount > 0) bae.eC(pendingSendCount);else bae.ya();
+// default -1 selects DoEvents().
+if(pendingSendCount > 0) context.DoEvents(pendingSendCount);else context.DoEvents();
 }
-if (baq != null) {
-throw baq;
+if (pendingError != null) {
+throw pendingError;
 }
-f();
-if ((socket != baf) || (baf == null)) {
+ApplyBlocking();
+if ((socket != activeSocket) || (activeSocket == null)) {
 throw new BleException(1117, "Action impossible while not connected.");
 }
 }
@@ -689,26 +689,26 @@ finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 try {
-sent = baf.Send(buffer, offset, count, System.Net.Sockets.SocketFlags.None);
-bae.h(sent);
+sent = activeSocket.Send(buffer, offset, count, System.Net.Sockets.SocketFlags.None);
+context.CountBytesSent(sent);
 if(mode != 1) {
 // The comparison is against the whole buffer length, not count, so a send from a nonzero offset
 // that covers the rest of the buffer still copies the sent slice.
 if(sent < buffer.Length) {
-sentData = StringUtils.I(buffer, offset, sent);
+sentData = StringUtils.CopyRange(buffer, offset, sent);
 }else {
 sentData = buffer;
 }
-J(sent, sentData);
+ReportDataOut(sent, sentData);
 }
-bai += sent;
+currentSendCount += sent;
 offset += sent;
 count -= sent;
 statsLockTaken = false;
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref statsLockTaken);
-bbc = TickSource.r();
-bba += sent;
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref statsLockTaken);
+lastSendTime = TickSource.Milliseconds();
+bytesSentSinceConnect += sent;
 }finally {
 if (statsLockTaken) System.Threading.Monitor.Exit(lockObj);
 }
@@ -718,15 +718,15 @@ break;
 }catch(System.Exception ex) {
 // Error 10035 means the send would block; only that case falls through to the writability wait
 // below. Every other error closes a connected socket, reports the error and rethrows it.
-if (!((ex is System.Net.Sockets.SocketException) && BleException.j(ex) == 10035)) {
+if (!((ex is System.Net.Sockets.SocketException) && BleException.CodeOf(ex) == 10035)) {
 error = new BleException(ex);
 errorLockTaken = false;
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref errorLockTaken);
-bao = false;
-if(baf != null && baf.Connected) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref errorLockTaken);
+sending = false;
+if(activeSocket != null && activeSocket.Connected) {
 Disconnect();
-Up(error);
+ReportDisconnected(error);
 }
 }finally {
 if (errorLockTaken) System.Threading.Monitor.Exit(lockObj);
@@ -735,19 +735,19 @@ throw error;
 }
 waitLockTaken = false;
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref waitLockTaken);
-// A worker polls for writability and sets bag. In non-blocking mode the caller gets error 135
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref waitLockTaken);
+// A worker polls for writability and sets writable. In non-blocking mode the caller gets error 135
 // immediately and the worker signals completion later; in blocking mode this thread pumps events
-// until bag is set.
-SendState state = new SendState(baf, blocking);
+// until writable is set.
+SendState state = new SendState(activeSocket, blocking);
 System.Threading.ThreadPool.QueueUserWorkItem(pollWritableCallback, state);
 if(!blocking) {
-base.N();
+base.CountWouldBlock();
 throw new BleException(135, "Operation would block.");
 }
-while(!bag) {
+while(!writable) {
 try {
-bae.ya();
+context.DoEvents();
 }catch(System.Exception waitError) {
 // Marking the state asynchronous makes the poll worker fire its completion notification itself,
 // because no caller is waiting for it any more.
@@ -755,29 +755,29 @@ state.Synchronous = false;
 throw waitError;
 }
 }
-bag = false;
+writable = false;
 }finally {
 if (waitLockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 }
 // Set only after the loop finishes, so the next send does not wait for a writability signal.
-bag = true;
+writable = true;
 }
 finally {
-// Cleared on every exit path; Disconnect waits on bao, and a stale value would stall it.
-bao = false;
-bap = null;
+// Cleared on every exit path; Disconnect waits on sending, and a stale value would stall it.
+sending = false;
+sendingThread = null;
 }
 }
 /// <summary>
-/// Resets counters and state, then either adopts a socket that was handed in through h (an accepted
+/// Resets counters and state, then either adopts a socket that was handed in through adoptedSocket (an accepted
 /// connection) or creates a new one. An unconnected socket is bound and connected on a pool thread,
 /// so this method returns before the connection exists.
 /// </summary>
 protected override void Connect() {
-bae.yb = null;
-ban = bam = E = k = 0;
+context.LastError = null;
+receiveOffset = bytesReceived = wouldBlockCount = linkState = 0;
 // Fails when SetRemoteHost could not parse the host, because parse errors there are swallowed and
 // leave remoteAddress null.
 if(this.remoteAddress == null) {
@@ -786,24 +786,24 @@ throw new BleException(102, "The RemoteHost address is invalid.");
 if (this.localAddress == null) {
 this.localAddress = BluetoothAddress.Unspecified;
 }
-if (this.h != null) {
-baf = h;
-h = null;
+if (this.adoptedSocket != null) {
+activeSocket = adoptedSocket;
+adoptedSocket = null;
 }else {
-baf = BluetoothSocketHelper.CreateSocket(protocol);
+activeSocket = BluetoothSocketHelper.CreateSocket(protocol);
 }
-if (!baf.Connected) {
-System.Threading.ThreadPool.QueueUserWorkItem(connectCallback, baf);
-}else CompleteConnect(baf);
+if (!activeSocket.Connected) {
+System.Threading.ThreadPool.QueueUserWorkItem(connectCallback, activeSocket);
+}else CompleteConnect(activeSocket);
 }
 private void ConnectWorker(object state) {
 System.Exception error;
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 // A stale work item for a socket that has since been replaced or closed must not touch the current
 // one.
-if(state != baf) {
+if(state != activeSocket) {
 return;
 }
 connectPending = true;
@@ -811,19 +811,19 @@ connectPending = true;
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 try { 
-if (!baf.Connected) {
+if (!activeSocket.Connected) {
 try {
 // A localPort of zero or below becomes uint.MaxValue through the -1 cast, which leaves the local
 // port unassigned.
 localAddress.Port = (uint)(localPort <= 0 ? -1 : localPort);
-BluetoothSocketHelper.Bind(baf, localAddress, GetProtocol());
+BluetoothSocketHelper.Bind(activeSocket, localAddress, GetProtocol());
 }catch(System.Exception bindError) {
-error = bindError; baq = new BleException(error, 5001, "Could not bind to LocalPort.");
+error = bindError; pendingError = new BleException(error, 5001, "Could not bind to LocalPort.");
 }
 }
-// Options are re-applied after bind because the setters only push them to the socket once baf
+// Options are re-applied after bind because the setters only push them to the socket once activeSocket
 // exists. Failures here are ignored so they cannot stop the connect.
-if(baq == null) {
+if(pendingError == null) {
 try {
 SetReuseAddress(reuseAddress);
 SetAcceptConnections(acceptConnections);
@@ -842,14 +842,14 @@ remoteAddress.ServiceId = System.Guid.Empty;
 remoteAddress.Port = uint.MaxValue;
 remoteAddress.ServiceId = new System.Guid(remoteServiceClassId);
 }
-BluetoothSocketHelper.Connect(baf, remoteAddress);
+BluetoothSocketHelper.Connect(activeSocket, remoteAddress);
 }catch(System.Exception connectError) {
-error = connectError; baq = new BleException(error, 700, "Connection failed: " + error.Message);
+error = connectError; pendingError = new BleException(error, 700, "Connection failed: " + error.Message);
 }
 }
-// Always called, including after a bind or connect error, so the failure in baq is reported
+// Always called, including after a bind or connect error, so the failure in pendingError is reported
 // through the connected-state path.
-CompleteConnect(baf);
+CompleteConnect(activeSocket);
 }
 catch {}
 }
@@ -862,67 +862,67 @@ private void OnConnected() {
 /// would otherwise deadlock.
 /// </summary>
 protected override void Disconnect() {
-G = baj = false;
-if (baf != null) {
+receiveEnabled = linkUp = false;
+if (activeSocket != null) {
 System.Exception error;
 // A socket still in the middle of connecting has nothing to shut down and is only closed.
-if (!(connectPending && !baf.Connected)) {
+if (!(connectPending && !activeSocket.Connected)) {
 try {
-baf.Shutdown(System.Net.Sockets.SocketShutdown.Receive);
+activeSocket.Shutdown(System.Net.Sockets.SocketShutdown.Receive);
 }catch(System.Exception receiveError) {
-error = receiveError; en(new BleException(error));
+error = receiveError; ReportError(new BleException(error));
 }
-while (bao && k != 0 && k != 2) {
-if (bap == ThreadGate.b()) break;
-bae.ya();
+while (sending && linkState != 0 && linkState != 2) {
+if (sendingThread == ThreadGate.b()) break;
+context.DoEvents();
 }
 try {
-baf.Shutdown(System.Net.Sockets.SocketShutdown.Send);
+activeSocket.Shutdown(System.Net.Sockets.SocketShutdown.Send);
 }catch(System.Exception sendError) {
-error = sendError; en(new BleException(error));
+error = sendError; ReportError(new BleException(error));
 }
 }
 try {
-baf.Close();
+activeSocket.Close();
 }catch(System.Exception closeError) {
-error = closeError; en(new BleException(error));
+error = closeError; ReportError(new BleException(error));
 }
-baf = null;
+activeSocket = null;
 }
-ban = bam = E = k = 0;
+receiveOffset = bytesReceived = wouldBlockCount = linkState = 0;
 }
 
 private void OnReceiveCompleted(System.IAsyncResult result) {
 int received;
 bool lockTaken = false; object lockObj = default(object);
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 try {
-if(!StringUtils.bL(((IRuntimeConfig)bae).x())) {
-System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(((IRuntimeConfig)bae).x());
+if(!StringUtils.bL(((IRuntimeConfig)context).GetUICulture())) {
+System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(((IRuntimeConfig)context).GetUICulture());
 }
-if(!StringUtils.bL(((IRuntimeConfig)bae).t())) {
-System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(((IRuntimeConfig)bae).t());
+if(!StringUtils.bL(((IRuntimeConfig)context).GetCulture())) {
+System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(((IRuntimeConfig)context).GetCulture());
 }
 }catch{}
 // Completions from a socket that has since been replaced are dropped.
-if(result.AsyncState != baf) {
+if(result.AsyncState != activeSocket) {
 return;
 }
 received = 0;
 try {
-received = baf.EndReceive(result);
+received = activeSocket.EndReceive(result);
 }catch(System.Exception ex) {
-// When UC() holds and no send is in progress, abort and reset codes are treated as a normal remote
+// When ResetMeansRemoteClose() holds and no send is in progress, abort and reset codes are treated as a normal remote
 // close: received stays 0 and no error is recorded.
-if(UC()) {
+if(ResetMeansRemoteClose()) {
 if((ex is System.Net.Sockets.SocketException)) {
-switch (BleException.j(ex)) {
+switch (BleException.CodeOf(ex)) {
 case 995:
 case 10052:
 case 10053:
 case 10054:
-if(bao) {
+if(sending) {
 break;
 }
 ex = null;
@@ -931,10 +931,10 @@ break;
 }
 }
 if(ex != null) {
-baq = new BleException(ex);
+pendingError = new BleException(ex);
 }
 }
-L(received);
+OnReceived(received);
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
@@ -951,36 +951,36 @@ SendState sendState = (SendState) state;
 object socket = sendState.Socket;
 bool lockTaken = false;
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
-while(!bag) {
-if(!(baf != null && socket == baf)) {
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+while(!writable) {
+if(!(activeSocket != null && socket == activeSocket)) {
 return;
 }
 try {
-bag = baf.Poll(1000, System.Net.Sockets.SelectMode.SelectWrite);
-ThreadGate.E(ye, 10);
+writable = activeSocket.Poll(1000, System.Net.Sockets.SelectMode.SelectWrite);
+ThreadGate.E(syncRoot, 10);
 if (!sendState.Synchronous) {
-bae.eC(1);
+context.DoEvents(1);
 }
 }catch (System.Exception) {
 }
 }
-if(socket != baf) {
+if(socket != activeSocket) {
 return;
 }
-bag = true;
+writable = true;
 if(!sendState.Synchronous) {
-vv();
+ReportReadyToSend();
 }
-ThreadGate.j(ye);
+ThreadGate.j(syncRoot);
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 
 /// <summary>
-/// Sets k to 1 and enables sending and receiving before running c(). An error from c() closes the
-/// socket and ends the attempt through S(ex); with 303 and a configured file path that does not
+/// Sets linkState to 1 and enables sending and receiving before running OnLinkUp(). An error from it closes the
+/// socket and ends the attempt through ReportConnected(ex); with 303 and a configured file path that does not
 /// exist, a failure to close is ignored.
 /// </summary>
 private void CompleteConnect(object state) {
@@ -988,36 +988,36 @@ bool lockTaken; object lockObj = default(object);
 try {
 lockTaken = false;
 try {
-System.Threading.Monitor.Enter(lockObj = ye, ref lockTaken);
+System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 connectPending = false;
-if(baf != null && baf.Connected) {
+if(activeSocket != null && activeSocket.Connected) {
 OnConnected();
-k = 1; bag = G = true;
+linkState = 1; writable = receiveEnabled = true;
 try {
-c();
+OnLinkUp();
 }catch(BleException ex) {
-if(ex.I() == 303 && ((IRuntimeConfig)bae).w().Length > 0 && !System.IO.File.Exists(((IRuntimeConfig)bae).w())) {
+if(ex.GetCode() == 303 && ((IRuntimeConfig)context).GetFilePath().Length > 0 && !System.IO.File.Exists(((IRuntimeConfig)context).GetFilePath())) {
 try {
-base.t();
+base.CloseFailedSocket();
 }catch{}
-S(ex);
+ReportConnected(ex);
 return;
 }else {
-base.t();
-S(ex);
+base.CloseFailedSocket();
+ReportConnected(ex);
 return;
 }
 }
-if(state != baf) {
+if(state != activeSocket) {
 return;
 }
-vn();
+ReceiveMore();
 }else {
-base.t();
-S(baq);
-baq = null;
+base.CloseFailedSocket();
+ReportConnected(pendingError);
+pendingError = null;
 }
-ThreadGate.j(ye);
+ThreadGate.j(syncRoot);
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }

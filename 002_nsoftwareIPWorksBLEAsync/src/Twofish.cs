@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 
 namespace nsoftware.IPWorksBLE.Async {
-	internal sealed class BlowfishBlockDecryptor : l {
+	internal sealed class BlowfishBlockDecryptor : BlockCipherTransform {
 		/// <summary>
 		/// Blowfish state: 18 round subkeys and four 256-entry S-boxes. They are filled once from
 		/// the key in the constructor and reused for every block.
@@ -17,18 +17,18 @@ namespace nsoftware.IPWorksBLE.Async {
 		/// </summary>
 		internal BlowfishBlockDecryptor(byte[] key, byte[] iv, System.Security.Cryptography.CipherMode cipherMode,
 						System.Security.Cryptography.PaddingMode paddingMode, int feedbackSize) : base(iv, 8, 8, cipherMode, paddingMode, feedbackSize) {
-			ml.r(key, pArray, sBox0, sBox1, sBox2, this.sBox3);
+			BlowfishCipher.ExpandKey(key, pArray, sBox0, sBox1, sBox2, this.sBox3);
 
-			bu = true;
-			bx = true;
+			canReuseTransform = true;
+			canTransformMultipleBlocks = true;
 		}
 
-		protected override void DecryptBlock() {
-			ml.d(cf, pArray, sBox0, sBox1, sBox2, this.sBox3);
+		protected override void ProcessBlock() {
+			BlowfishCipher.EncryptBlock(block, pArray, sBox0, sBox1, sBox2, this.sBox3);
 		}
 	}
 
-	internal sealed class BlowfishModeTransform : b {
+	internal sealed class BlowfishModeTransform : DecryptingBlockCipherTransform {
 		private uint[] pArray = new uint[18];
 		private uint[] sBox0 = new uint[256];
 		private uint[] sBox1 = new uint[256];
@@ -37,22 +37,22 @@ namespace nsoftware.IPWorksBLE.Async {
 
 		internal BlowfishModeTransform(byte[] key, byte[] iv, System.Security.Cryptography.CipherMode cipherMode,
 						System.Security.Cryptography.PaddingMode paddingMode, int feedbackSize) : base(iv, 8, 8, cipherMode, paddingMode, feedbackSize) {
-			ml.r(key, pArray, sBox0, sBox1, sBox2, sBox3);
+			BlowfishCipher.ExpandKey(key, pArray, sBox0, sBox1, sBox2, sBox3);
 
-			bu = true;
-			bx = true;
+			canReuseTransform = true;
+			canTransformMultipleBlocks = true;
 		}
 
 		protected override void TransformBlock() {
 			// CFB and OFB push the feedback register through the cipher's encrypt direction for
 			// both encryption and decryption, so these modes take a different routine from the
 			// others.
-			if (ch == System.Security.Cryptography.CipherMode.CFB
-			    || ch == System.Security.Cryptography.CipherMode.OFB)
+			if (mode == System.Security.Cryptography.CipherMode.CFB
+			    || mode == System.Security.Cryptography.CipherMode.OFB)
 			{
-				ml.d(cf, pArray, sBox0, sBox1, sBox2, sBox3);
+				BlowfishCipher.EncryptBlock(block, pArray, sBox0, sBox1, sBox2, sBox3);
 			} else {
-				ml.q(cf, pArray, sBox0, sBox1, sBox2, sBox3);
+				BlowfishCipher.DecryptBlock(block, pArray, sBox0, sBox1, sBox2, sBox3);
 			}
 		}
 	}

@@ -73,7 +73,7 @@ public class StreamAndTextTests {
 		writer = new FileWriteStream(path, true);
 		writer.baseStream.Write(second, 0, second.Length);
 		writer.baseStream.Close();
-		FileBackedStream reader = new FileBackedStream(new FileOpener(path));
+		FileBackedStream reader = new FileBackedStream(new FileInfo(path));
 		Assert.Equal("first second", Encoding.ASCII.GetString(reader.ReadAll()));
 		reader.baseStream.Close();
 		File.Delete(path);

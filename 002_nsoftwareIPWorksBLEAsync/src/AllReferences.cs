@@ -14,11 +14,11 @@ internal sealed class ByteConverter
 {
 	public static byte[] Encode(string value, string charset)
 	{
-		return StringUtils.Pv(value, charset);
+		return Encoding.GetEncoding(charset).GetBytes(value);
 	}
 	public static string Decode(byte[] data, string charset)
 	{
-		return StringUtils.PM(data, charset);
+		return Encoding.GetEncoding(charset).GetString(data);
 	}
 	public ByteConverter()
 	{
@@ -75,7 +75,7 @@ internal sealed class TextBuffer
 	}
 	public TextBuffer AppendBytes(byte[] data, int offset, int count)
 	{
-		this.builder.Append(StringUtils.I().GetChars(data, offset, count));
+		this.builder.Append(Encoding.UTF8.GetChars(data, offset, count));
 		return this;
 	}
 	public TextBuffer Append(string value)
@@ -107,7 +107,7 @@ internal sealed class TextBuffer
 	}
 	public byte[] ToBytes()
 	{
-		return StringUtils.br(this.GetText());
+		return Encoding.UTF8.GetBytes(this.GetText());
 	}
 	public string GetText()
 	{
@@ -169,7 +169,7 @@ internal sealed class ByteArrayStream : FileStreamBase
 }
 internal sealed class FileBackedStream : FileStreamBase
 {
-	internal FileBackedStream(FileOpener file) : this(file.u())
+	internal FileBackedStream(FileInfo file) : this(file.FullName)
 	{
 	}
 	internal FileBackedStream(string path)
@@ -178,7 +178,7 @@ internal sealed class FileBackedStream : FileStreamBase
 		{
 			// FileShare.ReadWrite lets the file open even while another process still holds it
 			// open for writing.
-			this.baseStream = FileOpener.I(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+			this.baseStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 		}
 		catch (IOException)
 		{
@@ -481,7 +481,7 @@ internal sealed class BluetoothAddress : BluetoothBase
 		// only 48 bits.
 		buffer[8] = 0;
 		buffer[9] = 0;
-		ThreadGate.q(this.ServiceId.ToByteArray(), 0, buffer, 10, 16);
+		Array.Copy(this.ServiceId.ToByteArray(), 0, buffer, 10, 16);
 		byte[] portBytes = StringUtils.ToBigEndian((int)this.Port);
 		buffer[26] = portBytes[3];
 		buffer[27] = portBytes[2];
@@ -529,12 +529,12 @@ internal sealed class BluetoothAddress : BluetoothBase
 		BluetoothAddress address = new BluetoothAddress();
 		// Group 1 repeats, so its five captures hold the first five pairs in order. Group 2 holds
 		// the last pair, which forms the low byte.
-		address.Address |= (ulong)((long)StringUtils.PD(match.Groups[1].Captures[0].Value, 16) << 40);
-		address.Address |= (ulong)((long)StringUtils.PD(match.Groups[1].Captures[1].Value, 16) << 32);
-		address.Address |= (ulong)((long)StringUtils.PD(match.Groups[1].Captures[2].Value, 16) << 24);
-		address.Address |= (ulong)((long)StringUtils.PD(match.Groups[1].Captures[3].Value, 16) << 16);
-		address.Address |= (ulong)((long)StringUtils.PD(match.Groups[1].Captures[4].Value, 16) << 8);
-		address.Address |= (ulong)((long)StringUtils.PD(match.Groups[2].Captures[0].Value, 16));
+		address.Address |= (ulong)((long)Convert.ToInt32(match.Groups[1].Captures[0].Value, 16) << 40);
+		address.Address |= (ulong)((long)Convert.ToInt32(match.Groups[1].Captures[1].Value, 16) << 32);
+		address.Address |= (ulong)((long)Convert.ToInt32(match.Groups[1].Captures[2].Value, 16) << 24);
+		address.Address |= (ulong)((long)Convert.ToInt32(match.Groups[1].Captures[3].Value, 16) << 16);
+		address.Address |= (ulong)((long)Convert.ToInt32(match.Groups[1].Captures[4].Value, 16) << 8);
+		address.Address |= (ulong)((long)Convert.ToInt32(match.Groups[2].Captures[0].Value, 16));
 		return address;
 	}
 	public static BluetoothAddress FromBytes(byte[] data)

@@ -27,19 +27,4 @@ namespace nsoftware.IPWorksBLE.Async {
 			return data;
 		}
 	}
-
-	/// <summary>A file path, and the opener of files by path, mode, access and share.</summary>
-	internal sealed class FileOpener {
-		private string path;
-
-		internal FileOpener(string path) {
-			this.path = path;
-		}
-		internal string u() {
-			return path;
-		}
-		internal static Stream I(string path, FileMode mode, FileAccess access, FileShare share) {
-			return new FileStream(path, mode, access, share);
-		}
-	}
 }

@@ -12,7 +12,7 @@ namespace nsoftware.IPWorksBLE.Async {
 		internal FileWriteStream(String path, bool append, FileShare share) {
 			try {
 				// Create empties an existing file.
-				this.baseStream = FileOpener.I(path, (append ? FileMode.Append : FileMode.Create), FileAccess.Write, share);
+				this.baseStream = new FileStream(path, (append ? FileMode.Append : FileMode.Create), FileAccess.Write, share);
 			} catch (Exception e) {
 				// Callers only see IOException; the original failure stays as its inner exception.
 				throw new IOException(e.Message, e);

@@ -39,11 +39,11 @@ private int ipVersion = 0;
 private string localHost = "";
 private int localPort = 0;
 /// <summary>
-/// The defaults depend on the platform value from PlatformInfo.S(): below 6 both buffers use 65536
+/// The defaults depend on the operating system's major version: below 6 both buffers use 65536
 /// bytes; otherwise receive uses 1 MiB and send uses 256 KiB.
 /// </summary>
-private int recvBufferSize = PlatformInfo.S() < 6 ? 65536 : 1024 * 1024;
-private int sendBufferSize = PlatformInfo.S() < 6 ? 65536 : 1024 * 256;
+private int recvBufferSize = Environment.OSVersion.Version.Major < 6 ? 65536 : 1024 * 1024;
+private int sendBufferSize = Environment.OSVersion.Version.Major < 6 ? 65536 : 1024 * 256;
 private bool lingerEnabled = true;
 private int lingerTime = 0;
 private bool debug = false;
@@ -652,7 +652,7 @@ object lockObj = default(object);
 currentSendCount = 0;
 try {
 sending = true;
-sendingThread = ThreadGate.b();
+sendingThread = System.Threading.Thread.CurrentThread;
 // The socket is captured once so that a reconnect during the loop is detected: any later mismatch
 // with activeSocket means this send belongs to a closed connection and must fail with 1117.
 System.Net.Sockets.Socket socket = activeSocket;
@@ -873,7 +873,7 @@ activeSocket.Shutdown(System.Net.Sockets.SocketShutdown.Receive);
 error = receiveError; ReportError(new BleException(error));
 }
 while (sending && linkState != 0 && linkState != 2) {
-if (sendingThread == ThreadGate.b()) break;
+if (sendingThread == System.Threading.Thread.CurrentThread) break;
 context.DoEvents();
 }
 try {
@@ -898,10 +898,10 @@ bool lockTaken = false; object lockObj = default(object);
 try {
 System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 try {
-if(!StringUtils.bL(((IRuntimeConfig)context).GetUICulture())) {
+if(!string.IsNullOrEmpty(((IRuntimeConfig)context).GetUICulture())) {
 System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(((IRuntimeConfig)context).GetUICulture());
 }
-if(!StringUtils.bL(((IRuntimeConfig)context).GetCulture())) {
+if(!string.IsNullOrEmpty(((IRuntimeConfig)context).GetCulture())) {
 System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(((IRuntimeConfig)context).GetCulture());
 }
 }catch{}
@@ -958,7 +958,7 @@ return;
 }
 try {
 writable = activeSocket.Poll(1000, System.Net.Sockets.SelectMode.SelectWrite);
-ThreadGate.E(syncRoot, 10);
+System.Threading.Monitor.Wait(syncRoot, 10);
 if (!sendState.Synchronous) {
 context.DoEvents(1);
 }
@@ -972,7 +972,7 @@ writable = true;
 if(!sendState.Synchronous) {
 ReportReadyToSend();
 }
-ThreadGate.j(syncRoot);
+System.Threading.Monitor.PulseAll(syncRoot);
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
@@ -1017,7 +1017,7 @@ base.CloseFailedSocket();
 ReportConnected(pendingError);
 pendingError = null;
 }
-ThreadGate.j(syncRoot);
+System.Threading.Monitor.PulseAll(syncRoot);
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }

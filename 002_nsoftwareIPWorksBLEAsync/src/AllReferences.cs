@@ -360,9 +360,7 @@ internal sealed class BluetoothSocketHelper : BluetoothBase
 			addressBuffer,
 			addressBuffer.Length
 		};
-        object safeCloseSocket;
-
-        safeCloseSocket = method.Invoke(null, args);
+		object safeCloseSocket = method.Invoke(null, args);
 
 		if (safeCloseSocket == null)
 		{
@@ -414,7 +412,7 @@ internal sealed class BluetoothSocketHelper : BluetoothBase
 	/// </summary>
 	public static void ValidatePort(int protocol, int port, string propertyName)
 	{
-		if (port != 4294967295L)
+		if (port != uint.MaxValue)
 		{
 			switch (protocol)
 			{
@@ -444,7 +442,7 @@ internal sealed class BluetoothAddress : BluetoothBase
 	/// <summary>
 	/// 4294967295 (0xFFFFFFFF) is the default port, meaning no port has been set.
 	/// </summary>
-	public uint Port = 4294967295u;
+	public uint Port = uint.MaxValue;
 	public System.Net.SocketAddress ToSocketAddress()
 	{
 		System.Net.SocketAddress socketAddress = new System.Net.SocketAddress((AddressFamily)32, 30);
@@ -468,7 +466,7 @@ internal sealed class BluetoothAddress : BluetoothBase
 		byte[] buffer = new byte[30];
 		buffer[0] = 32;
 		buffer[1] = 0;
-		byte[] addressBytes = StringUtils.ToBigEndian((long)((ulong)this.Address), 8);
+		byte[] addressBytes = StringUtils.ToBigEndian((long)this.Address, 8);
 		// ToBigEndian returns the address most significant byte first, so indexes 7..2 are reversed into
 		// little-endian order. For 0x001122334455, buffer[2] is 0x55 and buffer[7] is 0x00.
 		buffer[2] = addressBytes[7];
@@ -493,7 +491,7 @@ internal sealed class BluetoothAddress : BluetoothBase
 	{
 		// Only the low 48 bits are printed, most significant first. For example, 0x001122334455
 		// becomes "00:11:22:33:44:55".
-		byte[] addressBytes = StringUtils.ToBigEndian((long)((ulong)this.Address), 8);
+		byte[] addressBytes = StringUtils.ToBigEndian((long)this.Address, 8);
 		return string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", new object[]
 		{
 			addressBytes[2],
@@ -557,9 +555,9 @@ internal sealed class BluetoothAddress : BluetoothBase
 		address.ServiceId = new Guid(StringUtils.CopyRange(data, 10, 16));
 		// The port is rebuilt little-endian, so bytes FF FF FF FF give the unset value 4294967295.
 		address.Port = 0u;
-		address.Port |= (uint)((uint)data[29] << 24);
-		address.Port |= (uint)((uint)data[28] << 16);
-		address.Port |= (uint)((uint)data[27] << 8);
+		address.Port |= (uint)data[29] << 24;
+		address.Port |= (uint)data[28] << 16;
+		address.Port |= (uint)data[27] << 8;
 		address.Port |= (uint)data[26];
 		return address;
 	}

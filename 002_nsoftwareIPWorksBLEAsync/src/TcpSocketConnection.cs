@@ -67,8 +67,7 @@ return protocol;
 }
 public void SetProtocol(int value) {
 if(activeSocket != null) {
-string message = "Cannot change the Protocol at this time. A connection is in progress.";
-throw new BleException(1402, message);
+throw new BleException(1402, "Cannot change the Protocol at this time. A connection is in progress.");
 }
 protocol = value;
 }
@@ -78,8 +77,7 @@ return remoteServiceClassId;
 }
 public void SetRemoteServiceClassId(string value) {
 if(activeSocket != null) {
-string message = "Cannot change the RemoteServiceClassId at this time. A connection is in progress.";
-throw new BleException(1401, message);
+throw new BleException(1401, "Cannot change the RemoteServiceClassId at this time. A connection is in progress.");
 }
 remoteServiceClassId = value;
 }
@@ -95,12 +93,11 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetRemoteHost(string value) {
-string message; bool lockTaken = false; object lockObj = default(object);
+bool lockTaken = false; object lockObj = default(object);
 try { 
 System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 if (activeSocket != null) {
-message = "Cannot change the RemoteHost at this time. A connection is in progress.";
-throw new BleException(101, message);
+throw new BleException(101, "Cannot change the RemoteHost at this time. A connection is in progress.");
 }
 if(value == null) value = "";
 remoteHost = value;
@@ -130,12 +127,11 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetLocalHost(string value) {
-string message; bool lockTaken = false; object lockObj = default(object);
+bool lockTaken = false; object lockObj = default(object);
 try { 
 System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 if(activeSocket != null) {
-message = "Cannot change the LocalHost at this time. A connection is in progress.";
-throw new BleException(1119, message);
+throw new BleException(1119, "Cannot change the LocalHost at this time. A connection is in progress.");
 }
 if(value == null) value = "";
 localHost = value;
@@ -268,26 +264,24 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetRemotePort(int value) {
-string message; bool lockTaken = false; object lockObj = default(object);
+bool lockTaken = false; object lockObj = default(object);
 try {
 System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 if (activeSocket == null) {
 remotePort = value;
 }else {
-message = "Cannot change the RemotePort at this time. A connection is in progress.";
-throw new BleException(100, message);
+throw new BleException(100, "Cannot change the RemotePort at this time. A connection is in progress.");
 }
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetLocalPort(int value) {
-string message; bool lockTaken = false; object lockObj = default(object);
+bool lockTaken = false; object lockObj = default(object);
 try {
 System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 if(activeSocket != null) {
-message = "Cannot change the LocalPort at this time. A connection is in progress.";
-throw new BleException(106, message);
+throw new BleException(106, "Cannot change the LocalPort at this time. A connection is in progress.");
 }
 localPort = value;
 }finally {
@@ -391,15 +385,14 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetOutOfBandInline(bool value) {
-string message; bool lockTaken = false; object lockObj = default(object);
+bool lockTaken = false; object lockObj = default(object);
 try {
 System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 if (IsSocketConnected()) {
 try {
 activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.OutOfBandInline, value?1:0);
 }catch(System.Exception ex) {
-message = "Could not set OutOfBand: " + ex.Message;
-throw new BleException(202, message);
+throw new BleException(202, "Could not set OutOfBand: " + ex.Message);
 }
 }
 }finally {
@@ -505,7 +498,7 @@ try {
 System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 keepAliveTime = value;
 // A nonzero time or interval turns keep-alive on; otherwise the current setting is kept.
-SetKeepAlive((value > 0 || keepAliveInterval > 0) ? true : keepAlive);
+SetKeepAlive(value > 0 || keepAliveInterval > 0 || keepAlive);
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
@@ -524,7 +517,7 @@ bool lockTaken = false; object lockObj = default(object);
 try {
 System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
 keepAliveInterval = value;
-SetKeepAlive((keepAliveTime > 0 || value > 0) ? true : keepAlive);
+SetKeepAlive(keepAliveTime > 0 || value > 0 || keepAlive);
 }finally {
 if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
@@ -595,7 +588,7 @@ if(!receiveEnabled) {
 return;
 }
 int length = FreeReceiveSpace();
-if ((length > 0)) {
+if (length > 0) {
 receiveEnabled = false;
 byte[] buffer = receiveBuffer;
 int offset = receiveOffset;
@@ -637,8 +630,7 @@ if (!(data == null || data.Length == 0) && IsSocketConnected()) {
 try {
 activeSocket.Send(data, 0, data.Length, System.Net.Sockets.SocketFlags.OutOfBand);
 }catch(System.Exception ex) {
-string message = "Error sending TCP urgent data: " + ex.Message;
-throw new BleException(0, message);
+throw new BleException(0, "Error sending TCP urgent data: " + ex.Message);
 }
 }
 }
@@ -797,7 +789,6 @@ System.Threading.ThreadPool.QueueUserWorkItem(connectCallback, activeSocket);
 }else CompleteConnect(activeSocket);
 }
 private void ConnectWorker(object state) {
-System.Exception error;
 bool lockTaken = false; object lockObj = default(object);
 try {
 System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
@@ -818,7 +809,7 @@ try {
 localAddress.Port = (uint)(localPort <= 0 ? -1 : localPort);
 BluetoothSocketHelper.Bind(activeSocket, localAddress, GetProtocol());
 }catch(System.Exception bindError) {
-error = bindError; pendingError = new BleException(error, 5001, "Could not bind to LocalPort.");
+pendingError = new BleException(bindError, 5001, "Could not bind to LocalPort.");
 }
 }
 // Options are re-applied after bind because the setters only push them to the socket once activeSocket
@@ -844,7 +835,7 @@ remoteAddress.ServiceId = new System.Guid(remoteServiceClassId);
 }
 BluetoothSocketHelper.Connect(activeSocket, remoteAddress);
 }catch(System.Exception connectError) {
-error = connectError; pendingError = new BleException(error, 700, "Connection failed: " + error.Message);
+pendingError = new BleException(connectError, 700, "Connection failed: " + connectError.Message);
 }
 }
 // Always called, including after a bind or connect error, so the failure in pendingError is reported
@@ -864,13 +855,12 @@ private void OnConnected() {
 protected override void Disconnect() {
 receiveEnabled = linkUp = false;
 if (activeSocket != null) {
-System.Exception error;
 // A socket still in the middle of connecting has nothing to shut down and is only closed.
 if (!(connectPending && !activeSocket.Connected)) {
 try {
 activeSocket.Shutdown(System.Net.Sockets.SocketShutdown.Receive);
 }catch(System.Exception receiveError) {
-error = receiveError; ReportError(new BleException(error));
+ReportError(new BleException(receiveError));
 }
 while (sending && linkState != 0 && linkState != 2) {
 if (sendingThread == System.Threading.Thread.CurrentThread) break;
@@ -879,13 +869,13 @@ context.DoEvents();
 try {
 activeSocket.Shutdown(System.Net.Sockets.SocketShutdown.Send);
 }catch(System.Exception sendError) {
-error = sendError; ReportError(new BleException(error));
+ReportError(new BleException(sendError));
 }
 }
 try {
 activeSocket.Close();
 }catch(System.Exception closeError) {
-error = closeError; ReportError(new BleException(error));
+ReportError(new BleException(closeError));
 }
 activeSocket = null;
 }

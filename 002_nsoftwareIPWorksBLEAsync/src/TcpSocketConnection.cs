@@ -82,20 +82,13 @@ throw new BleException(1401, "Cannot change the RemoteServiceClassId at this tim
 remoteServiceClassId = value;
 }
 public string GetRemoteHost() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(remoteAddress != null) return remoteAddress.ToString();
 return remoteHost;
 }
-finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
-}
 }
 public void SetRemoteHost(string value) {
-bool lockTaken = false; object lockObj = default(object);
-try { 
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if (activeSocket != null) {
 throw new BleException(101, "Cannot change the RemoteHost at this time. A connection is in progress.");
 }
@@ -106,30 +99,23 @@ remoteAddress = BluetoothAddress.Parse(remoteHost);
 }catch(System.Exception) {
 remoteAddress = null;
 }
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public int GetRemotePort() {
 return remotePort;
 }
 public string GetLocalHost() {
-BluetoothAddress address; bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+BluetoothAddress address;
+lock (syncRoot) {
 if(activeSocket != null) {
 try { address = BluetoothSocketHelper.GetSockName(activeSocket); if(address != null) return address.ToString(); }catch{}
 }
 if(localAddress != null) return localAddress.ToString();
 return localHost;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetLocalHost(string value) {
-bool lockTaken = false; object lockObj = default(object);
-try { 
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(activeSocket != null) {
 throw new BleException(1119, "Cannot change the LocalHost at this time. A connection is in progress.");
 }
@@ -139,153 +125,100 @@ try {
 localAddress = BluetoothAddress.Parse(localHost);
 }catch(System.Exception) {
 }
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public int GetLocalPort() {
-BluetoothAddress address; bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+BluetoothAddress address;
+lock (syncRoot) {
 if(activeSocket != null) {
 try { address = BluetoothSocketHelper.GetSockName(activeSocket); if(address != null) return (int)address.Port; }catch{}
 }
 return localPort;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public bool GetReuseAddress() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return reuseAddress;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetReuseAddress(bool value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 // Values are only pushed to a live socket when true; clearing a flag only changes the stored
 // value.
 if(value && activeSocket != null) {
 try { activeSocket.SetSocketOption(RfcommLevel, AuthenticateOption, value); }catch{}
 }
 reuseAddress = value;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public bool GetAcceptConnections() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return acceptConnections;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetAcceptConnections(bool value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(value && activeSocket != null) {
 try { activeSocket.SetSocketOption(RfcommLevel, System.Net.Sockets.SocketOptionName.AcceptConnection, value); }catch{}
 }
 acceptConnections = value;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public int GetTimeToLive() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(activeSocket != null) return (int)activeSocket.GetSocketOption(RfcommLevel, MtuOption);
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 return timeToLive;
 }
 public void SetTimeToLive(int value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(value > 0 && activeSocket != null) {
 try { activeSocket.SetSocketOption(RfcommLevel, MtuOption, value); }catch{}
 }
 timeToLive = value;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public int GetReceiveTimeout() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return receiveTimeout;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetReceiveTimeout(int value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(value > 0 && activeSocket != null) {
 try { activeSocket.SetSocketOption(RfcommLevel, MtuMaxOption, value); }catch{}
 }
 receiveTimeout = value;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public int GetSendTimeout() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return sendTimeout;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetSendTimeout(int value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(value > 0 && activeSocket != null) {
 try { activeSocket.SetSocketOption(RfcommLevel, MtuMinOption, value); }catch{}
 }
 sendTimeout = value;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetRemotePort(int value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if (activeSocket == null) {
 remotePort = value;
 }else {
 throw new BleException(100, "Cannot change the RemotePort at this time. A connection is in progress.");
 }
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetLocalPort(int value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(activeSocket != null) {
 throw new BleException(106, "Cannot change the LocalPort at this time. A connection is in progress.");
 }
 localPort = value;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetUseIPv6(bool value) {
@@ -307,12 +240,8 @@ public int GetIPVersion() {
 return ipVersion;
 }
 public int GetRecvBufferLength() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return receiveBuffer.Length;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 /// <summary>
@@ -320,9 +249,7 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 /// the old buffers is discarded.
 /// </summary>
 public void SetRecvBufferSize(int value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if (activeSocket != null && activeSocket.Connected) {
 throw new BleException(0, "Cannot change the RecvBufferSize at this time. A connection is in progress.");
 }
@@ -330,8 +257,6 @@ if(activeSocket != null) activeSocket.SetSocketOption(System.Net.Sockets.SocketO
 recvBufferSize = value;
 receiveBuffer = new byte[value];
 decoderBuffer = new byte[value];
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 /// <summary>
@@ -339,55 +264,37 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 /// reaching the socket.
 /// </summary>
 public void ApplyRecvBufferSize(int value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(activeSocket != null && activeSocket.Connected) {
 try {
 if(value > 2048) { activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.ReceiveBuffer, value); }
 }catch{}
 }
 recvBufferSize = value;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public int GetRecvBufferSize() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return recvBufferSize;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetSendBufferSize(int value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(activeSocket != null && activeSocket.Connected) {
 try {
 if(value > 2048) { activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.SendBuffer, value); }
 }catch{}
 }
 sendBufferSize = value;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public int GetSendBufferSize() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return sendBufferSize;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetOutOfBandInline(bool value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if (IsSocketConnected()) {
 try {
 activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.OutOfBandInline, value?1:0);
@@ -395,26 +302,18 @@ activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System
 throw new BleException(202, "Could not set OutOfBand: " + ex.Message);
 }
 }
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public bool GetOutOfBandInline() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if (IsSocketConnected()) {
 return !(((int)activeSocket.GetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.OutOfBandInline))==0);
 }
 return false;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetLinger(bool enabled) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(activeSocket != null && activeSocket.Connected) {
 try {
 System.Net.Sockets.LingerOption option = null;
@@ -433,17 +332,11 @@ activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System
 }catch{}
 }
 lingerEnabled = enabled;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public bool IsLingerEnabled() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return lingerEnabled;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetLingerTime(int value) {
@@ -451,18 +344,12 @@ lingerTime = value;
 SetLinger(lingerEnabled);
 }
 public int GetLingerTime() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return lingerTime;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetKeepAlive(bool enabled) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if (activeSocket != null && activeSocket.Connected) {
 try {
 // Custom timings go through the IOControl structure of three uint values: on/off, time and
@@ -479,101 +366,63 @@ activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System
 }catch{}
 }
 keepAlive = enabled;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public bool GetKeepAlive() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return keepAlive;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetKeepAliveTime(int value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 keepAliveTime = value;
 // A nonzero time or interval turns keep-alive on; otherwise the current setting is kept.
 SetKeepAlive(value > 0 || keepAliveInterval > 0 || keepAlive);
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public int GetKeepAliveTime() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return keepAliveTime;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetKeepAliveInterval(int value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 keepAliveInterval = value;
 SetKeepAlive(keepAliveTime > 0 || value > 0 || keepAlive);
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public int GetKeepAliveInterval() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return keepAliveInterval;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetDebug(bool value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(activeSocket != null && activeSocket.Connected) {
 try {
 activeSocket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.Debug, value);
 }catch{}
 }
 debug = value;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public bool GetDebug() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 return debug;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public void SetBlocking(bool value) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(IsSocketConnected()) activeSocket.Blocking = value;
 blockingMode = value;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public bool GetBlocking() {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 if(activeSocket != null) {
 return activeSocket.Blocking;
 }
 return blockingMode;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 public bool CanReceive() {
@@ -640,7 +489,6 @@ throw new BleException(0, "Error sending TCP urgent data: " + ex.Message);
 /// partial progress when an exception is thrown.
 /// </summary>
 public override void SendData(byte[] buffer, int offset, int count, int mode, bool blocking) {
-object lockObj = default(object);
 currentSendCount = 0;
 try {
 sending = true;
@@ -651,13 +499,7 @@ System.Net.Sockets.Socket socket = activeSocket;
 while(count > 0) {
 int sent;
 byte[] sentData;
-bool statsLockTaken;
-BleException error;
-bool errorLockTaken;
-bool waitLockTaken;
-bool lockTaken = false;
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 // In blocking mode, waits for writability in slices of writePollTimeout microseconds, pumping
 // events between polls; the wait ends early if a connect error (pendingError) is recorded or the socket is
 // replaced.
@@ -677,9 +519,6 @@ if ((socket != activeSocket) || (activeSocket == null)) {
 throw new BleException(1117, "Action impossible while not connected.");
 }
 }
-finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
-}
 try {
 sent = activeSocket.Send(buffer, offset, count, System.Net.Sockets.SocketFlags.None);
 context.CountBytesSent(sent);
@@ -696,13 +535,9 @@ ReportDataOut(sent, sentData);
 currentSendCount += sent;
 offset += sent;
 count -= sent;
-statsLockTaken = false;
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref statsLockTaken);
+lock (syncRoot) {
 lastSendTime = TickSource.Milliseconds();
 bytesSentSinceConnect += sent;
-}finally {
-if (statsLockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 if(!blocking) {
 break;
@@ -711,23 +546,17 @@ break;
 // Error 10035 means the send would block; only that case falls through to the writability wait
 // below. Every other error closes a connected socket, reports the error and rethrows it.
 if (!((ex is System.Net.Sockets.SocketException) && BleException.CodeOf(ex) == 10035)) {
-error = new BleException(ex);
-errorLockTaken = false;
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref errorLockTaken);
+BleException error = new BleException(ex);
+lock (syncRoot) {
 sending = false;
 if(activeSocket != null && activeSocket.Connected) {
 Disconnect();
 ReportDisconnected(error);
 }
-}finally {
-if (errorLockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 throw error;
 }
-waitLockTaken = false;
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref waitLockTaken);
+lock (syncRoot) {
 // A worker polls for writability and sets writable. In non-blocking mode the caller gets error 135
 // immediately and the worker signals completion later; in blocking mode this thread pumps events
 // until writable is set.
@@ -748,8 +577,6 @@ throw waitError;
 }
 }
 writable = false;
-}finally {
-if (waitLockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 }
@@ -789,17 +616,13 @@ System.Threading.ThreadPool.QueueUserWorkItem(connectCallback, activeSocket);
 }else CompleteConnect(activeSocket);
 }
 private void ConnectWorker(object state) {
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 // A stale work item for a socket that has since been replaced or closed must not touch the current
 // one.
 if(state != activeSocket) {
 return;
 }
 connectPending = true;
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 try { 
 if (!activeSocket.Connected) {
@@ -884,9 +707,7 @@ receiveOffset = bytesReceived = wouldBlockCount = linkState = 0;
 
 private void OnReceiveCompleted(System.IAsyncResult result) {
 int received;
-bool lockTaken = false; object lockObj = default(object);
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 try {
 if(!string.IsNullOrEmpty(((IRuntimeConfig)context).GetUICulture())) {
 System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(((IRuntimeConfig)context).GetUICulture());
@@ -925,8 +746,6 @@ pendingError = new BleException(ex);
 }
 }
 OnReceived(received);
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 
@@ -936,12 +755,9 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 /// the socket is replaced or closed.
 /// </summary>
 private void PollWritable(object state) {
-object lockObj = default(object);
 SendState sendState = (SendState) state;
 object socket = sendState.Socket;
-bool lockTaken = false;
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 while(!writable) {
 if(!(activeSocket != null && socket == activeSocket)) {
 return;
@@ -963,8 +779,6 @@ if(!sendState.Synchronous) {
 ReportReadyToSend();
 }
 System.Threading.Monitor.PulseAll(syncRoot);
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }
 
@@ -974,11 +788,8 @@ if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 /// exist, a failure to close is ignored.
 /// </summary>
 private void CompleteConnect(object state) {
-bool lockTaken; object lockObj = default(object);
 try {
-lockTaken = false;
-try {
-System.Threading.Monitor.Enter(lockObj = syncRoot, ref lockTaken);
+lock (syncRoot) {
 connectPending = false;
 if(activeSocket != null && activeSocket.Connected) {
 OnConnected();
@@ -1008,8 +819,6 @@ ReportConnected(pendingError);
 pendingError = null;
 }
 System.Threading.Monitor.PulseAll(syncRoot);
-}finally {
-if (lockTaken) System.Threading.Monitor.Exit(lockObj);
 }
 }catch{}
 }

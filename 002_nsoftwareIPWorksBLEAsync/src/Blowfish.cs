@@ -4,8 +4,8 @@ using System.Security.Cryptography;
 
 namespace nsoftware.IPWorksBLE.Async {
 	/// <summary>
-	/// The Blowfish cipher on arrays that its callers own: ExpandKey runs the key schedule, EncryptBlock encrypts and DecryptBlock
-	/// decrypts one 8-byte block in place (big-endian halves).
+	/// The Blowfish cipher on arrays that its callers own: ExpandKey runs the key schedule,
+	/// EncryptBlock encrypts and DecryptBlock decrypts one 8-byte block in place (big-endian halves).
 	/// </summary>
 	internal static class BlowfishCipher {
 		/// <summary>
@@ -104,7 +104,7 @@ namespace nsoftware.IPWorksBLE.Async {
 
 	/// <summary>
 	/// The encrypting block-cipher transform: the subclass runs the block buffer through the
-	/// cipher in DecryptBlock, and this class carries out the mode (ECB, CBC, CFB, OFB) and the
+	/// cipher in ProcessBlock, and this class carries out the mode (ECB, CBC, CFB, OFB) and the
 	/// padding. CFB and OFB work on units of the feedback size.
 	/// </summary>
 	internal abstract class BlockCipherTransform : ICryptoTransform {
@@ -112,7 +112,7 @@ namespace nsoftware.IPWorksBLE.Async {
 		protected CipherMode mode;
 		/// <summary>CanReuseTransform and CanTransformMultipleBlocks.</summary>
 		protected bool canReuseTransform, canTransformMultipleBlocks;
-		/// <summary>Set by the decrypting subclass b.</summary>
+		/// <summary>Set by the decrypting subclass DecryptingBlockCipherTransform.</summary>
 		protected bool decrypting;
 		private readonly PaddingMode padding;
 		private readonly int blockSize, unit;

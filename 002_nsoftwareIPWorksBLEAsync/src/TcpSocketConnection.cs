@@ -21,7 +21,7 @@ public int writePollTimeout = 1000;
 /// <summary>
 /// Values of zero or below select the default wait in the blocking send loop.
 /// </summary>
-public int pendingSendCount = -1;
+public int sendPumpTimeout = -1;
 // private instance variables
 private BluetoothAddress remoteAddress = null;
 private BluetoothAddress localAddress = null;
@@ -507,9 +507,9 @@ while(pendingError == null && blocking && (activeSocket != null) && (socket == a
 if (activeSocket.Poll(writePollTimeout, System.Net.Sockets.SelectMode.SelectWrite)) {
 break;
 }
-// A positive pendingSendCount passes that value to the event pump instead of the default wait; the
+// A positive sendPumpTimeout passes that value to the event pump instead of the default wait; the
 // default -1 selects DoEvents().
-if(pendingSendCount > 0) context.DoEvents(pendingSendCount);else context.DoEvents();
+if(sendPumpTimeout > 0) context.DoEvents(sendPumpTimeout);else context.DoEvents();
 }
 if (pendingError != null) {
 throw pendingError;

@@ -131,43 +131,43 @@ namespace Configuracion
 			{
 				return 4;
 			}
-			if (opcode == 0)
+			if (opcode == (byte)Opcodes.LDL)
 			{
 				return 3;
 			}
-			if (opcode == 1)
+			if (opcode == (byte)Opcodes.LDH)
 			{
 				return 3;
 			}
-			if (opcode == 2)
+			if (opcode == (byte)Opcodes.LDLF)
 			{
 				return 3;
 			}
-			if (opcode == 3)
+			if (opcode == (byte)Opcodes.LDLS)
 			{
 				return 3;
 			}
-			if (opcode == 16)
+			if (opcode == (byte)Opcodes.JMP)
 			{
 				return 3;
 			}
-			if (opcode == 17)
+			if (opcode == (byte)Opcodes.JMPCN)
 			{
 				return 3;
 			}
-			if (opcode == 18)
+			if (opcode == (byte)Opcodes.CALL_USER)
 			{
 				return 3;
 			}
-			if (opcode == 19)
+			if (opcode == (byte)Opcodes.ALLOC)
 			{
 				return 3;
 			}
-			if (opcode == 84)
+			if (opcode == (byte)Opcodes.TASK)
 			{
 				return 5;
 			}
-			if (opcode == 82)
+			if (opcode == (byte)Opcodes.CALLS)
 			{
 				return 2;
 			}

@@ -58,7 +58,7 @@ namespace Configuracion
         private Stack<int> _jumpsWhileStart = new Stack<int>();
         private Stack<int> _jumpsWhileToEnd = new Stack<int>();
         private Stack<int> _jumpsForStart = new Stack<int>();
-        private Stack<int> _jumpsForCponditionIndex = new Stack<int>();
+        private Stack<int> _jumpsForConditionIndex = new Stack<int>();
         private Stack<List<Instruction>> _forUpdateInstructions = new Stack<List<Instruction>>();
 
         // Dropdown user grid to add warnings or errors
@@ -4840,7 +4840,7 @@ namespace Configuracion
 
             AddInstructionsRange(qList);
 
-            _jumpsForCponditionIndex.Push(GetLastInstructionNumber());
+            _jumpsForConditionIndex.Push(GetLastInstructionNumber());
 
             // Assignments in the for-update are diverted into a separate list. They are emitted
             // after the body, just before the backward jump.
@@ -4863,7 +4863,7 @@ namespace Configuracion
             int forStart = _jumpsForStart.Pop();
             _instructionsGlobal[_instructionsGlobal.Count - 1].InstructionJump(forStart, "JMP " + forStart.ToString());
 
-            int forEndJump = _jumpsForCponditionIndex.Pop();
+            int forEndJump = _jumpsForConditionIndex.Pop();
             _instructionsGlobal[forEndJump].InstructionJump(_assembly_length, "JMPCN " + _assembly_length.ToString());
         }
 
